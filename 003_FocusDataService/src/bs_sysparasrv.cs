@@ -1,0 +1,110 @@
+using Focus.DBFactory;
+using Focus.Entity;
+using Focus.Cache;
+using Microsoft.Extensions.Caching.Memory;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Focus.DataService
+{
+    /// <summary>
+    /// System settings read from the database and held in a process-wide memory cache under one
+    /// key.
+    /// </summary>
+    public class bs_sysparasrv : DataSrv
+    {
+        public static MemoryCache cache = new MemoryCache(new MemoryCacheOptions());
+        public static async Task<bs_syspara> ParaDataAsync()
+        {
+            var tmp = cache.Get<bs_syspara>("focus_syspara");
+            if (tmp == null)
+            {
+                var data = await SetParaDataAsync();
+                // The async path keeps settings for ten minutes; the synchronous property below
+                // keeps them for two.
+                cache.Set("focus_syspara", data, new TimeSpan(0, 10, 0));
+            }
+            // Reads the cache again rather than returning data; if loading yielded null, null is
+            // cached and returned.
+            return cache.Get<bs_syspara>("focus_syspara");
+        }
+        /// <summary>
+        /// 清空参数缓存
+        /// </summary>
+        public static void ClearPara()
+        {
+            cache.Remove("focus_syspara");
+        }
+        public static bs_syspara ParaData
+        {
+            get
+            {
+                var tmp = cache.Get<bs_syspara>("focus_syspara");
+                if (tmp == null)
+                {
+                    // Only this synchronous loader trims a trailing slash from chosturl, so the
+                    // two paths can cache different host URLs.
+                    var data = SetParaData();
+                    cache.Set("focus_syspara", data, new TimeSpan(0, 2, 0));
+                }
+                return cache.Get<bs_syspara>("focus_syspara");
+            }
+        }
+        /// <summary>
+        /// 手工刷新参数缓存
+        /// </summary>
+        /// <returns></returns>
+        public static async Task RefreshPara()
+        {
+            // Clears the Redis entry only; the in-memory cache here stays until it expires or
+            // ClearPara runs.
+            await RedisCacheHelper.Instance.DeleteAsync("focus_syspara");
+        }
+
+        private static bs_syspara SetParaData()
+        {
+            // Each load opens its own command and closes it in finally, even on failure.
+            FocusDBCommand cmd = new FocusDBCommand();
+            try
+            {
+                var para = cmd.Query<bs_syspara>("", new {});
+                if (para.Count > 0)
+                {
+                    if (!string.IsNullOrEmpty(para[0].chosturl))
+                    {
+                        if (para[0].chosturl.Trim().EndsWith("/"))
+                        {
+                            para[0].chosturl = para[0].chosturl.Trim().Remove(para[0].chosturl.Trim().Length - 1, 1);
+                        }
+                    }
+                    return para[0];
+                }
+            }
+            finally
+            {
+                cmd.Close();
+            }
+            return null;
+
+        }
+        private static async Task<bs_syspara> SetParaDataAsync()
+        {
+                var cmd = new FocusDBCommand();
+            try
+            {
+                var para = await cmd.QueryAsync<bs_syspara>("", new { });
+                if (para.Count > 0)
+                {
+                    return await Task.Run(() => { return para[0]; });
+                }
+            }
+            finally
+            {
+                cmd.Close();
+            }
+            return null;
+
+        }
+    }
+}

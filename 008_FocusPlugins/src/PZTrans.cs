@@ -1,0 +1,287 @@
+using System;
+using System.Data;
+
+namespace Focus.Plugins
+{
+    /// <summary>
+    /// Builds an accounting voucher from the configured mappings, posts it to the ERP import
+    /// service and records the returned voucher number.
+    /// </summary>
+    public class PZTrans
+    {
+        /// <summary>
+        /// Holds the last request XML sent, so callers can inspect it after TransData returns.
+        /// </summary>
+        public string TransXml = "";
+
+        /// <summary>
+        /// Doubles single quotes for string literals in built SQL; null becomes an empty literal.
+        /// </summary>
+        private static string SqlText(string value)
+        {
+            return value == null ? "" : value.Replace("'", "''");
+        }
+
+        /// <summary>
+        /// Returns {"1", voucher id, period, type} on success, {"0", message} on failure, and {"1",
+        /// ""} when nothing was sent or the reply had no item.
+        /// </summary>
+        public string[] TransData(string keyid, string taskcode, Focus.DBFactory.FocusDBCommand cmd)
+        {
+            try
+            {
+                #region 数据读取
+                // Throws on Rows[0] if the task code is unknown, and the catch block then logs the
+                // exception and returns "0".
+                cmd.CommandText = " select * from bs_pzinterface where ccode='" + SqlText(taskcode) + "' ";
+                DataTable mt = cmd.ReturnDataSet().Tables[0];
+                string interid = mt.Rows[0]["id"].ToString();
+                cmd.CommandText = " select * from bs_pzinterface1 where bs_pzinterface1_id='" + SqlText(interid) + "' ";
+                DataTable mtaux = cmd.ReturnDataSet().Tables[0];
+                cmd.CommandText = " select * from bs_pzinterface2 where bs_pzinterface2_id='" + SqlText(interid) + "' ";
+                DataTable mtbody = cmd.ReturnDataSet().Tables[0];
+                cmd.CommandText = " select * from bs_pzinterface3 where bs_pzinterface3_id='" + SqlText(interid) + "' ";
+                DataTable mtbody2 = cmd.ReturnDataSet().Tables[0];
+                #endregion
+
+                #region 读取U8模板文件
+                System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+                // If no Voucher template row exists, xml stays empty and LoadXml throws, so the
+                // catch reports it.
+                cmd.CommandText = " select * from bs_ufinterface where cvocode='Voucher' ";
+                DataTable uinter = cmd.ReturnDataSet().Tables[0];
+                string xml = "";
+                if (uinter.Rows.Count > 0)
+                {
+                    xml = uinter.Rows[0]["ctemplate"].ToString();
+                }
+                doc.LoadXml(xml);
+                #endregion
+
+                #region 构造模板表头
+                System.Xml.XmlNode head = doc.SelectSingleNode("ufinterface");
+                // These attributes must already exist in the template; a missing one yields a null
+                // reference.
+                head.Attributes["proc"].Value = "add";
+                head.Attributes["renewproofno"].Value = "Y";
+                head.Attributes["receiver"].Value = "u8";
+                head.Attributes["sender"].Value = mt.Rows[0]["csysid"].ToString();
+                head.Attributes["codeexchanged"].Value = "N";
+                head = doc.SelectSingleNode("ufinterface/voucher/voucher_head");
+                string sql = mt.Rows[0]["csql"].ToString();
+                // The configured csql must not end in a WHERE clause, because the key filter is
+                // appended with " where ".
+                cmd.CommandText = sql + " where " + mt.Rows[0]["cmainkey"].ToString() + " = '" + SqlText(keyid) + "' ";
+                DataTable headdata = cmd.ReturnDataSet().Tables[0];
+                if (headdata.Rows.Count > 0)
+                {
+                    DataRow rr = headdata.Rows[0];
+                    // Walks every column whose name contains "field"; the column value names the
+                    // source column in the head query.
+                    for (int i = 0; i < mt.Columns.Count; i++)
+                    {
+                        string str = mt.Columns[i].ColumnName;
+                        // Columns that contain "field" but are not listed below leave tt null and
+                        // are skipped.
+                        if (str.IndexOf("field") >= 0)
+                        {
+                            System.Xml.XmlNode tt = null;
+                            switch (str)
+                            {
+                                case "cvotypefield":
+                                    tt = head.SelectSingleNode("voucher_type");
+                                    break;
+                                case "cyearfield":
+                                    tt = head.SelectSingleNode("fiscal_year");
+                                    break;
+                                case "cperiodfield":
+                                    tt = head.SelectSingleNode("accounting_period");
+                                    break;
+                                case "cdatefield":
+                                    tt = head.SelectSingleNode("date");
+                                    break;
+                                case "centerfield":
+                                    tt = head.SelectSingleNode("enter");
+                                    break;
+                            }
+                            if (tt != null)
+                            {
+                                if (str == "cdatefield")
+                                {
+                                    // The date is written zero-padded as year-month-day, e.g.
+                                    // 2024-3-7 becomes "2024-03-07", without a time part.
+                                    DateTime ff = Convert.ToDateTime(headdata.Rows[0][mt.Rows[0][str].ToString()]);
+                                    string yy = ff.Year.ToString() + "-" + (ff.Month.ToString().Length == 1 ? "0" + ff.Month.ToString() : ff.Month.ToString()) + "-" + (ff.Day.ToString().Length == 1 ? "0" + ff.Day.ToString() : ff.Day.ToString());
+                                    tt.InnerText = yy;
+                                }
+                                else
+                                {
+                                    tt.InnerText = headdata.Rows[0][mt.Rows[0][str].ToString()].ToString();
+                                }
+                            }
+                        }
+                    }
+                    #endregion
+
+                    #region 构造模板表体
+                    // The voucher_making_system node is relative to voucher_head, so head must
+                    // still point there at this step.
+                    head = head.SelectSingleNode("voucher_making_system");
+                    head.InnerText = "GL";
+                    head = doc.SelectSingleNode("ufinterface/voucher/voucher_body");
+                    // The first body child is the row template; it is copied before any rows are
+                    // appended and removed at the end.
+                    System.Xml.XmlNode body = head.ChildNodes[0].Clone();
+                    // Each row of the head query becomes one voucher entry, so multi-row queries
+                    // produce multi-line vouchers.
+                    foreach (DataRow rrr in headdata.Rows)
+                    {
+                        // A fresh clone per row, so values from one entry never carry over into
+                        // the next.
+                        System.Xml.XmlNode sourcebody = body.Clone();
+                        foreach (DataRow rr1 in mtbody.Rows)
+                        {
+                            System.Xml.XmlNode tonode = sourcebody.SelectSingleNode(rr1["ctomx"].ToString());
+                            if (tonode != null)
+                            {
+                                // A mapped column missing from the query makes Columns[...] null
+                                // and throws here.
+                                if (headdata.Columns[rr1["cfrommx"].ToString()].DataType.Name.ToLower() == "datetime")
+                                {
+                                    if (rrr[rr1["cfrommx"].ToString()] != DBNull.Value)
+                                    {
+                                        DateTime ff = Convert.ToDateTime(rrr[rr1["cfrommx"].ToString()]);
+                                        string yy = ff.Year.ToString() + "-" + (ff.Month.ToString().Length == 1 ? "0" + ff.Month.ToString() : ff.Month.ToString()) + "-" + (ff.Day.ToString().Length == 1 ? "0" + ff.Day.ToString() : ff.Day.ToString());
+                                        tonode.InnerText = yy;
+                                    }
+                                    else
+                                    {
+                                        tonode.InnerText = "";
+                                    }
+                                }
+                                else
+                                {
+                                    tonode.InnerText = rrr[rr1["cfrommx"].ToString()].ToString();
+                                }
+                            }
+                        }
+                        foreach (DataRow rrrr in mtaux.Rows)
+                        {
+                            // The leading "/" makes this path absolute from the document root, not
+                            // relative to the cloned entry.
+                            System.Xml.XmlNode tonode = sourcebody.SelectSingleNode("/auxiliary_accounting/item[@name='" + rrrr["ctofz"].ToString() + "']");
+                            if (tonode != null)
+                            {
+                                if (headdata.Columns[rrrr["cfromfz"].ToString()].DataType.Name.ToLower() == "datetime")
+                                {
+                                    if (rrr[rrrr["cfromfz"].ToString()] != DBNull.Value)
+                                    {
+                                        DateTime ff = Convert.ToDateTime(rrr[rrrr["cfromfz"].ToString()]);
+                                        string yy = ff.Year.ToString() + "-" + (ff.Month.ToString().Length == 1 ? "0" + ff.Month.ToString() : ff.Month.ToString()) + "-" + (ff.Day.ToString().Length == 1 ? "0" + ff.Day.ToString() : ff.Day.ToString());
+                                        tonode.InnerText = yy;
+                                    }
+                                    else
+                                    {
+                                        tonode.InnerText = "";
+                                    }
+                                }
+                                else
+                                {
+                                    tonode.InnerText = rrr[rrrr["cfromfz"].ToString()].ToString();
+                                }
+                            }
+                        }
+                        foreach (DataRow rrrr in mtbody2.Rows)
+                        {
+                            // Every cash-flow mapping writes an attribute of the same single node;
+                            // a missing attribute throws.
+                            System.Xml.XmlNode tonode = sourcebody.SelectSingleNode("/cash_flow_statement/cash_flow");
+                            if (tonode != null)
+                            {
+                                if (headdata.Columns[rrrr["cfromxj"].ToString()].DataType.Name.ToLower() == "datetime")
+                                {
+                                    if (rrr[rrrr["cfromxj"].ToString()] != DBNull.Value)
+                                    {
+                                        DateTime ff = Convert.ToDateTime(rrr[rrrr["cfromxj"].ToString()]);
+                                        string yy = ff.Year.ToString() + "-" + (ff.Month.ToString().Length == 1 ? "0" + ff.Month.ToString() : ff.Month.ToString()) + "-" + (ff.Day.ToString().Length == 1 ? "0" + ff.Day.ToString() : ff.Day.ToString());
+                                        tonode.Attributes[rrrr["ctoxj"].ToString()].Value = yy;
+                                    }
+                                    else
+                                    {
+                                        tonode.Attributes[rrrr["ctoxj"].ToString()].Value = "";
+                                    }
+                                }
+                                else
+                                {
+                                    tonode.Attributes[rrrr["ctoxj"].ToString()].Value = rrr[rrrr["cfromxj"].ToString()].ToString();
+                                }
+                            }
+                        }
+                        // Entries are appended after the template, which stays first so that index
+                        // 0 still removes it below.
+                        head.AppendChild(sourcebody);
+                    }
+                    // Drops the template entry; if headdata had rows, at least one real entry
+                    // remains.
+                    head.RemoveChild(head.ChildNodes[0]);
+
+                    #endregion
+
+                    // The template may declare gb2312, but the string is posted as UTF-8, so the
+                    // declaration is rewritten to match.
+                    xml = doc.InnerXml.Replace("gb2312", "utf-8");
+                    TransXml = xml;
+                    // 调用U8接口并返回
+                    MSXML2.XMLHTTPClass http = new MSXML2.XMLHTTPClass();
+                    // Synchronous call (third argument false); responseText is ready when send
+                    // returns.
+                    http.open("POST", "http://" + mt.Rows[0]["cu8ip"].ToString() + "/u8eai/import.asp", false, null, null);
+                    http.send(xml);
+                    string str1 = http.responseText;
+                    // The raw reply is logged before parsing, so it is kept even if it is not
+                    // valid XML.
+                    cmd.CommandText = " Insert Into pb_log (copercode,cmessage,ddate) values ('凭证接口','接口编号" + SqlText(taskcode) + ";主键 " + SqlText(keyid) + ";返回值 " + str1.Replace("'", "''") + "',getdate()) ";
+                    cmd.ExeNonQuery();
+                    // 解析XML
+                    System.Xml.XmlDocument doc1 = new System.Xml.XmlDocument();
+                    doc1.LoadXml(str1);
+                    // The XPath keeps its trailing space as written.
+                    System.Xml.XmlNode eessagenode = doc1.SelectSingleNode("ufinterface/item ");
+                    if (eessagenode != null)
+                    {
+                        // succeed equal to "0" means success; any other value returns the dsc text
+                        // as the error.
+                        if (eessagenode.Attributes["succeed"].Value.ToString() != "0")
+                        {
+                            return new string[] { "0", eessagenode.Attributes["dsc"].Value.ToString() };
+                        }
+                        else
+                        {
+                            // iyear is the local current year at transfer time, not the voucher's
+                            // fiscal year.
+                            cmd.CommandText = " Insert Into bs_pztranslog (id,ctaskcode,ckey,cpzno,csign,iyear,iperiod) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(eessagenode.Attributes["u8voucher_id"].Value.ToString()) + "','" + SqlText(eessagenode.Attributes["voucher_type"].Value.ToString()) + "','" + DateTime.Now.Year.ToString() + "','" + SqlText(eessagenode.Attributes["u8accounting_period"].Value.ToString()) + "') ";
+                            cmd.ExeNonQuery();
+                            return new string[] { "1", eessagenode.Attributes["u8voucher_id"].Value.ToString(), eessagenode.Attributes["u8accounting_period"].Value.ToString(), eessagenode.Attributes["voucher_type"].Value.ToString() };
+                        }
+                    }
+                    else
+                    {
+                        return new string[] { "1", "" };
+                    }
+                }
+                // Reached when the head query returns no rows: nothing is sent, and the result
+                // still reads "1".
+                return new string[] { "1", "" };
+            }
+            catch (Exception err)
+            {
+                cmd.CommandText = " Insert Into pb_log (copercode,cmessage,ddate) values ('凭证接口调用异常','接口编号" + SqlText(taskcode) + ";主键 " + SqlText(keyid) + ";错误描述 " + (err.Message).Replace("'", "''") + "',getdate()) ";
+                cmd.ExeNonQuery();
+                return new string[] { "0", Newtonsoft.Json.JsonConvert.SerializeObject(err.Message) };
+            }
+            finally
+            {
+            }
+        }
+    }
+}
