@@ -1,6 +1,7 @@
 using Focus.Cache;
 using Focus.Common;
 using Focus.DataService;
+using Focus.DBFactory;
 using Focus.Entity;
 using Focus.Logger;
 using Focus.Options;

@@ -1,6 +1,5 @@
 using Focus.Cache;
 using Focus.Common;
-using Focus.Common.Data;
 using Focus.DBFactory;
 using Focus.Entity;
 using Focus.Options;
@@ -224,11 +223,11 @@ namespace Focus.DataService
                         if (!await RedisCacheHelper.Instance.ExistsAsync(cachekey))
                         {
                             cmd.ClearPrameter();
-                            if (cmd.DbModel == DbType.Client||cmd.DbModel== DbType.Client2)
+                            if (cmd.DbModel == DbType.Oracle||cmd.DbModel== DbType.DaMeng)
                             {
                                 cmd.CommandText = "select cast(iFlow as varchar(10))||','||cast(id as varchar(10)) from " + cmd.TablePre + "PB_Flow where cVoucherNo = @voucherno and cprecode=@precode";
                             }
-                            else if (cmd.DbModel == DbType.MySQL)
+                            else if (cmd.DbModel == DbType.MySql)
                             {
                                 cmd.CommandText = "select concat(iFlow,',',id) from " + cmd.TablePre + "PB_Flow where cVoucherNo = @voucherno and cprecode=@precode";
                             }
@@ -567,7 +566,7 @@ namespace Focus.DataService
                 }
             }
             string strSel = "*";
-            if(cmd.DbModel==DbType.Client)
+            if(cmd.DbModel==DbType.Oracle)
             {
                 strSel = await cmd.GetFieldsByTable(strMainTable);
             }
@@ -596,7 +595,7 @@ namespace Focus.DataService
                 if(dt.Columns.Contains(strfield) && strfield.ToLower()!="id")
                 {
 
-                    if (!(cmd.DbModel != DbType.Client && cmd.DbModel != DbType.MySQL) || cmd.DbModel == DbType.Client2)
+                    if (!(cmd.DbModel != DbType.Oracle && cmd.DbModel != DbType.MySql) || cmd.DbModel == DbType.DaMeng)
                     {
                         DataRow[] dtM = dtmodel.Select("cfieldname='" + strfield + "'");
                         if (dtM.Length > 0 && (dtM[0]["cdbtype"].ToString() == "日期" || dtM[0]["cdbtype"].ToString() == "时间"))
@@ -703,7 +702,7 @@ namespace Focus.DataService
                     }
                 }
 
-                if (!(cmd.DbModel != DbType.Client && cmd.DbModel != DbType.MySQL) || cmd.DbModel == DbType.Client2)
+                if (!(cmd.DbModel != DbType.Oracle && cmd.DbModel != DbType.MySql) || cmd.DbModel == DbType.DaMeng)
                 {
                     r["dcreatetime"] = DateTime.Now.ToString(FocusDBCommand.DateFormat1);
                 }
@@ -735,7 +734,7 @@ namespace Focus.DataService
                     }
                 }
 
-                if (!(cmd.DbModel != DbType.Client && cmd.DbModel != DbType.MySQL) || cmd.DbModel == DbType.Client2)
+                if (!(cmd.DbModel != DbType.Oracle && cmd.DbModel != DbType.MySql) || cmd.DbModel == DbType.DaMeng)
                 {
                     r["dmodifytime"] = DateTime.Now.ToString(FocusDBCommand.DateFormat1);
                 }
@@ -766,7 +765,7 @@ namespace Focus.DataService
                 Voucherno = voucherno,
                 KeyID = dthead.Rows[0]["id"].ToString(),
                 State = strstate,
-                action = VoucherAction.OP_BeforSave,
+                action = VoucherAction.beforesave,
                 billstate = billstate,
                 dthead = dthead,
                 dtbody = arrsave
@@ -858,7 +857,7 @@ namespace Focus.DataService
                     strtmp = strtmp.Remove(0, 1);
                 }
                 string strSel1 = "*";
-                if (cmd.DbModel == DbType.Client)
+                if (cmd.DbModel == DbType.Oracle)
                 {
                     strSel1 = await cmd.GetFieldsByTable(tbname);
                 }
@@ -954,7 +953,7 @@ namespace Focus.DataService
                             if (dt2.Columns.Contains(strfield)==false)
                                 continue;
 
-                            if (!(cmd.DbModel != DbType.Client && cmd.DbModel != DbType.MySQL) || cmd.DbModel == DbType.Client2)
+                            if (!(cmd.DbModel != DbType.Oracle && cmd.DbModel != DbType.MySql) || cmd.DbModel == DbType.DaMeng)
                             {
                                 DataRow[] dtM = dtmodel.Select("cfieldname='" + strfield + "'");
                                 if (dtM.Length > 0 && (dtM[0]["cdbtype"].ToString() == "日期" || dtM[0]["cdbtype"].ToString() == "时间"))
@@ -987,7 +986,7 @@ namespace Focus.DataService
 
                         r1[tbname + "_id"] = strKeyid;
                         r1[tbname + "_id"] = strKeyid;
-                        if (!(cmd.DbModel != DbType.Client && cmd.DbModel != DbType.MySQL) || cmd.DbModel == DbType.Client2)
+                        if (!(cmd.DbModel != DbType.Oracle && cmd.DbModel != DbType.MySql) || cmd.DbModel == DbType.DaMeng)
                         {
                             r1[tbname + "_autoid"] = Guid.NewGuid().ToString();
                         }
@@ -1018,7 +1017,7 @@ namespace Focus.DataService
                             if (dt2.Columns.Contains(strfield) == false)
                                 continue;
 
-                            if (!(cmd.DbModel != DbType.Client && cmd.DbModel != DbType.MySQL) || cmd.DbModel == DbType.Client2)
+                            if (!(cmd.DbModel != DbType.Oracle && cmd.DbModel != DbType.MySql) || cmd.DbModel == DbType.DaMeng)
                             {
                                 DataRow[] dtM = dtmodel.Select("cfieldname='" + strfield + "'");
                                 if (dtM.Length > 0 && (dtM[0]["cdbtype"].ToString() == "日期" || dtM[0]["cdbtype"].ToString() == "时间"))
@@ -1263,7 +1262,7 @@ namespace Focus.DataService
             cmd.CommandType = CommandType.Text;
 
             //voucherplugin
-            voinfo.action = VoucherAction.OP_AfterSave;
+            voinfo.action = VoucherAction.aftersave;
             voinfo.ProdParams = new Dictionary<string, string>();
             voinfo.ProdParams.Add("voucherno", voucherno);
             voinfo.ProdParams.Add("keyid", strKeyid);
@@ -1428,7 +1427,7 @@ namespace Focus.DataService
                 {
                     Voucherno = voucherno,
                     KeyID = keyid,
-                    action = VoucherAction.OP_BeforDelete,
+                    action = VoucherAction.beforedel,
                 };
                 info.ProdParams.Add("keyid", keyid);
                 info.ProdParams.Add("voucherno", voucherno);
@@ -1483,7 +1482,7 @@ namespace Focus.DataService
                     throw new Exception("数据模型未定义表信息");
                 }
                 string strSel = "*";
-                if (cmd.DbModel == DbType.Client)
+                if (cmd.DbModel == DbType.Oracle)
                 {
                     strSel = await cmd.GetFieldsByTable(strMainTable);
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Focus.DataService;
+using Focus.DBFactory;
 using Focus.Entity;
 using Focus.Common;
 using System.Threading.Tasks;

@@ -103,7 +103,7 @@ namespace Focus.Formula
                         {
                             var dbs = new DbSetting();
                             dbs.ConnectionString = dt.Rows[0]["cconnstr"].ToString();
-                            dbs.DbModel = Focus.Options.DbType.ORACLE;
+                            dbs.DbModel = Focus.Options.DbType.Oracle;
                             var ojop = Microsoft.Extensions.Options.Options.Create(dbs);
                             _cmd = new FocusDBCommand(ojop);
                         }
@@ -111,7 +111,7 @@ namespace Focus.Formula
                         {
                             var dbs = new DbSetting();
                             dbs.ConnectionString = dt.Rows[0]["cconnstr"].ToString();
-                            dbs.DbModel = Focus.Options.DbType.MYSQL;
+                            dbs.DbModel = Focus.Options.DbType.MySql;
                             var ojop = Microsoft.Extensions.Options.Options.Create(dbs);
                             _cmd = new FocusDBCommand(ojop);
                         }
@@ -119,7 +119,7 @@ namespace Focus.Formula
                         {
                             var dbs = new DbSetting();
                             dbs.ConnectionString = dt.Rows[0]["cconnstr"].ToString();
-                            dbs.DbModel = Focus.Options.DbType.MSSQL;
+                            dbs.DbModel = Focus.Options.DbType.SqlServer;
                             var ojop = Microsoft.Extensions.Options.Options.Create(dbs);
                             _cmd = new FocusDBCommand(ojop);
                         }

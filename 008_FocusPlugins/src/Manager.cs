@@ -764,7 +764,7 @@ namespace Focus.Plugins
                     {
                         DbSetting dbsetting = new DbSetting();
                         dbsetting.ConnectionString = conn.cconnstr;
-                        dbsetting.DbModel = Focus.Options.DbType.MsSql;
+                        dbsetting.DbModel = Focus.Options.DbType.SqlServer;
                         var option = Microsoft.Extensions.Options.Options.Create(dbsetting);
                         dscmd = new FocusDBCommand(option);
                     }

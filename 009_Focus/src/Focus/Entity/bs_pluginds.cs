@@ -1,0 +1,9 @@
+namespace Focus.Entity
+{
+    public class bs_pluginds
+    {
+        public string id { get; set; }
+
+        public string cconncode { get; set; }
+    }
+}
