@@ -41,7 +41,7 @@ namespace Focus.Configuration
             _serverAddress = serverAddress;
         }
 
-        public override async void Load()
+        public override void Load()
         {
             string response = "";
             try
@@ -49,7 +49,7 @@ namespace Focus.Configuration
                 var httpClient = new HttpClient();
                 httpClient.BaseAddress = new Uri(_serverAddress);
                 // The keys string is appended to the query as it stands, without encoding.
-                response = await httpClient.GetStringAsync("/config/get?key=" + _keys);
+                response = httpClient.GetStringAsync("/config/get?key=" + _keys).GetAwaiter().GetResult();
                 // Each successful fetch overwrites the local copy, so the fallback holds the last
                 // good response.
                 WriteToLocal(response);

@@ -128,7 +128,7 @@ namespace Focus.DBFactory
         /// <summary>
         /// Rewrites the SQL Server forms that the given SQL uses for the engine in use.
         /// </summary>
-        public string ToEngineSql(string sql)
+        string ToEngineSql(string sql)
         {
             if (sql == null || DbModel == DbType.SqlServer) { return sql; }
             sql = Regex.Replace(sql, @"with\s*\(\s*nolock\s*\)", "", RegexOptions.IgnoreCase);

@@ -1,0 +1,325 @@
+-- Focus framework schema for MariaDB (run with lower-case-table-names=1): the plainest tables with
+-- the columns the code names. Business tables of vouchers are made by their users (and the tests).
+create table pb_operator (
+  id varchar(200) not null,
+  copercode varchar(200),
+  copername varchar(200),
+  cOperPwd varchar(200),
+  cdepcode varchar(200),
+  ccorpcode varchar(200),
+  cmobile varchar(200),
+  cemail varchar(200),
+  cadcode varchar(200),
+  bislock varchar(200),
+  bisout varchar(200),
+  bloginpwd varchar(200),
+  dchangedate varchar(200),
+  cjwtpwd varchar(200),
+  copenid varchar(200),
+  cdeviceid varchar(200),
+  cdevlogo varchar(200),
+  primary key (id)
+);
+create table bs_blacktoken (
+  id varchar(200) not null,
+  copercode varchar(200),
+  ctoken text,
+  cflag varchar(200),
+  ddate varchar(200),
+  primary key (id)
+);
+create table bs_computedefc (
+  id varchar(200) not null,
+  bs_computedefc_id varchar(200),
+  cfieldname varchar(200),
+  cscript text,
+  primary key (id)
+);
+create table bs_computedefm (
+  id varchar(200) not null,
+  ccompcode varchar(200),
+  csql text,
+  cconncode varchar(200),
+  ctablename varchar(200),
+  ctablekey varchar(200),
+  ckeyrule varchar(200),
+  cthreadfield varchar(200),
+  cbeforesql text,
+  caftersql text,
+  primary key (id)
+);
+create table bs_computedefpara (
+  id varchar(200) not null,
+  bs_computedefpara_id varchar(200),
+  cparaname varchar(200),
+  primary key (id)
+);
+create table bs_connection (
+  id varchar(200) not null,
+  cconncode varchar(200),
+  cconnstr text,
+  cdbtype varchar(200),
+  primary key (id)
+);
+create table bs_flowdata (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  cflowdata text,
+  cflowdata1 text,
+  primary key (id)
+);
+create table bs_invoice (
+  id varchar(200) not null,
+  cinvoice_daima varchar(200),
+  cinvoice_haoma varchar(200),
+  primary key (id)
+);
+create table bs_loginuser (
+  id varchar(200) not null,
+  cusercode varchar(200),
+  csessionid varchar(200),
+  ddate varchar(200),
+  cip varchar(200),
+  primary key (id)
+);
+create table bs_mailaccount (
+  id varchar(200) not null,
+  copercode varchar(200),
+  cemail varchar(200),
+  primary key (id)
+);
+create table bs_objtag (
+  id varchar(200) not null,
+  ctarget varchar(200),
+  ckeyid varchar(200),
+  ctagcode varchar(200),
+  primary key (id)
+);
+create table bs_plugin (
+  id varchar(200) not null,
+  ccode varchar(200),
+  cplugintype varchar(200),
+  cprodtype varchar(200),
+  cprodname varchar(200),
+  cdllname varchar(200),
+  cclassname varchar(200),
+  cdsid varchar(200),
+  cweburl varchar(200),
+  cmethod varchar(200),
+  cwsurl varchar(200),
+  cwsmethod varchar(200),
+  ceaicode varchar(200),
+  u8transtype varchar(200),
+  cbeforeprod varchar(200),
+  cafterprod varchar(200),
+  cafterprod1 varchar(200),
+  cafterscript text,
+  ck3_acctid varchar(200),
+  ck3_appid varchar(200),
+  ck3_appsec varchar(200),
+  ck3_username varchar(200),
+  ck3_serverurl varchar(200),
+  ck3_type varchar(200),
+  ck3formid varchar(200),
+  primary key (id)
+);
+create table bs_pluginds (
+  id varchar(200) not null,
+  cconncode varchar(200),
+  primary key (id)
+);
+create table bs_plugindsdata (
+  id varchar(200) not null,
+  cdsid varchar(200),
+  cdsdatacode varchar(200),
+  ccmdtype varchar(200),
+  csql text,
+  cprocedure text,
+  ckeyparaname varchar(200),
+  bmain varchar(200),
+  primary key (id)
+);
+create table bs_pluginpara (
+  id varchar(200) not null,
+  bs_pluginpara_id varchar(200),
+  cparaname varchar(200),
+  cparavalue text,
+  bscript varchar(200),
+  cvalscript text,
+  isortno int,
+  primary key (id)
+);
+create table bs_syspara (
+  id varchar(200) not null,
+  chosturl varchar(200),
+  csmsurl varchar(200),
+  csmsuser varchar(200),
+  csmspwd varchar(200),
+  csmstype varchar(200),
+  bpwdcheck varchar(200),
+  ipwdcount int,
+  bloginpwd varchar(200),
+  primary key (id)
+);
+create table bs_tagdata (
+  id varchar(200) not null,
+  ctagccode varchar(200),
+  primary key (id)
+);
+create table bs_usertmp (
+  id varchar(200) not null,
+  ccontent text,
+  primary key (id)
+);
+create table bs_volog (
+  id varchar(200) not null,
+  copercode varchar(200),
+  ctype varchar(200),
+  cvoucherid varchar(200),
+  ddate varchar(200),
+  cmemo text,
+  cformid varchar(200),
+  cvoucherno varchar(200),
+  primary key (id)
+);
+create table bs_voucherplugin (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  ctype varchar(200),
+  primary key (id)
+);
+create table bs_voucherpluginc (
+  id varchar(200) not null,
+  bs_voucherpluginc_id varchar(200),
+  cplugincode varchar(200),
+  isortno int,
+  primary key (id)
+);
+create table bs_vouchfiles (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  cvoucherid varchar(200),
+  cfileid varchar(200),
+  cfilename varchar(200),
+  ctitle varchar(200),
+  cclass varchar(200),
+  ddate varchar(200),
+  primary key (id)
+);
+create table bs_whitetoken (
+  id varchar(200) not null,
+  copercode varchar(200),
+  ctoken text,
+  cflag varchar(200),
+  ddate varchar(200),
+  primary key (id)
+);
+create table fx_formuladefc (
+  fx_formuladefc_autoid int not null,
+  fx_formuladefc_id varchar(200),
+  cdsfield varchar(200),
+  primary key (fx_formuladefc_autoid)
+);
+create table fx_formuladefm (
+  id varchar(200) not null,
+  cfxcode varchar(200),
+  ccmdtype varchar(200),
+  cusersql text,
+  primary key (id)
+);
+create table oa_corp (
+  id varchar(200) not null,
+  ccorpcode varchar(200),
+  primary key (id)
+);
+create table oa_department (
+  id varchar(200) not null,
+  cdepcode varchar(200),
+  primary key (id)
+);
+create table oa_mailcontact (
+  id varchar(200) not null,
+  copercode varchar(200),
+  primary key (id)
+);
+create table oa_mailfiles (
+  id char(36) not null,
+  cmailid varchar(200),
+  cfilename varchar(200),
+  cfiledata longblob,
+  dreatedatetime varchar(200),
+  primary key (id)
+);
+create table oa_mailtemplate (
+  id varchar(200) not null,
+  copercode varchar(200),
+  buse varchar(200),
+  primary key (id)
+);
+create table oa_mymail (
+  id varchar(200) not null,
+  copercode varchar(200),
+  title varchar(200),
+  content text,
+  mailto text,
+  mailcc text,
+  attachment text,
+  bsent varchar(200),
+  bdel varchar(200),
+  ddate varchar(200),
+  primary key (id)
+);
+create table oa_myrecmail (
+  id varchar(200) not null,
+  copercode varchar(200),
+  ctitle varchar(200),
+  ccontent text,
+  cfrom varchar(200),
+  cto text,
+  ccc text,
+  cemail varchar(200),
+  cattachment text,
+  binnermail varchar(200),
+  bread varchar(200),
+  bdel varchar(200),
+  ddate varchar(200),
+  primary key (id)
+);
+create table pb_logdetail (
+  id varchar(200) not null,
+  clogid varchar(200),
+  cvoucherno varchar(200),
+  cvocherid varchar(200),
+  cvochercid varchar(200),
+  cautoid varchar(200),
+  cstate varchar(200),
+  cdatafield varchar(200),
+  coldvalue text,
+  cnewvalue text,
+  copername varchar(200),
+  ddate varchar(200),
+  primary key (id)
+);
+create table oa_groupuser (
+  oa_groupuser_id varchar(200),
+  cusercode varchar(200)
+);
+create table oa_usergroup (
+  cgroupcode varchar(200) not null,
+  bpublic varchar(20),
+  bloginmobile varchar(20),
+  primary key (cgroupcode)
+);
+create table bs_innerip (
+  cip varchar(200)
+);
+create table bs_smssend (
+  guid varchar(64) not null,
+  cmobile varchar(200),
+  cmsg text,
+  bsend varchar(20),
+  cresult text,
+  primary key (guid)
+);
+insert into bs_syspara (id, chosturl, csmsurl, csmsuser, csmspwd, csmstype, bpwdcheck, ipwdcount, bloginpwd)
+values ('1', 'http://127.0.0.1:5000', 'http://127.0.0.1:5099/MWGate/wmgw.asmx', 'focus', 'focus', '', '0', 5, 'false');
