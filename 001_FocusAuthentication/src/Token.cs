@@ -245,7 +245,7 @@ namespace Focus.Authentication
         /// <returns></returns>
         public string RereshToken(string username)
         {
-            return "";
+            return Task.Run(() => CreateToken(username, DateTime.Now.ToShortDateString())).Result.Token;
         }
 
         /// <summary>

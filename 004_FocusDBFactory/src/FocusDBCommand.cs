@@ -354,6 +354,13 @@ namespace Focus.DBFactory
             return await Conn.ExecuteAsync(Marker(sql), ParamsOf(entity, props), transaction ?? Transaction);
         }
 
+        public async Task<int> InsertAsync<T>(List<T> items, IDbTransaction transaction = null)
+        {
+            int i = 0;
+            foreach (var item in items) { i += await InsertAsync(item, transaction); }
+            return i;
+        }
+
         /// <summary>
         /// Writes the entity's fields, or only the comma-separated fields named, by its key.
         /// </summary>
