@@ -242,7 +242,7 @@ namespace Focus.DataService
                             {
                                 string[] arr = obj.ToString().Split(',');
                                 int iflow = Convert.ToInt32(arr[0]);
-                                inum = await RedisCacheHelper.Instance.StringIncrement(cachekey, iflow);
+                                inum = await RedisCacheHelper.Instance.StringIncrement(cachekey, iflow + 1);
                             }
                             else
                             {
@@ -302,7 +302,7 @@ namespace Focus.DataService
         public async Task BackWriteTable(FocusDBCommand cmd, string voucherno,string keyid,bool baftersave)
         {
             DataTable dtmodel = await _datacache.GetVoucherModelc(cmd, voucherno);
-            DataTable dtback = await _datacache.GetBackWrite(cmd, "backwrite");
+            DataTable dtback = await _datacache.GetBackWrite(cmd, voucherno);
             string strmaintb = "";
             DataRow[] arrtmp = dtmodel.Select("bhead='是' and isnull(ctablename,'')<>''");
             if(arrtmp.Length!=0)

@@ -323,3 +323,357 @@ create table bs_smssend (
 );
 insert into bs_syspara (id, chosturl, csmsurl, csmsuser, csmspwd, csmstype, bpwdcheck, ipwdcount, bloginpwd)
 values ('1', 'http://127.0.0.1:5000', 'http://127.0.0.1:5099/MWGate/wmgw.asmx', 'focus', 'focus', '', '0', 5, 'false');
+-- vouchers: the definition tables DataCache and VoucherSave read (models, items, numbering, rules)
+create table bs_compnent (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  cinterfacename varchar(200),
+  cassembly varchar(200),
+  cclassname varchar(200),
+  isort int,
+  binuse varchar(20),
+  primary key (id)
+);
+create table bs_filter (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  irow int,
+  icol int,
+  primary key (id)
+);
+create table bs_fileset (
+  id varchar(200) not null,
+  primary key (id)
+);
+create table bs_toolbar (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  ctype varchar(20),
+  iposition int,
+  primary key (id)
+);
+create table bs_listcommonfilter (
+  id varchar(200) not null,
+  clistcode varchar(200),
+  isort int,
+  primary key (id)
+);
+create table bs_refer (
+  id varchar(200) not null,
+  crefertype varchar(200),
+  primary key (id)
+);
+create table bs_referitem (
+  id varchar(200) not null,
+  crefertype varchar(200),
+  irow int,
+  primary key (id)
+);
+create table bs_voucheraction (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  csortno varchar(200),
+  primary key (id)
+);
+create table bs_dataauthbase (
+  id varchar(200) not null,
+  ccode varchar(200),
+  cauthtable varchar(200),
+  cauthtype varchar(200),
+  primary key (id)
+);
+create table bs_dataauthdefinec (
+  id varchar(200) not null,
+  cbasecode varchar(200),
+  cobjectcode varchar(200),
+  cdatafield varchar(200),
+  primary key (id)
+);
+create table bs_dataauthm (
+  id varchar(200) not null,
+  ctablename varchar(200),
+  cdatafield varchar(200),
+  copercode varchar(200),
+  cgroupcode varchar(200),
+  primary key (id)
+);
+create table bs_dataauthc (
+  id varchar(200),
+  cdatacode varchar(200)
+);
+create table bs_voucheritems (
+  bs_voucheritems_autoid varchar(200) not null,
+  cvoucherno varchar(200),
+  bhead varchar(20),
+  ctabtext varchar(200),
+  bbotome varchar(20),
+  irow int,
+  icol int,
+  icolspan int,
+  irowspan int,
+  description varchar(200),
+  descriptionen varchar(200),
+  cdatafield varchar(200),
+  calign varchar(20),
+  cscript text,
+  datatype varchar(20),
+  bvisible varchar(20),
+  ilength int,
+  idigits int,
+  primary key (bs_voucheritems_autoid)
+);
+create table bs_voucherlabel (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  ctabtext varchar(200),
+  irow int,
+  icol int,
+  icolspan int,
+  irowspan int,
+  cdescription varchar(200),
+  cdescriptionen varchar(200),
+  cdatafield varchar(200),
+  calign varchar(20),
+  cscript text,
+  cxtype varchar(20),
+  bvisible varchar(20),
+  ilength int,
+  primary key (id)
+);
+create table bs_extend (
+  id varchar(200) not null,
+  ccode varchar(200),
+  primary key (id)
+);
+create table bs_extends (
+  id varchar(200) not null,
+  bs_extends_id varchar(200),
+  iorder int,
+  primary key (id)
+);
+create table bs_voucher (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  cmodalcode varchar(200),
+  primary key (id)
+);
+create table bs_module (
+  id varchar(200) not null,
+  cclasscode varchar(200),
+  primary key (id)
+);
+create table bs_vomodelm (
+  id varchar(200) not null,
+  ccode varchar(200),
+  ctitle varchar(200),
+  cmoduleid varchar(200),
+  blogdetail varchar(20),
+  bvirtualdel varchar(20),
+  cbeforesave varchar(200),
+  caftersave varchar(200),
+  cbeforedel varchar(200),
+  cafterdel varchar(200),
+  primary key (id)
+);
+create table bs_vomodelc (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  cfieldname varchar(200),
+  cdescription varchar(200),
+  ctablename varchar(200),
+  ctabtext varchar(200),
+  bhead varchar(20),
+  bnull varchar(20),
+  bkeyfield varchar(20),
+  cdbtype varchar(20),
+  idigital int,
+  primary key (id)
+);
+create table bs_vomodeltab (
+  id varchar(200) not null,
+  cmodelcode varchar(200),
+  ctablename varchar(200),
+  ctabtitle varchar(200),
+  bmain varchar(20),
+  bempty varchar(20),
+  primary key (id)
+);
+create table bs_backwrite (
+  id varchar(200) not null,
+  cmodelcode varchar(200),
+  ctablename varchar(200),
+  primary key (id)
+);
+create table bs_backwritec (
+  id varchar(200) not null,
+  bs_backwritec_id varchar(200),
+  cmodelfield varchar(200),
+  cbackfield varchar(200),
+  primary key (id)
+);
+create table bs_backwritec1 (
+  id varchar(200) not null,
+  bs_backwritec1_id varchar(200),
+  csumfield varchar(200),
+  csumtype varchar(20),
+  cfield varchar(200),
+  primary key (id)
+);
+create table bs_webapi (
+  id varchar(200) not null,
+  bsysdel varchar(20),
+  cinpara text,
+  ccommand text,
+  csourcecode varchar(200),
+  capitype varchar(200),
+  ctitle varchar(200),
+  crettmp text,
+  cpath varchar(200),
+  bstop varchar(20),
+  cmethod varchar(200),
+  csourcename varchar(200),
+  bauth varchar(20),
+  cdscode varchar(200),
+  primary key (id)
+);
+create table bs_precision (
+  id varchar(200) not null,
+  primary key (id)
+);
+create table bs_publicfun (
+  id varchar(200) not null,
+  primary key (id)
+);
+create table bs_contextmenu (
+  id varchar(200) not null,
+  clistcode varchar(200),
+  iposition int,
+  primary key (id)
+);
+create table bs_list (
+  id varchar(200) not null,
+  clistcode varchar(200),
+  primary key (id)
+);
+create table bs_listitem (
+  id varchar(200) not null,
+  clistcode varchar(200),
+  iposition int,
+  primary key (id)
+);
+create table bs_userfilter (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  primary key (id)
+);
+create table bs_jsondef (
+  id varchar(200) not null,
+  primary key (id)
+);
+create table bs_datacollection (
+  id varchar(200) not null,
+  formid varchar(200),
+  primary key (id)
+);
+create table bs_formpart (
+  id varchar(200) not null,
+  ctitle varchar(200),
+  cpartcode varchar(200),
+  cfilename varchar(200),
+  cquery text,
+  cdscode varchar(200),
+  primary key (id)
+);
+create table bs_form (
+  id varchar(200) not null,
+  primary key (id)
+);
+create table oa_operdep (
+  id varchar(200) not null,
+  oa_operdep_id varchar(200),
+  primary key (id)
+);
+create table bs_rightbar (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  iposition int,
+  primary key (id)
+);
+create table bs_vouchtypem (
+  id varchar(200) not null,
+  ccode varchar(200),
+  bautocode varchar(20),
+  cprechar varchar(200),
+  iflowlen int,
+  ccodestruct varchar(200),
+  primary key (id)
+);
+create table bs_vouchtypec (
+  id varchar(200) not null,
+  bs_vouchtypec_id varchar(200),
+  cdatafield varchar(200),
+  ilength int,
+  primary key (id)
+);
+create table pb_flow (
+  id int not null auto_increment,
+  cvoucherno varchar(200),
+  cprecode varchar(200),
+  iflow int,
+  primary key (id)
+);
+create table bs_checktable (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  cmaintable varchar(200),
+  cmainfield varchar(200),
+  ctablename varchar(200),
+  crelation varchar(200),
+  ckey varchar(200),
+  cmessage text,
+  primary key (id)
+);
+create table bs_flow (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  ctemplate text,
+  primary key (id)
+);
+create table bs_flowinstance (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  cvoucherid varchar(200),
+  cversion varchar(200),
+  primary key (id)
+);
+create table bs_flowdetail (
+  id varchar(200) not null,
+  cversion varchar(200),
+  primary key (id)
+);
+create table bs_flowinstancecomp (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  cvoucherid varchar(200),
+  cversion varchar(200),
+  primary key (id)
+);
+create table bs_flowdetailcomp (
+  id varchar(200) not null,
+  cversion varchar(200),
+  primary key (id)
+);
+create table bs_recycle (
+  id varchar(200) not null,
+  cvoucherno varchar(200),
+  ctitle varchar(200),
+  cvoucherid varchar(200),
+  cdeloper varchar(200),
+  cdelopername varchar(200),
+  ddeldate varchar(200),
+  cdes text,
+  primary key (id)
+);
+-- VoucherSave marks attachments (btmp) and finds their folder (cfolder); it writes pb_logdetail rows without an id
+alter table bs_vouchfiles add btmp varchar(20), add cfolder varchar(200);
+alter table pb_logdetail modify id int not null auto_increment;
