@@ -610,8 +610,7 @@ namespace Focus.Plugins
                 var result=client.ExecuteBillQuery(paralist[0]);
                 await TestLog($"接口[{plugin.ck3_type}]返回值:{JsonConvert.SerializeObject(result)}");
                 // A query that returns exactly one row is re-read as a K3Result so that an error
-                // response can be detected. In every other case k3result stays null, so the check
-                // below throws.
+                // response can be detected. Any other count of rows is the answer as it stands.
                 if (result.Count==1)
                 {
                     k3result= JsonConvert.DeserializeObject<K3Result>(JsonConvert.SerializeObject(result[0]));
@@ -631,6 +630,7 @@ namespace Focus.Plugins
                 else
                 {
                     ret.result = result;
+                    return ret;
                 }
             }
             

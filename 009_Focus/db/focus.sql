@@ -323,3 +323,98 @@ create table bs_smssend (
 );
 insert into bs_syspara (id, chosturl, csmsurl, csmsuser, csmspwd, csmstype, bpwdcheck, ipwdcount, bloginpwd)
 values ('1', 'http://127.0.0.1:5000', 'http://127.0.0.1:5099/MWGate/wmgw.asmx', 'focus', 'focus', '', '0', 5, 'false');
+-- formulas and plugins
+alter table bs_pluginds add column if not exists cdscode varchar(200);
+alter table bs_connection add column if not exists cdscode varchar(200);
+create table bs_interfacem (
+  id varchar(200) not null,
+  ccode varchar(200),
+  csysid varchar(200),
+  cvocode varchar(200),
+  csql text,
+  cmainkey varchar(200),
+  cbodysql text,
+  coutkey varchar(200),
+  cheadpath varchar(200),
+  cbodypath varchar(200),
+  cu8ip varchar(200),
+  primary key (id)
+);
+create table bs_interfacepara (
+  id varchar(200) not null,
+  bs_interfacepara_id varchar(200),
+  primary key (id)
+);
+create table bs_interfacec (
+  id varchar(200) not null,
+  bs_interfacec_id varchar(200),
+  bhead varchar(20),
+  cdatafield varchar(200),
+  ctodatafield varchar(200),
+  primary key (id)
+);
+create table bs_ufinterface (
+  id varchar(200) not null,
+  cvocode varchar(200),
+  ctemplate text,
+  primary key (id)
+);
+create table bs_votranslog (
+  id varchar(200) not null,
+  ctaskcode varchar(200),
+  ckey varchar(200),
+  cufcode varchar(200),
+  primary key (id)
+);
+create table bs_pzinterface (
+  id varchar(200) not null,
+  ccode varchar(200),
+  csysid varchar(200),
+  csql text,
+  cmainkey varchar(200),
+  cu8ip varchar(200),
+  cvotypefield varchar(200),
+  cyearfield varchar(200),
+  cperiodfield varchar(200),
+  cdatefield varchar(200),
+  centerfield varchar(200),
+  primary key (id)
+);
+create table bs_pzinterface1 (
+  id varchar(200) not null,
+  bs_pzinterface1_id varchar(200),
+  cfromfz varchar(200),
+  ctofz varchar(200),
+  primary key (id)
+);
+create table bs_pzinterface2 (
+  id varchar(200) not null,
+  bs_pzinterface2_id varchar(200),
+  cfrommx varchar(200),
+  ctomx varchar(200),
+  primary key (id)
+);
+create table bs_pzinterface3 (
+  id varchar(200) not null,
+  bs_pzinterface3_id varchar(200),
+  cfromxj varchar(200),
+  ctoxj varchar(200),
+  primary key (id)
+);
+create table bs_pztranslog (
+  id varchar(200) not null,
+  ctaskcode varchar(200),
+  ckey varchar(200),
+  cpzno varchar(200),
+  csign varchar(200),
+  iyear varchar(200),
+  iperiod varchar(200),
+  primary key (id)
+);
+create table pb_log (
+  id int not null auto_increment,
+  copercode varchar(200),
+  cmessage text,
+  ddate datetime,
+  primary key (id)
+);

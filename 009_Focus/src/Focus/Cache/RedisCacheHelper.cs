@@ -34,7 +34,7 @@ namespace Focus.Cache
         static RedisOption _option = new RedisOption();
         static RedisCacheHelper _instance;
         static readonly object _lock = new object();
-        static readonly JsonSerializerSettings _json = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
+        static readonly JsonSerializerSettings _json = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
 
         IDatabase _db;
         string _prefix;
