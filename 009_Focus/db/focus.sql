@@ -59,6 +59,7 @@ create table bs_connection (
   cconncode varchar(200),
   cconnstr text,
   cdbtype varchar(200),
+  cdscode varchar(200),
   primary key (id)
 );
 create table bs_flowdata (
@@ -126,6 +127,7 @@ create table bs_plugin (
 create table bs_pluginds (
   id varchar(200) not null,
   cconncode varchar(200),
+  cdscode varchar(200),
   primary key (id)
 );
 create table bs_plugindsdata (
@@ -204,6 +206,8 @@ create table bs_vouchfiles (
   ctitle varchar(200),
   cclass varchar(200),
   ddate varchar(200),
+  btmp varchar(20),
+  cfolder varchar(200),
   primary key (id)
 );
 create table bs_whitetoken (
@@ -286,7 +290,7 @@ create table oa_myrecmail (
   primary key (id)
 );
 create table pb_logdetail (
-  id varchar(200) not null,
+  id int not null auto_increment,
   clogid varchar(200),
   cvoucherno varchar(200),
   cvocherid varchar(200),
@@ -674,12 +678,7 @@ create table bs_recycle (
   cdes text,
   primary key (id)
 );
--- VoucherSave marks attachments (btmp) and finds their folder (cfolder); it writes pb_logdetail rows without an id
-alter table bs_vouchfiles add btmp varchar(20), add cfolder varchar(200);
-alter table pb_logdetail modify id int not null auto_increment;
 -- formulas and plugins
-alter table bs_pluginds add column if not exists cdscode varchar(200);
-alter table bs_connection add column if not exists cdscode varchar(200);
 create table bs_interfacem (
   id varchar(200) not null,
   ccode varchar(200),
