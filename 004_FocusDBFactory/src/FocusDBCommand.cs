@@ -152,13 +152,12 @@ namespace Focus.DBFactory
             return c;
         }
 
-        DataSet Fill(bool withKey)
+        DataSet Fill()
         {
             using (var c = NewCommand())
             {
                 var da = Factory.CreateDataAdapter();
                 da.SelectCommand = c;
-                if (withKey) { da.MissingSchemaAction = MissingSchemaAction.AddWithKey; }
                 var ds = new DataSet();
                 da.Fill(ds);
                 c.Parameters.Clear();
@@ -168,20 +167,21 @@ namespace Focus.DBFactory
 
         public DataSet ReturnDataSet()
         {
-            return Fill(false);
+            return Fill();
         }
 
         public Task<DataSet> ReturnDataSetAsync()
         {
-            return Task.FromResult(Fill(false));
+            return Task.FromResult(Fill());
         }
 
         /// <summary>
-        /// Fills with key and schema so that Update can write the changed rows back.
+        /// Fills the rows that Update writes back by their key field. The table's constraints are
+        /// left out: callers add a new row before they set its key.
         /// </summary>
         public Task<DataSet> ReturnDataSetAsync1()
         {
-            return Task.FromResult(Fill(true));
+            return Task.FromResult(Fill());
         }
 
         public int ExeNonQuery()

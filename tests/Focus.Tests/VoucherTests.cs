@@ -42,7 +42,7 @@ namespace Focus.Tests
         {
             var app = TestHost.App;
             var sql = @"drop table if exists vt_vo, vt_vos, vt_voref, vt_srcs, vt_proclog, vt_cls;
-                create table vt_vo (id varchar(64), ccode varchar(40), cdepcode varchar(40), imoney decimal(18,4), cmemo varchar(200), cversion varchar(40), bsysdel varchar(4), dcreatetime varchar(30), dmodifytime varchar(30));
+                create table vt_vo (id varchar(64) primary key, ccode varchar(40), cdepcode varchar(40), imoney decimal(18,4), cmemo varchar(200), cversion varchar(40), bsysdel varchar(4), dcreatetime varchar(30), dmodifytime varchar(30));
                 create table vt_vos (vt_vos_autoid varchar(64) primary key, vt_vos_id varchar(64), cinv varchar(40), iqty decimal(18,4), csrcautoid varchar(64));
                 create table vt_voref (cref varchar(40), csrcid varchar(64));
                 create table vt_srcs (vt_srcs_autoid varchar(64) primary key, iqtydone decimal(18,4));
