@@ -299,13 +299,12 @@ namespace Focus.DataService
         }
         public async Task RefreshVoucherBodyInfo(string requestid)
         {
-            await _cache.DeleteAsync("voucherbody" + requestid);
+            _mcache.Remove("voucherbody" + requestid);
         }
         /// <summary>
         /// Held in the in-process cache for one minute as a live DataTable, so callers share the
-        /// same instance and any change they make is seen by later readers on this server. The
-        /// refresh method above deletes the shared-cache key, not this one, so this entry only ends
-        /// on expiry.
+        /// same instance and any change they make is seen by later readers on this server, until
+        /// the refresh method above removes it or it expires.
         /// </summary>
         public async Task<DataTable> GetVoucherBodyInfo(FocusDBCommand cmd, string requestid, string requesttype)
         {
@@ -696,12 +695,11 @@ namespace Focus.DataService
             }
         }
         /// <summary>
-        /// Deletes the shared-cache key, while GetVoucherHeadInfo reads from the in-process cache;
-        /// the head layout is refreshed only when its one-minute in-process entry expires.
+        /// Removes the in-process entry that GetVoucherHeadInfo reads.
         /// </summary>
         public void RefreshVoucherHeadInfo(string requestid)
         {
-            _cache.Delete("voucherhead"+requestid); 
+            _mcache.Remove("voucherhead"+requestid); 
         }
 
         /// <summary>
@@ -939,12 +937,11 @@ namespace Focus.DataService
 
         public async Task RefreshVoucherMainInfo(string requestid)
         {
-            await _cache.DeleteAsync("vouchermain"+requestid);
+            _mcache.Remove("vouchermain"+requestid);
         }
 
         /// <summary>
-        /// Voucher definition cached in-process for one minute. Refreshing deletes only the
-        /// shared-cache key, so the in-process copy stays until it expires.
+        /// Voucher definition cached in-process for one minute, or until it is refreshed.
         /// </summary>
         public async Task<DataTable> GetVoucherMainInfo(FocusDBCommand cmd, string requestid)
         {

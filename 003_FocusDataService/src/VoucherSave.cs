@@ -429,7 +429,7 @@ namespace Focus.DataService
                         {
                             strtmp2 = strtmp2.Remove(0, 1);
                         }
-                        string strsql = " update " + cmd.TablePre + dtback.Rows[0]["ctablename"].ToString() + " set " + strtmp2 + " where 1=1 " + strupwhere;
+                        string strsql = " update " + cmd.TablePre + r["ctablename"].ToString() + " set " + strtmp2 + " where 1=1 " + strupwhere;
                         await cmd.ExecuteSqlAsync(strsql, new { }, cmd.Transaction);
                     }
                     else
@@ -446,7 +446,7 @@ namespace Focus.DataService
                         {
                             strtmp2 = strtmp2.Remove(0, 1);
                         }
-                        string strsql = " update " + cmd.TablePre + dtback.Rows[0]["ctablename"].ToString() + " set " + strtmp2 + " where " + strupwhere;
+                        string strsql = " update " + cmd.TablePre + r["ctablename"].ToString() + " set " + strtmp2 + " where " + strupwhere;
                         await cmd.ExecuteSqlAsync(strsql, new { }, cmd.Transaction);
 
                     }

@@ -37,6 +37,22 @@ namespace Focus.Tests
         }
 
         [Fact]
+        public async Task RefreshDropsTheInProcessCopy()
+        {
+            var dc = NewCache();
+            var cmd = VoucherTests.Sql("delete from bs_voucheritems where cvoucherno='vt_dm'; insert into bs_voucheritems (bs_voucheritems_autoid, cvoucherno, datatype, bhead, irow, icol) values ('vt_dm1','vt_dm','文本',1,1,1),('vt_dm2','vt_dm','文本',0,1,1)");
+            Assert.Single((await dc.GetVoucherHeadInfo(cmd, "vt_dm", "")).Rows);
+            Assert.Single((await dc.GetVoucherBodyInfo(cmd, "vt_dm", "")).Rows);
+            VoucherTests.Sql("update bs_voucheritems set bhead=1 where bs_voucheritems_autoid='vt_dm2'");
+            Assert.Single((await dc.GetVoucherHeadInfo(cmd, "vt_dm", "")).Rows);
+            dc.RefreshVoucherHeadInfo("vt_dm");
+            await dc.RefreshVoucherBodyInfo("vt_dm");
+            Assert.Equal(2, (await dc.GetVoucherHeadInfo(cmd, "vt_dm", "")).Rows.Count);
+            Assert.Empty((await dc.GetVoucherBodyInfo(cmd, "vt_dm", "")).Rows);
+            cmd.Close();
+        }
+
+        [Fact]
         public async Task AnEmptyTableComesBackFromRedisWithItsColumns()
         {
             var dc = NewCache();
