@@ -263,12 +263,14 @@ namespace Focus.DBFactory
 
         public async Task<string> GetFieldsByTable(string table)
         {
-            var c = Conn.CreateCommand();
-            c.CommandText = "select * from " + table + " where 1=2";
-            c.Transaction = Transaction;
-            using (var rd = await c.ExecuteReaderAsync())
+            using (var c = Conn.CreateCommand())
             {
-                return string.Join(",", Enumerable.Range(0, rd.FieldCount).Select(rd.GetName));
+                c.CommandText = "select * from " + table + " where 1=2";
+                c.Transaction = Transaction;
+                using (var rd = await c.ExecuteReaderAsync())
+                {
+                    return string.Join(",", Enumerable.Range(0, rd.FieldCount).Select(rd.GetName));
+                }
             }
         }
 

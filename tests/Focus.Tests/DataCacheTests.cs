@@ -26,10 +26,10 @@ namespace Focus.Tests
         public async Task GetReadsTheTableOnceThenRedisUntilRefreshed()
         {
             var dc = NewCache();
-            var cmd = VoucherTests.Sql("delete from bs_voucheritems where cvoucherno='vt_dc'; insert into bs_voucheritems (bs_voucheritems_autoid, cvoucherno, datatype, irow, icol) values ('vt_dc1','vt_dc','文本',1,1),('vt_dc2','vt_dc','文本',2,1)");
+            var cmd = TestHost.Sql("delete from bs_voucheritems where cvoucherno='vt_dc'; insert into bs_voucheritems (bs_voucheritems_autoid, cvoucherno, datatype, irow, icol) values ('vt_dc1','vt_dc','文本',1,1),('vt_dc2','vt_dc','文本',2,1)");
             await dc.RefreshVoucherItems("vt_dc");
             Assert.Equal(2, (await dc.GetVoucherItems(cmd, "vt_dc", "")).Rows.Count);
-            VoucherTests.Sql("delete from bs_voucheritems where bs_voucheritems_autoid='vt_dc2'");
+            TestHost.Sql("delete from bs_voucheritems where bs_voucheritems_autoid='vt_dc2'");
             Assert.Equal(2, (await dc.GetVoucherItems(cmd, "vt_dc", "")).Rows.Count);
             await dc.RefreshVoucherItems("vt_dc");
             Assert.Equal("vt_dc1", (await dc.GetVoucherItems(cmd, "vt_dc", "")).Rows.Cast<DataRow>().Single()["bs_voucheritems_autoid"]);
@@ -40,10 +40,10 @@ namespace Focus.Tests
         public async Task RefreshDropsTheInProcessCopy()
         {
             var dc = NewCache();
-            var cmd = VoucherTests.Sql("delete from bs_voucheritems where cvoucherno='vt_dm'; insert into bs_voucheritems (bs_voucheritems_autoid, cvoucherno, datatype, bhead, irow, icol) values ('vt_dm1','vt_dm','文本',1,1,1),('vt_dm2','vt_dm','文本',0,1,1)");
+            var cmd = TestHost.Sql("delete from bs_voucheritems where cvoucherno='vt_dm'; insert into bs_voucheritems (bs_voucheritems_autoid, cvoucherno, datatype, bhead, irow, icol) values ('vt_dm1','vt_dm','文本',1,1,1),('vt_dm2','vt_dm','文本',0,1,1)");
             Assert.Single((await dc.GetVoucherHeadInfo(cmd, "vt_dm", "")).Rows);
             Assert.Single((await dc.GetVoucherBodyInfo(cmd, "vt_dm", "")).Rows);
-            VoucherTests.Sql("update bs_voucheritems set bhead=1 where bs_voucheritems_autoid='vt_dm2'");
+            TestHost.Sql("update bs_voucheritems set bhead=1 where bs_voucheritems_autoid='vt_dm2'");
             Assert.Single((await dc.GetVoucherHeadInfo(cmd, "vt_dm", "")).Rows);
             dc.RefreshVoucherHeadInfo("vt_dm");
             await dc.RefreshVoucherBodyInfo("vt_dm");
@@ -70,7 +70,7 @@ namespace Focus.Tests
         [Fact]
         public async Task DataPermissionFragmentForUserGroupAndUndefinedRules()
         {
-            var cmd = VoucherTests.Sql(@"delete from bs_dataauthbase where id like 'vt_%'; delete from bs_dataauthdefinec where id like 'vt_%';
+            var cmd = TestHost.Sql(@"delete from bs_dataauthbase where id like 'vt_%'; delete from bs_dataauthdefinec where id like 'vt_%';
                 delete from bs_dataauthm where id like 'vt_%'; delete from bs_dataauthc where id like 'vt_%'; delete from oa_groupuser where oa_groupuser_id='vt_g1';
                 insert into bs_dataauthbase (id, ccode, cauthtable, cauthtype) values ('vt_b1','vt_b1','vt_cus','user'),('vt_b2','vt_b2','vt_dep','group'),('vt_b3','vt_b3','vt_nodef','user');
                 insert into bs_dataauthdefinec (id, cbasecode, cobjectcode, cdatafield) values ('vt_d1','vt_b1','vt_dca1','ccuscode'),('vt_d2','vt_b2','vt_dca2','cdepcode'),('vt_d3','vt_b3','vt_dca3','ccuscode');
@@ -94,7 +94,7 @@ namespace Focus.Tests
         [Fact]
         public async Task HeadForOAAppendsTheLabels()
         {
-            var cmd = VoucherTests.Sql(@"delete from bs_voucheritems where cvoucherno='vt_oa'; delete from bs_voucherlabel where cvoucherno='vt_oa';
+            var cmd = TestHost.Sql(@"delete from bs_voucheritems where cvoucherno='vt_oa'; delete from bs_voucherlabel where cvoucherno='vt_oa';
                 insert into bs_voucheritems (bs_voucheritems_autoid, cvoucherno, bhead, ctabtext, irow, icol, cdatafield, datatype) values
                 ('vt_oa1','vt_oa','1','a',2,1,'ccode','文本'),('vt_oa2','vt_oa',null,'a',1,1,'ddate','日期'),('vt_oa3','vt_oa','0','a',1,1,'cinv','文本');
                 insert into bs_voucherlabel (id, cvoucherno, ctabtext, irow, icol, cdescription, cxtype, bvisible, ilength) values

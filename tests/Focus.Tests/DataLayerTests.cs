@@ -27,15 +27,6 @@ namespace Focus.Tests
 
     public class DataLayerTests
     {
-        static FocusDBCommand NewCommand(string sql)
-        {
-            var app = TestHost.App;
-            var cmd = new FocusDBCommand();
-            cmd.CommandText = sql;
-            cmd.ExeNonQuery();
-            return cmd;
-        }
-
         [Fact]
         public async Task ObjectTagSavedTwiceIsOneRow()
         {
@@ -53,7 +44,7 @@ namespace Focus.Tests
         [Fact]
         public async Task EntityMappingHonoursTheAttributes()
         {
-            var cmd = NewCommand("drop table if exists t_mapped; create table t_mapped (ckey varchar(40) primary key, cname varchar(40), cstamp varchar(40) default 'db')");
+            var cmd = TestHost.Sql("drop table if exists t_mapped; create table t_mapped (ckey varchar(40) primary key, cname varchar(40), cstamp varchar(40) default 'db')");
             await cmd.InsertAsync(new MappedRow { Code = "k1", cname = "one", cstamp = "mine", Scratch = "x" });
             var row = await cmd.QueryFirstAsync<MappedRow>("ckey=@k", new { k = "k1" });
             Assert.Equal("one", row.cname);
@@ -72,7 +63,7 @@ namespace Focus.Tests
         [Fact]
         public async Task TransactionIsUsedUntilRolledBackAndTheCommandGoesOn()
         {
-            var cmd = NewCommand("drop table if exists t_mapped; create table t_mapped (ckey varchar(40) primary key, cname varchar(40), cstamp varchar(40))");
+            var cmd = TestHost.Sql("drop table if exists t_mapped; create table t_mapped (ckey varchar(40) primary key, cname varchar(40), cstamp varchar(40))");
             cmd.BeginTransAction();
             await cmd.InsertAsync(new MappedRow { Code = "a" });
             Assert.Single(await cmd.QueryAsync<MappedRow>("", new { }));
@@ -88,7 +79,7 @@ namespace Focus.Tests
         [Fact]
         public async Task UpdateWritesBackTheChangedRowsOfADataSet()
         {
-            var cmd = NewCommand("drop table if exists t_mapped; create table t_mapped (ckey varchar(40) primary key, cname varchar(40), cstamp varchar(40)); insert into t_mapped values ('a','A',null),('b','B',null)");
+            var cmd = TestHost.Sql("drop table if exists t_mapped; create table t_mapped (ckey varchar(40) primary key, cname varchar(40), cstamp varchar(40)); insert into t_mapped values ('a','A',null),('b','B',null)");
             cmd.CommandText = "select * from t_mapped";
             DataTable dt = (await cmd.ReturnDataSetAsync1()).Tables[0];
             dt.Select("ckey='a'")[0]["cname"] = "A2";
@@ -106,7 +97,7 @@ namespace Focus.Tests
         [Fact]
         public void SqlServerFormsAreRewrittenForMariaDB()
         {
-            var cmd = NewCommand("drop table if exists t_mapped; create table t_mapped (ckey varchar(40) primary key, cname varchar(40), cstamp varchar(40)); insert into t_mapped values ('a',null,null)");
+            var cmd = TestHost.Sql("drop table if exists t_mapped; create table t_mapped (ckey varchar(40) primary key, cname varchar(40), cstamp varchar(40)); insert into t_mapped values ('a',null,null)");
             cmd.CommandText = "select isnull(cname,'none') as n, getdate() as d from t_mapped with(nolock) where ckey=@key";
             cmd.AddParameter("key", "a");
             DataTable dt = cmd.ReturnDataSet().Tables[0];

@@ -34,14 +34,12 @@ namespace Focus.Tests
 
         void Sql(string sql)
         {
-            cmd.CommandText = sql;
-            cmd.ExeNonQuery();
+            TestHost.Sql(sql, cmd);
         }
 
         string[] Rows(string sql)
         {
-            cmd.CommandText = sql;
-            return cmd.ReturnDataSet().Tables[0].Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray();
+            return TestHost.Column(cmd, sql);
         }
 
         /// <summary>

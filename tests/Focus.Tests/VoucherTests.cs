@@ -74,19 +74,10 @@ namespace Focus.Tests
                     m, m == "vt_volog" ? "1" : "", m == "vt_vodel" ? "1" : "", m == "vt_voext" ? "vt_svbefore" : "", m == "vt_voext" ? "vt_svafter" : "", m == "vt_vochk" ? "vt_delbefore" : "");
                 foreach (var k in new[] { "vomodelm", "vomodelc", "vomodeltab", "backwrite" }) { RedisCacheHelper.Instance.Delete(k + m); }
             }
-            Sql(sql).Close();
+            TestHost.Sql(sql).Close();
             foreach (var k in new[] { "backwritecvt_bw1", "backwritec1vt_bw1", "vouchercomponent" }) { RedisCacheHelper.Instance.Delete(k); }
             return true;
         });
-
-        public static FocusDBCommand Sql(string sql)
-        {
-            var app = TestHost.App;
-            var cmd = new FocusDBCommand();
-            cmd.CommandText = sql;
-            cmd.ExeNonQuery();
-            return cmd;
-        }
 
         static string[] Rows(FocusDBCommand cmd, string sql)
         {
@@ -133,7 +124,7 @@ namespace Focus.Tests
         public async Task SaveWritesANewVoucherWithItsRows()
         {
             string code = Code(), fileid = Guid.NewGuid().ToString();
-            var cmd = Sql("insert into bs_vouchfiles (id, cvoucherno, cvoucherid, cfilename, btmp) values ('" + fileid + "','vt_vo','" + fileid + "','f.txt','1')");
+            var cmd = TestHost.Sql("insert into bs_vouchfiles (id, cvoucherno, cvoucherid, cfilename, btmp) values ('" + fileid + "','vt_vo','" + fileid + "','f.txt','1')");
             var r = await Save(cmd, "vt_vo", Head("", code, 12.3456m), Body(new object[] { "", "A", 2.3333m, null }, new object[] { "", "B", 1m, null }), null, fileid);
             Assert.True(r.Suc, r.Message);
             Assert.Equal(36, r.KeyID.Length);
@@ -203,9 +194,9 @@ namespace Focus.Tests
             string path = Path.Combine(AppHttpContext.WebRootPath, "sysplat", "dataget", "files", fname);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "x");
-            Sql("insert into bs_vouchfiles (id, cvoucherno, cvoucherid, cfilename) values ('" + fileid + "','vt_vo','" + fileid + "','" + fname + "')").Close();
+            TestHost.Sql("insert into bs_vouchfiles (id, cvoucherno, cvoucherid, cfilename) values ('" + fileid + "','vt_vo','" + fileid + "','" + fname + "')").Close();
             var r = await Save(cmd, "vt_vo", Head("", code, 1m), Body(new object[] { "", "A", 1m, null }, new object[] { "", "B", 1m, null }), null, fileid);
-            Sql("insert into bs_flowinstance values ('" + fileid + "','vt_vo','" + r.KeyID + "','" + fileid + "'); insert into bs_flowdetail values ('" + fileid + "','" + fileid + "')").Close();
+            TestHost.Sql("insert into bs_flowinstance values ('" + fileid + "','vt_vo','" + r.KeyID + "','" + fileid + "'); insert into bs_flowdetail values ('" + fileid + "','" + fileid + "')").Close();
             var d = await NewSave().DeleteVoucher(cmd, "vt_vo", r.KeyID);
             Assert.True(d.Suc, d.Message);
             Assert.Equal(new[] { "0:0:0:0:0" }, Rows(cmd, ("select (select count(*) from vt_vo where id=@k), (select count(*) from vt_vos where vt_vos_id=@k), (select count(*) from bs_vouchfiles where cvoucherid=@k), "
@@ -233,12 +224,12 @@ namespace Focus.Tests
         {
             var cmd = new FocusDBCommand();
             var r = await Save(cmd, "vt_vochk", Head("", Code(), 1m), Body(new object[] { "", "A", 1m, null }));
-            Sql("insert into vt_voref values ('REF1','" + r.KeyID + "')").Close();
+            TestHost.Sql("insert into vt_voref values ('REF1','" + r.KeyID + "')").Close();
             var d = await NewSave().DeleteVoucher(cmd, "vt_vochk", r.KeyID);
             Assert.Equal("False:单据已被REF1引用", d.Suc + ":" + d.Message);
             Assert.Null(cmd.Transaction);
             Assert.Equal(new[] { "1:0" }, Rows(cmd, "select count(*), (select count(*) from vt_proclog where ckeyid=id) from vt_vo where id='" + r.KeyID + "'"));
-            Sql("delete from vt_voref where csrcid='" + r.KeyID + "'").Close();
+            TestHost.Sql("delete from vt_voref where csrcid='" + r.KeyID + "'").Close();
             Assert.True((await NewSave().DeleteVoucher(cmd, "vt_vochk", r.KeyID)).Suc);
             Assert.Equal(new[] { "beforedel:vt_vochk" }, Rows(cmd, "select cname, cvoucherno from vt_proclog where ckeyid='" + r.KeyID + "'"));
             cmd.Close();
@@ -249,7 +240,7 @@ namespace Focus.Tests
         {
             var cmd = new FocusDBCommand();
             string src = Guid.NewGuid().ToString();
-            Sql("insert into vt_srcs values ('" + src + "', null)").Close();
+            TestHost.Sql("insert into vt_srcs values ('" + src + "', null)").Close();
             var a = await Save(cmd, "vt_vobw", Head("", Code(), 1m), Body(new object[] { "", "A", 3m, src }));
             await Save(cmd, "vt_vobw", Head("", Code(), 1m), Body(new object[] { "", "A", 4m, src }));
             await NewSave().BackWriteTable(cmd, "vt_vobw", a.KeyID, true);
@@ -271,11 +262,11 @@ namespace Focus.Tests
             Assert.Equal("VT" + auto + "001", await vs.GetVouchCode(head, "vt_no", false, "vt_ty1", cmd));
             Assert.Equal("VT" + auto + "002", await vs.GetVouchCode(head, "vt_no", false, "vt_ty1", cmd));
             await RedisCacheHelper.Instance.DeleteAsync(key);
-            Sql("update pb_flow set iflow=41 where cvoucherno='vt_no'").Close();
+            TestHost.Sql("update pb_flow set iflow=41 where cvoucherno='vt_no'").Close();
             Assert.Equal("VT" + auto + "042", await vs.GetVouchCode(head, "vt_no", true, "vt_ty1", cmd));
             Assert.Equal("VT" + auto + "042", await vs.GetVouchCode(head, "vt_no", false, "vt_ty1", cmd));
             await RedisCacheHelper.Instance.DeleteAsync(key);
-            Sql("update pb_flow set iflow=999 where cvoucherno='vt_no'").Close();
+            TestHost.Sql("update pb_flow set iflow=999 where cvoucherno='vt_no'").Close();
             var ex = await Assert.ThrowsAsync<Exception>(() => vs.GetVouchCode(head, "vt_no", false, "vt_ty1", cmd));
             Assert.Equal("单据编号流水长度不足", ex.Message);
             await RedisCacheHelper.Instance.DeleteAsync(key);

@@ -27,7 +27,8 @@ namespace Focus
         public static WebApplication Build(string[] args)
         {
             var builder = WebApplication.CreateBuilder(args);
-            IConfiguration config = builder.Configuration.AddFocusConfig().Build();
+            builder.Configuration.AddFocusConfig();
+            IConfiguration config = builder.Configuration;
             var services = builder.Services;
 
             DBOption.SetDBSection(config.GetSection("DBSetting"));
