@@ -33,9 +33,9 @@ mariadb --socket=$SOCK -uroot focus < 009_Focus/db/focus.sql
 redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --save '' --appendonly no --daemonize yes >/dev/null
 redis-cli -h 127.0.0.1 flushall >/dev/null
 
-if ! curl -s -o /dev/null http://127.0.0.1:5099/config/get; then
-  dotnet build stubs/StandIn -c Release -v q -nologo --disable-build-servers >/dev/null 2>&1
-  (cd stubs/StandIn/bin/Release/net10.0 && nohup dotnet StandIn.dll --urls http://127.0.0.1:5099 >/var/tmp/focus-standin.log 2>&1 &)
-  for i in $(seq 60); do curl -s -o /dev/null http://127.0.0.1:5099/config/get && break; sleep 1; done
-fi
+# The stand-in of this checkout replaces one that an earlier run left.
+pkill -f "StandIn.dll --urls http://127.0.0.1:5099" && sleep 1
+dotnet build stubs/StandIn -c Release -v q -nologo --disable-build-servers >/dev/null 2>&1
+(cd stubs/StandIn/bin/Release/net10.0 && nohup dotnet StandIn.dll --urls http://127.0.0.1:5099 >/var/tmp/focus-standin.log 2>&1 &)
+for i in $(seq 60); do curl -s -o /dev/null http://127.0.0.1:5099/config/get && break; sleep 1; done
 echo "services: mariadb, redis and the stand-in are up on 127.0.0.1"

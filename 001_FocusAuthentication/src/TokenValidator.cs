@@ -35,6 +35,7 @@ namespace Focus.Authentication
             string newtoken = AESCryptoHelper.Decrypt(securityToken);
             string tokenflag = Md5Helper.CreateMd5Str(securityToken);
             List<bs_blacktoken> arrtokens = btokensrv.Search("cflag=@flag", new { flag = tokenflag });
+            btokensrv.Close();
             //是否在黑名单中
             if (arrtokens.Count > 0)
             {

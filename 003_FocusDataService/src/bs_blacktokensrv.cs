@@ -35,13 +35,12 @@ namespace Focus.DataService
             {
                 // Oracle binds with a colon prefix and compares ddate against a yyyyMMdd string,
                 // so begindate must parse as a date here; other databases get begindate unchanged.
-                await this.cmd.ExecuteSqlAsync("delete from " + cmd.TablePre + "bs_blacktoken where ddate<:date", new { date = Convert.ToDateTime(begindate).ToString("yyyyMMdd") });
+                icount = await this.cmd.ExecuteSqlAsync("delete from " + cmd.TablePre + "bs_blacktoken where ddate<:date", new { date = Convert.ToDateTime(begindate).ToString("yyyyMMdd") });
             }
             else
             {
-                await this.cmd.ExecuteSqlAsync("delete from " + cmd.TablePre + "bs_blacktoken where ddate<@date", new { date = begindate });
+                icount = await this.cmd.ExecuteSqlAsync("delete from " + cmd.TablePre + "bs_blacktoken where ddate<@date", new { date = begindate });
             }
-            // Always returns 0; the row count from the delete is not captured.
             return icount;
         }
         public async Task DeleteHistoryAsync()
@@ -54,9 +53,8 @@ namespace Focus.DataService
             }
             else
             {
-                // Same cutoff as the Oracle branch but written yyyy-MM-dd, matching how ddate is
-                // compared on these databases.
-                await this.cmd.ExecuteSqlAsync("delete from " + cmd.TablePre + "bs_blacktoken where ddate<=@date", new { date = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd") });
+                // Same cutoff as the Oracle branch, in the yyyyMMdd form that ddate is stored in.
+                await this.cmd.ExecuteSqlAsync("delete from " + cmd.TablePre + "bs_blacktoken where ddate<=@date", new { date = DateTime.Now.AddDays(-1).ToString("yyyyMMdd") });
             }
         }
         public async Task<List<bs_blacktoken>> SearchAsync(string filter, object para)

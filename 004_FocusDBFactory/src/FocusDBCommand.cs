@@ -135,6 +135,8 @@ namespace Focus.DBFactory
             string isnull = DbModel == DbType.MySql ? "ifnull(" : DbModel == DbType.Oracle ? "nvl(" : "coalesce(";
             string now = DbModel == DbType.Oracle ? "sysdate" : "now()";
             sql = Regex.Replace(sql, @"\bisnull\s*\(", isnull, RegexOptions.IgnoreCase);
+            string concat = DbModel == DbType.MySql ? "concat($1,$2)" : "$1||$2";
+            sql = Regex.Replace(sql, @"\b([A-Za-z_][\w.]*)\s*\+\s*('[^']*')", concat);
             return Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", now, RegexOptions.IgnoreCase);
         }
 

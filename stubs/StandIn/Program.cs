@@ -109,10 +109,10 @@ app.MapPost("/MWGate/wmgw.asmx", async (HttpRequest request) =>
 app.MapGet("/sms/v2/std/send_single", (string userid, string pwd, string mobile, string content, string timestamp) =>
 {
     string expected = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(userid + "00000000" + Setting("sms:pwd") + timestamp))).ToLowerInvariant();
-    if (userid != Setting("sms:user") || pwd != expected) return Results.Text("{\"result\":-100001}", "application/json");
+    // Answers as the callers read it: the message id when sent, else a short negative error code.
+    if (userid != Setting("sms:user") || pwd != expected) return Results.Text("-1");
     string error = Send(mobile, content, 1);
-    if (error != "") return Results.Text("{\"result\":" + (error == "-3" ? -100003 : -100002) + "}", "application/json");
-    return Results.Text("{\"result\":0,\"msgid\":" + NewMsgId() + "}", "application/json");
+    return Results.Text(error != "" ? error : NewMsgId());
 });
 
 // ---------------- U8 EAI ----------------

@@ -4,7 +4,9 @@ using Focus.Common;
 using Focus.DataService;
 using Focus.DBFactory;
 using Focus.Entity;
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
@@ -138,6 +140,31 @@ namespace Focus.Tests
             Assert.Equal("N auth_val", principal.Identity.Name);
             Assert.Equal("auth_val", principal.FindFirst(ClaimTypes.NameIdentifier).Value);
             Assert.Equal("401", Assert.Throws<Exception>(() => Validate(old)).Message);
+            // More requests through the host's own authentication than the connection pool holds.
+            for (int i = 0; i < 120; i++)
+            {
+                using var request = TestHost.Services.CreateScope();
+                var http = new DefaultHttpContext { RequestServices = request.ServiceProvider };
+                http.Request.Headers.Authorization = "Bearer " + fresh;
+                Assert.True((await http.AuthenticateAsync(JwtBearerDefaults.AuthenticationScheme)).Succeeded);
+            }
+        }
+
+        [Fact]
+        public async Task BlacklistPurgesByTheStoredDateFormAndCountsTheDeletedRows()
+        {
+            var cmd = await Operator("auth_purge");
+            string earlier = DateTime.Now.AddDays(-2).ToString("yyyyMMdd"), today = DateTime.Now.ToString("yyyyMMdd");
+            foreach (string d in new[] { "19990101", "19990102", earlier, today })
+            {
+                await cmd.InsertAsync(new bs_blacktoken { id = Guid.NewGuid().ToString(), copercode = "auth_purge", ctoken = d, cflag = d, ddate = d });
+            }
+            var srv = new bs_blacktokensrv();
+            Assert.Equal(2, await srv.BatchDeleteAsync("19990103"));
+            await srv.DeleteHistoryAsync();
+            srv.Close();
+            Assert.Equal(new[] { today }, (await cmd.QueryAsync<bs_blacktoken>("copercode=@c", new { c = "auth_purge" })).Select(a => a.ddate).ToArray());
+            cmd.Close();
         }
 
         [Fact]

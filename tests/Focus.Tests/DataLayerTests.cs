@@ -103,6 +103,10 @@ namespace Focus.Tests
             DataTable dt = cmd.ReturnDataSet().Tables[0];
             Assert.Equal("none", dt.Rows[0]["n"]);
             Assert.IsType<DateTime>(dt.Rows[0]["d"]);
+            // The inner-IP statement of Token.CheckLogin joins its text with +.
+            TestHost.Sql("delete from bs_innerip; insert into bs_innerip values ('10.1.'), ('192.168.')", cmd);
+            Assert.Equal(new[] { "10.1." }, TestHost.Column(cmd, "select * from " + cmd.TablePre + "bs_innerip where '10.1.2.3' like cip+'%' "));
+            Assert.Empty(TestHost.Column(cmd, "select * from " + cmd.TablePre + "bs_innerip where '172.16.0.1' like cip+'%' "));
             cmd.Close();
         }
     }

@@ -74,8 +74,8 @@ namespace Focus.Tests
             var app = TestHost.App;
             await Encoded(async () =>
             {
-                string result = await new Message().SendMessage("13800000003", "你好", 5);
-                Assert.StartsWith("{\"result\":0,\"msgid\":", result);
+                AssertMessageId(await new Message().SendMessage("13800000003", "你好", 5));
+                Assert.Equal("-2", await new Message().SendMessage("13800000003,13800000004", "你好", 2));
             });
         }
 
@@ -90,14 +90,11 @@ namespace Focus.Tests
             Assert.True(long.Parse(await sms.GetSMSCount()) < before);
         }
 
-        [Fact]
-        public async Task BatchSendMarksEveryQueuedRowWithItsResult()
+        // Queues a row that sends and one the gateway refuses, runs the batch send, and reads the marks.
+        static async Task AssertBatch(Func<Task<string>> send)
         {
-            bs_sysparasrv.ClearPara();
             string ok = Queue("13800000005", "batch"), bad = Queue("13800000005,13800000006", "batch");
-            var cmd = Run("select 1");
-            Assert.Equal("", await new Message().BatchSendMessage(cmd));
-            cmd.Close();
+            Assert.Equal("", await send());
             Assert.Equal("1", Sent(ok)["bsend"]);
             AssertMessageId(Sent(ok)["cresult"].ToString());
             Assert.Equal("1", Sent(bad)["bsend"]);
@@ -105,13 +102,20 @@ namespace Focus.Tests
         }
 
         [Fact]
+        public async Task BatchSendMarksEveryQueuedRowWithItsResult()
+        {
+            bs_sysparasrv.ClearPara();
+            var cmd = Run("select 1");
+            await AssertBatch(() => new Message().BatchSendMessage(cmd));
+            await Encoded(() => AssertBatch(() => new Message().BatchSendMessage(cmd)));
+            cmd.Close();
+        }
+
+        [Fact]
         public async Task BatchSendWithoutACommandUsesTheSignedSendWhenEncoded()
         {
             var app = TestHost.App;
-            string guid = Queue("13800000007", "batch");
-            await Encoded(async () => Assert.Equal("", await new Message().BatchSendMessage()));
-            Assert.Equal("1", Sent(guid)["bsend"]);
-            Assert.StartsWith("{\"result\":0,", Sent(guid)["cresult"].ToString());
+            await Encoded(() => AssertBatch(() => new Message().BatchSendMessage()));
         }
 
         static async Task<FocusDBCommand> Operator(string code, string mobile)
@@ -130,6 +134,7 @@ namespace Focus.Tests
             Assert.Equal("{bsuc:true,msg:''}", await new MobileVlidate().SendValidateCode(cmd, "sms_op1", "13900000001"));
             Assert.Matches("^[0-9]{6}$", await RedisCacheHelper.Instance.GetAsync<string>("login_sms_op1"));
             Assert.Equal(1, (await RedisCacheHelper.Instance.GetAsync<MobileLoginMsg>("mobilecount_sms_op1")).msgCount);
+            await Encoded(async () => Assert.Equal("{bsuc:true,msg:''}", await new MobileVlidate().SendValidateCode(cmd, "sms_op1", "13900000001")));
             cmd.Close();
         }
 
