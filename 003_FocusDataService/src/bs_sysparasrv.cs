@@ -55,11 +55,11 @@ namespace Focus.DataService
         /// 手工刷新参数缓存
         /// </summary>
         /// <returns></returns>
-        public static async Task RefreshPara()
+        public static Task RefreshPara()
         {
-            // Clears the Redis entry only; the in-memory cache here stays until it expires or
-            // ClearPara runs.
-            await RedisCacheHelper.Instance.DeleteAsync("focus_syspara");
+            // The parameters are held in the in-process cache, so the refresh removes that entry.
+            cache.Remove("focus_syspara");
+            return Task.CompletedTask;
         }
 
         private static bs_syspara SetParaData()

@@ -25,6 +25,7 @@ namespace Focus.DataService
         {
             OperationMsg msg = new OperationMsg();
             await cmd.DeleteAsync<oa_mymail>(mail);            
+            msg.bsuc = true;
             return msg;
         }
 

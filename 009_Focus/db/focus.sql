@@ -169,7 +169,7 @@ create table bs_tagdata (
   primary key (id)
 );
 create table bs_usertmp (
-  id varchar(200) not null,
+  id int not null auto_increment,
   ccontent text,
   primary key (id)
 );

@@ -1,4 +1,3 @@
-using Focus.Cache;
 using Focus.DataService;
 using Focus.DBFactory;
 using Focus.Entity;
@@ -34,6 +33,12 @@ namespace Focus.Tests
                 Assert.Same(bs_sysparasrv.ParaData, await bs_sysparasrv.ParaDataAsync());
                 bs_sysparasrv.ClearPara();
                 Assert.Equal(url + "/ ", (await bs_sysparasrv.ParaDataAsync()).chosturl);
+                await cmd.ExecuteSqlAsync("update bs_syspara set chosturl=@u where id='1'", new { u = url + "/r" });
+                await bs_sysparasrv.RefreshPara();
+                Assert.Equal(url + "/r", bs_sysparasrv.ParaData.chosturl);
+                await cmd.ExecuteSqlAsync("update bs_syspara set chosturl=@u where id='1'", new { u = url + "/s" });
+                await bs_sysparasrv.RefreshPara();
+                Assert.Equal(url + "/s", (await bs_sysparasrv.ParaDataAsync()).chosturl);
             }
             finally
             {
@@ -41,9 +46,6 @@ namespace Focus.Tests
                 bs_sysparasrv.ClearPara();
                 cmd.Close();
             }
-            await RedisCacheHelper.Instance.SetAsync("focus_syspara", "x");
-            await bs_sysparasrv.RefreshPara();
-            Assert.False(await RedisCacheHelper.Instance.ExistsAsync("focus_syspara"));
         }
 
         [Fact]
@@ -152,23 +154,24 @@ namespace Focus.Tests
         public async Task UserTemplatesAreSavedInATransactionAndEditedByContent()
         {
             var srv = new bs_usertmpsrv();
-            await Clear(srv, "bs_usertmp", "id", "", "ds_ut1");
+            TestHost.Sql("delete from bs_usertmp", srv.cmd);
             Assert.True((await srv.SaveUserTmp(new bs_usertmp { id = "", ccontent = "a" })).bsuc);
             Assert.Null(srv.cmd.Transaction);
-            var twice = await srv.SaveUserTmp(new bs_usertmp { id = "", ccontent = "b" });
-            Assert.False(twice.bsuc);
-            Assert.Contains("Duplicate", twice.msg);
-            Assert.Null(srv.cmd.Transaction);
-            Assert.Equal("a", ((bs_usertmp)(await srv.GetUserTmp("")).result).ccontent);
-            await srv.cmd.InsertAsync(new bs_usertmp { id = "ds_ut1", ccontent = "x" });
-            Assert.True((await srv.SaveUserTmp(new bs_usertmp { id = "ds_ut1", ccontent = "y" })).bsuc);
-            Assert.True((await srv.SaveUserTmp(new bs_usertmp { id = "ds_ut2", ccontent = "z" })).bsuc);
+            Assert.True((await srv.SaveUserTmp(new bs_usertmp { id = "", ccontent = "b" })).bsuc);
             var list = (List<bs_usertmp>)(await srv.GetUserTmpList()).result;
-            Assert.Equal("y", list.Single(a => a.id == "ds_ut1").ccontent);
-            Assert.DoesNotContain(list, a => a.id == "ds_ut2");
-            Assert.True((await srv.DeleteUserTmp("ds_ut1")).bsuc);
-            Assert.True((await srv.DeleteUserTmp("")).bsuc);
-            Assert.Null((await srv.GetUserTmp("ds_ut1")).result);
+            Assert.Equal(new[] { "a", "b" }, list.Select(a => a.ccontent).OrderBy(a => a).ToArray());
+            string first = list.Single(a => a.ccontent == "a").id, second = list.Single(a => a.ccontent == "b").id;
+            Assert.NotEqual(first, second);
+            Assert.True((await srv.SaveUserTmp(new bs_usertmp { id = first, ccontent = "y" })).bsuc);
+            Assert.True((await srv.SaveUserTmp(new bs_usertmp { id = "999999", ccontent = "z" })).bsuc);
+            Assert.Equal("y", ((bs_usertmp)(await srv.GetUserTmp(first)).result).ccontent);
+            Assert.Equal(2, ((List<bs_usertmp>)(await srv.GetUserTmpList()).result).Count);
+            var tooLong = await srv.SaveUserTmp(new bs_usertmp { id = "", ccontent = new string('x', 70000) });
+            Assert.False(tooLong.bsuc);
+            Assert.Null(srv.cmd.Transaction);
+            Assert.True((await srv.DeleteUserTmp(first)).bsuc);
+            Assert.Null((await srv.GetUserTmp(first)).result);
+            Assert.Equal("b", ((bs_usertmp)(await srv.GetUserTmp(second)).result).ccontent);
             srv.Close();
         }
 
@@ -257,7 +260,7 @@ namespace Focus.Tests
             await srv.SaveMail(mail, "");
             Assert.True((await srv.DeleteMySendMail(mail.id)).bsuc);
             Assert.Empty(await srv.GetMySendMail("ds_mdel"));
-            await srv.DeleteMail(mail);
+            Assert.True((await srv.DeleteMail(mail)).bsuc);
             Assert.Null(await srv.GetMailByKey(mail.id));
             await ClearMail(srv, "ds_mdel");
             await Clear(srv, "bs_vouchfiles", "cvoucherid", "ds_r2");
