@@ -301,7 +301,7 @@ namespace Focus.DataService
         /// <returns></returns>
         public async Task BackWriteTable(FocusDBCommand cmd, string voucherno,string keyid,bool baftersave)
         {
-            DataTable dtmodel = await _datacache.GetVoucherModelc(cmd, voucherno);
+            DataTable dtmodel = await _datacache.GetVoucherModelc(cmd, await ModalCode(cmd, voucherno));
             DataTable dtback = await _datacache.GetBackWrite(cmd, voucherno);
             string strmaintb = "";
             DataRow[] arrtmp = dtmodel.Select("bhead='是' and isnull(ctablename,'')<>''");
@@ -1383,6 +1383,16 @@ namespace Focus.DataService
         /// <param name="voucherno"></param>
         /// <param name="keyid"></param>
         /// <returns></returns>
+        /// <summary>
+        /// The data model that the voucher names in cmodalcode, else the voucher number itself, as SaveVoucher reads it.
+        /// </summary>
+        async Task<string> ModalCode(FocusDBCommand cmd, string voucherno)
+        {
+            DataTable dtvochead = await _datacache.GetVoucherMainInfo(cmd, voucherno);
+            string str_modal_c = dtvochead.Rows.Count > 0 ? dtvochead.Rows[0]["cmodalcode"].ToString() : "";
+            return str_modal_c == "" ? voucherno : str_modal_c;
+        }
+
         public async Task<VoucherSaveResult> DeleteVoucher(FocusDBCommand cmd,string voucherno,string keyid)
         {
             VoucherSaveResult result = new VoucherSaveResult();
@@ -1393,7 +1403,7 @@ namespace Focus.DataService
                 //单据删除之前回写处理(开放扩展插件)
                 await BackWriteTable(cmd, voucherno, keyid,false);
 
-                DataTable dtmodal = await _datacache.GetVoucherModelm(cmd,voucherno);
+                DataTable dtmodal = await _datacache.GetVoucherModelm(cmd, await ModalCode(cmd, voucherno));
                 if(dtmodal.Rows[0]["bvirtualdel"].ToString()=="1")
                 {
                     bvirtualdel = true;
@@ -1468,7 +1478,7 @@ namespace Focus.DataService
                 }
 
                 //获取数据模型文本
-                DataTable dttab = await _datacache.GetVoModelTab(cmd, voucherno);
+                DataTable dttab = await _datacache.GetVoModelTab(cmd, await ModalCode(cmd, voucherno));
                 string strMainTable = "";
                 string strMainTitle = "";
                 DataRow[] arrtab = dttab.Select("bmain='1'");

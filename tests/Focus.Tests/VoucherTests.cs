@@ -54,6 +54,7 @@ namespace Focus.Tests
                 delete from bs_vomodelm where id like 'vt_%'; delete from bs_vomodelc where id like 'vt_%'; delete from bs_vomodeltab where id like 'vt_%';
                 delete from bs_compnent where id like 'vt_%'; delete from bs_checktable where id like 'vt_%'; delete from bs_flow where id like 'vt_%';
                 delete from bs_voucheritems where cvoucherno='vt_vodel'; delete from bs_backwrite where id like 'vt_%'; delete from bs_backwritec where id like 'vt_%'; delete from bs_backwritec1 where id like 'vt_%';
+                delete from bs_voucher where id like 'vt_%'; insert into bs_voucher values ('vt_vo2','vt_vo2','vt_vo');
                 delete from bs_vouchtypem where id like 'vt_%'; delete from bs_vouchtypec where id like 'vt_%'; delete from pb_flow where cvoucherno='vt_no';
                 insert into bs_compnent values ('vt_cp1','vt_voext','IBeforVoucherSave','Focus.Tests','Focus.Tests.VtBeforeSave',1,'1'),('vt_cp2','vt_voext','IAfterVoucherSave','Focus.Tests','Focus.Tests.VtAfterSave',1,'1');
                 insert into bs_checktable values ('vt_ck1','vt_vochk','vt_vo','id','vt_voref','csrcid','id','单据已被{cref}引用');
@@ -61,6 +62,8 @@ namespace Focus.Tests
                 insert into bs_voucheritems (bs_voucheritems_autoid, cvoucherno, bhead, cdatafield, datatype, idigits) values ('vt_vodel1','vt_vodel','1','imoney','数字',2);
                 insert into bs_backwrite values ('vt_bw1','vt_vobw','vt_srcs'); insert into bs_backwritec values ('vt_bwc1','vt_bw1','csrcautoid','vt_srcs_autoid');
                 insert into bs_backwritec1 values ('vt_bwd1','vt_bw1','iqty','sum','iqtydone');
+                insert into bs_backwrite values ('vt_bw2','vt_vo2','vt_srcs'); insert into bs_backwritec values ('vt_bwc2','vt_bw2','csrcautoid','vt_srcs_autoid');
+                insert into bs_backwritec1 values ('vt_bwd2','vt_bw2','iqty','sum','iqtydone');
                 insert into bs_vouchtypem values ('vt_ty1','vt_ty1','1','VT',3,null),('vt_ty2','vt_ty2','0',null,null,'224');
                 insert into bs_vouchtypec values ('vt_tc1','vt_ty1','&year',1),('vt_tc2','vt_ty1','cdepcode',2);";
             foreach (var m in Models)
@@ -75,7 +78,7 @@ namespace Focus.Tests
                 foreach (var k in new[] { "vomodelm", "vomodelc", "vomodeltab", "backwrite" }) { RedisCacheHelper.Instance.Delete(k + m); }
             }
             TestHost.Sql(sql).Close();
-            foreach (var k in new[] { "backwritecvt_bw1", "backwritec1vt_bw1", "vouchercomponent" }) { RedisCacheHelper.Instance.Delete(k); }
+            foreach (var k in new[] { "backwritecvt_bw1", "backwritec1vt_bw1", "backwritevt_vo2", "backwritecvt_bw2", "backwritec1vt_bw2", "vouchercomponent" }) { RedisCacheHelper.Instance.Delete(k); }
             return true;
         });
 
@@ -203,6 +206,20 @@ namespace Focus.Tests
                 + "(select count(*) from bs_flowinstance where cvoucherid=@k), (select count(*) from bs_flowdetail where cversion='" + fileid + "')").Replace("@k", "'" + r.KeyID + "'")));
             Assert.False(File.Exists(path));
             Assert.Equal(new[] { ",删除单据,单据号:" + code }, Rows(cmd, "select cmemo from bs_volog where cvoucherid='" + r.KeyID + "' and ctype='delete'"));
+            cmd.Close();
+        }
+
+        [Fact]
+        public async Task DeleteReadsTheModelThatTheVoucherNamesAsTheSaveDoes()
+        {
+            string src = Guid.NewGuid().ToString();
+            var cmd = TestHost.Sql("insert into vt_srcs values ('" + src + "', 5)");
+            var r = await Save(cmd, "vt_vo2", Head("", Code(), 1m), Body(new object[] { "", "A", 1m, src }));
+            Assert.True(r.Suc, r.Message);
+            var d = await NewSave().DeleteVoucher(cmd, "vt_vo2", r.KeyID);
+            Assert.True(d.Suc, d.Message);
+            Assert.Empty(Rows(cmd, "select id from vt_vo where id='" + r.KeyID + "' union all select cinv from vt_vos where vt_vos_id='" + r.KeyID + "'"));
+            Assert.Equal(new[] { "" }, Rows(cmd, "select iqtydone from vt_srcs where vt_srcs_autoid='" + src + "'"));
             cmd.Close();
         }
 
