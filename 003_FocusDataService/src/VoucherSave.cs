@@ -1378,12 +1378,6 @@ namespace Focus.DataService
         }
 
         /// <summary>
-        /// 删除单据数据
-        /// </summary>
-        /// <param name="voucherno"></param>
-        /// <param name="keyid"></param>
-        /// <returns></returns>
-        /// <summary>
         /// The data model that the voucher names in cmodalcode, else the voucher number itself, as SaveVoucher reads it.
         /// </summary>
         async Task<string> ModalCode(FocusDBCommand cmd, string voucherno)
@@ -1393,6 +1387,12 @@ namespace Focus.DataService
             return str_modal_c == "" ? voucherno : str_modal_c;
         }
 
+        /// <summary>
+        /// 删除单据数据
+        /// </summary>
+        /// <param name="voucherno"></param>
+        /// <param name="keyid"></param>
+        /// <returns></returns>
         public async Task<VoucherSaveResult> DeleteVoucher(FocusDBCommand cmd,string voucherno,string keyid)
         {
             VoucherSaveResult result = new VoucherSaveResult();
