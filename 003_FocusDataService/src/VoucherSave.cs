@@ -1403,7 +1403,8 @@ namespace Focus.DataService
                 //单据删除之前回写处理(开放扩展插件)
                 await BackWriteTable(cmd, voucherno, keyid,false);
 
-                DataTable dtmodal = await _datacache.GetVoucherModelm(cmd, await ModalCode(cmd, voucherno));
+                string str_modal_c = await ModalCode(cmd, voucherno);
+                DataTable dtmodal = await _datacache.GetVoucherModelm(cmd, str_modal_c);
                 if(dtmodal.Rows[0]["bvirtualdel"].ToString()=="1")
                 {
                     bvirtualdel = true;
@@ -1478,7 +1479,7 @@ namespace Focus.DataService
                 }
 
                 //获取数据模型文本
-                DataTable dttab = await _datacache.GetVoModelTab(cmd, await ModalCode(cmd, voucherno));
+                DataTable dttab = await _datacache.GetVoModelTab(cmd, str_modal_c);
                 string strMainTable = "";
                 string strMainTitle = "";
                 DataRow[] arrtab = dttab.Select("bmain='1'");

@@ -57,8 +57,8 @@ namespace Focus.DataService
         /// <returns></returns>
         public static Task RefreshPara()
         {
-            // The parameters are held in the in-process cache, so the refresh removes that entry.
-            cache.Remove("focus_syspara");
+            // The parameters are held in the in-process cache, so the refresh clears that entry.
+            ClearPara();
             return Task.CompletedTask;
         }
 
