@@ -46,7 +46,7 @@ namespace Focus.Configuration
             string response = "";
             try
                 {
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 httpClient.BaseAddress = new Uri(_serverAddress);
                 // The keys string is appended to the query as it stands, without encoding.
                 response = httpClient.GetStringAsync("/config/get?key=" + _keys).GetAwaiter().GetResult();
@@ -65,7 +65,7 @@ namespace Focus.Configuration
             }
             // Expects a JSON array of objects with Key and Value fields.
             var configs = JsonConvert.DeserializeObject<List<KeyValuePair<string, string>>>(response);
-            Data = new ConcurrentDictionary<string, string>();
+            Data = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             Console.WriteLine("3");
             // Data.Add throws on a repeated key.
             configs.ForEach(c => Data.Add(c));

@@ -56,8 +56,11 @@ namespace Focus.Logger
         }
         public static ILog GetSqlLogger<T>()
         {
-            var log = LogManager.GetLogger(sqlrepository.Name, typeof(T));
-            return log;
+            lock (_obj)
+            {
+                var log = LogManager.GetLogger(sqlrepository.Name, typeof(T));
+                return log;
+            }
         }
 
         static ILoggerRepository _flowrepository = null;
@@ -77,8 +80,11 @@ namespace Focus.Logger
 
         public static ILog GetFlowLogger<T>()
         {
-            var log = LogManager.GetLogger(flowrepository.Name, typeof(T));
-            return log;
+            lock (_obj)
+            {
+                var log = LogManager.GetLogger(flowrepository.Name, typeof(T));
+                return log;
+            }
         }
 
         }

@@ -75,6 +75,7 @@ namespace Focus.Tests
             await Encoded(async () =>
             {
                 AssertMessageId(await new Message().SendMessage("13800000003", "你好", 5));
+                AssertMessageId(await new Message().SendMessage("13800000003", "单号 #12 & 数量=5", 1));
                 Assert.Equal("-2", await new Message().SendMessage("13800000003,13800000004", "你好", 2));
             });
         }

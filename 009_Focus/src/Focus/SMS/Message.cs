@@ -60,10 +60,10 @@ namespace Focus.SMS
             {
                 url += "/";
             }
-            // Mobile and content are appended without URL encoding, so characters such as & or
-            // spaces in the text change the query.
+            // Mobile and content are URL-encoded, so characters such as & or spaces in the text
+            // stay inside their values.
             string url2 = url + "sms/v2/std/send_single?userid=" + user + "&pwd=" + pwdmd5 + "&mobile="
-                        + strmobiles + "&content=" + content + "&timestamp=" + timestamp;
+                        + Uri.EscapeDataString(strmobiles) + "&content=" + Uri.EscapeDataString(content) + "&timestamp=" + timestamp;
             string data = http.GetData(url2);
 
             return data;
@@ -150,27 +150,32 @@ namespace Focus.SMS
 
             FocusDBCommand cmd = new FocusDBCommand();
 
-            cmd.CommandText = "select * from bs_smssend where bsend='0'";
-            DataTable dtsms = cmd.ReturnDataSet().Tables[0];
-            foreach (DataRow r in dtsms.Rows)
+            try
             {
-                string result = "";
-                if (model.csmstype == "encode")
+                cmd.CommandText = "select * from bs_smssend where bsend='0'";
+                DataTable dtsms = cmd.ReturnDataSet().Tables[0];
+                foreach (DataRow r in dtsms.Rows)
                 {
-                    result = SendMsg1(r["cmobile"].ToString(), r["cmsg"].ToString(), 1);
+                    string result = "";
+                    if (model.csmstype == "encode")
+                    {
+                        result = SendMsg1(r["cmobile"].ToString(), r["cmsg"].ToString(), 1);
+                    }
+                    else
+                    {
+                        MongateSendSubmitResponse resp = await sms.MongateSendSubmitAsync(model.csmsuser, model.csmspwd, r["cmobile"].ToString(), r["cmsg"].ToString(), 1, "*", "123456");
+                        result = resp.Body.MongateSendSubmitResult;
+                    }
+                    cmd.CommandText = " update bs_smssend set bsend='1',cresult='" + result.Replace("'", "''") + "' where guid = '" + r["guid"].ToString() + "' ";
+                    cmd.ExeNonQuery();
                 }
-                else
-                {
-                    MongateSendSubmitResponse resp = await sms.MongateSendSubmitAsync(model.csmsuser, model.csmspwd, r["cmobile"].ToString(), r["cmsg"].ToString(), 1, "*", "123456");
-                    result = resp.Body.MongateSendSubmitResult;
-                }
-                cmd.CommandText = " update bs_smssend set bsend='1',cresult='" + result.Replace("'", "''") + "' where guid = '" + r["guid"].ToString() + "' ";
-                cmd.ExeNonQuery();
             }
-
-            // This overload owns its command and closes it; the overload taking a command leaves
-            // closing to the caller.
-            cmd.Close();
+            finally
+            {
+                // This overload owns its command and closes it, also when a send fails; the overload
+                // taking a command leaves closing to the caller.
+                cmd.Close();
+            }
             return "";
         }
 
