@@ -11,7 +11,7 @@ namespace Focus.Authentication
         /// </summary>
         OK = 200,
         UserInvalid = -100,
-        AccountLock=-101,
+        AccountLock=-107,
         /// <summary>
         /// 未设定组织
         /// </summary>

@@ -150,7 +150,7 @@ namespace Focus.Authentication
                 await RedisCacheHelper.Instance.SetAsync<string>("mycorpname_" + userName, "");
                 if (istoken)
                 {
-                    TokenResult token = await CreateToken(userName, DateTime.Now.ToShortDateString());
+                    TokenResult token = await CreateToken(userName, logindate);
                     ret.data = token.Token;
                 }
             }
@@ -479,13 +479,13 @@ namespace Focus.Authentication
 
              
                   
-                    cmd.CommandText = "select c.*,bloginmobile from " + cmd.TablePre + "oa_groupuser m left join " + cmd.TablePre + "oa_usergroup c on m.oa_groupuser_id = c.cgroupcode where cusercode='" + strOperCode + "'";
+                    cmd.CommandText = "select c.*,bloginmobile from " + cmd.TablePre + "oa_groupuser m left join " + cmd.TablePre + "oa_usergroup c on m.oa_groupuser_id = c.cgroupcode where cusercode='" + operentiry.copercode.Replace("'", "''") + "'";
                     string cachekey = Md5Helper.CreateMd5Str(cmd.CommandText);
                     DataTable dtpublic = (await cmd.ReturnDataSetAsync()).Tables[0];
                     if (dtpublic.Rows.Count == 0)
                     {
                         result.bsuc = false;
-                        result.code = ResultMsgCode.AccountLock;
+                        result.code = ResultMsgCode.UnsetUserGroup;
                         result.msg = "未指定用户组";
                         return result;
                     }
@@ -554,6 +554,7 @@ namespace Focus.Authentication
                         result.Info = EncryptHelper.Sha1(pwd);
                         result.msg = "";
                         await RedisCacheHelper.Instance.DeleteAsync("loginerror_" + opercode);
+                        await cache.DeleteAsync(key);
                         bool bmobile = false;
                         DataRow[] arrmobile = dtpublic.Select("isnull(bloginmobile,'0')='true'");
                         if (arrmobile.Length != 0)
@@ -596,7 +597,7 @@ namespace Focus.Authentication
                         //处理app登陆
                         if (cid != null && cid != "" || (openid != null && openid != ""))
                         {
-                            PB_Operator oper = await  cmd.QueryFirstAsync<PB_Operator>("copercode=@oper", new { oper = opercode }, null, false);
+                            PB_Operator oper = await  cmd.QueryFirstAsync<PB_Operator>("copercode=@oper", new { oper = operentiry.copercode }, null, false);
                             if (openid != null && openid != "")
                             {
                                 if (oper != null)
@@ -635,6 +636,7 @@ namespace Focus.Authentication
                         result.Info = EncryptHelper.Sha1(pwd);
                         result.msg = "";
                         await RedisCacheHelper.Instance.DeleteAsync("loginerror_" + opercode);
+                        await cache.DeleteAsync(key);
                         return result;
                     }
                     else
