@@ -40,13 +40,21 @@ namespace Focus.Formula
         public async void Log(string text)
         {
             bool bcachelog = false;
-            if (await Cache.RedisCacheHelper.Instance.ExistsAsync("focus_pluginlog"))
+            // An unreachable cache leaves the switch off: an exception would leave this async void
+            // unobserved and end the process.
+            try
             {
-                string ret = await Cache.RedisCacheHelper.Instance.GetAsync<string>("focus_pluginlog");
-                if (ret == "1")
+                if (await Cache.RedisCacheHelper.Instance.ExistsAsync("focus_pluginlog"))
                 {
-                    bcachelog = true;
+                    string ret = await Cache.RedisCacheHelper.Instance.GetAsync<string>("focus_pluginlog");
+                    if (ret == "1")
+                    {
+                        bcachelog = true;
+                    }
                 }
+            }
+            catch (Exception)
+            {
             }
             if (IsDebug|bcachelog) log.Debug(text);
         }
@@ -157,7 +165,7 @@ namespace Focus.Formula
                         string strmysql = defm.cbeforesql;
                         arrpara.ForEach(a =>
                         {
-                            strmysql = strmysql.Replace("{" + a.cparaname + "}", dict[a.cparaname]);
+                            strmysql = strmysql.Replace("{" + a.cparaname + "}", dict[a.cparaname].Replace("'", "''"));
                         });
                         Log("执行计算前SQL:" + strmysql);
                         if (!IsTest)
@@ -171,7 +179,7 @@ namespace Focus.Formula
                     string strquery = defm.csql;
                     arrpara.ForEach(a =>
                     {
-                        strquery = strquery.Replace("{" + a.cparaname + "}", dict[a.cparaname]);
+                        strquery = strquery.Replace("{" + a.cparaname + "}", dict[a.cparaname].Replace("'", "''"));
                     });
                     Log("执行查询语句:" + strquery);
                     _cmd.CommandText = strquery;
@@ -298,7 +306,7 @@ namespace Focus.Formula
                             });
                             strfield = strfield.Remove(0, 1);
                             strinsert = strinsert.Remove(0, 1);
-                            cmd.CommandText = "insert into " + defm.ctablename + "(" + strfield + "," + defm.ctablekey + ") values (" + strinsert + ",'" + a[defm.ctablekey] + "')";
+                            cmd.CommandText = "insert into " + defm.ctablename + "(" + strfield + (defm.ckeyrule == "guid" ? "," + defm.ctablekey : "") + ") values (" + strinsert + (defm.ckeyrule == "guid" ? ",'" + a[defm.ctablekey] + "'" : "") + ")";
                             sqllog = cmd.CommandText;
                             cmd.ExeNonQuery();
 
@@ -312,7 +320,7 @@ namespace Focus.Formula
                         string strmysql = defm.caftersql;
                         arrpara.ForEach(a =>
                         {
-                            strmysql = strmysql.Replace("{" + a.cparaname + "}", dict[a.cparaname]);
+                            strmysql = strmysql.Replace("{" + a.cparaname + "}", dict[a.cparaname].Replace("'", "''"));
                         });
                         Log("执行计算后SQL:" + strmysql);
                         if (!IsTest)
@@ -336,10 +344,15 @@ namespace Focus.Formula
                     CloseEngine();
                     if (isUseInner)
                     {
-                        _cmd.Close();
+                        _cmd?.Close();
                     }
                 }
 
+            }
+            else
+            {
+                res.bsuc = false;
+                res.msg = "模型[" + code + "]未定义";
             }
             return res;
         }

@@ -18,9 +18,9 @@ namespace Focus.Formula
 
         public object GetValue(string name)
         {
-            if (Values.Keys.Contains(name))
+            if (Values.Keys.Contains(name.ToLower()))
             {
-                return Values[name];
+                return Values[name.ToLower()];
             }
             return null;
         }

@@ -71,7 +71,7 @@ namespace Focus.Tests
             var fc = new FormulaCommon { Command = cmd };
             var rows = fc.QueryData("select cname as CName, cgroup from fp_compsrc order by cname");
             Assert.Equal(new[] { "Ann:g1", "Bob:g1", "Cy:g2" }, rows.Select(r => r.GetValue("cname") + ":" + r.GetValue("cgroup")));
-            Assert.Null(rows[0].GetValue("CName"));
+            Assert.Equal("Ann", rows[0].GetValue("CName"));
             Assert.Equal("2024-03-01 00:00:00", fc.DateAdd("2024-02-28", 2));
             Assert.Equal("20240307", fc.DateFormat("2024-03-07 14:05", "yyyyMMdd"));
             Assert.Equal("", fc.DateFormat("not a date", "yyyy"));
@@ -97,10 +97,17 @@ namespace Focus.Tests
         public void DoComputeWritesTheRowsOfEachGroupBetweenTheBeforeAndAfterSql()
         {
             Model("fp_comp", "return item.cname + params.tag");
-            var res = new ComputManager(cmd).DoCompute("fp_comp", "!");
+            var res = new ComputManager(cmd).DoCompute("fp_comp", "it's");
             Assert.True(res.bsuc, res.msg);
-            Assert.Equal(new[] { "g1:Ann!:4:after !", "g1:Bob!:4:after !", "g2:Cy!:3:after !" }, Rows("select concat(cgroup, ':', cfull, ':', ilen, ':', cnote) from fp_compout order by cfull"));
+            Assert.Equal(new[] { "g1:Annit's:7:after it's", "g1:Bobit's:7:after it's", "g2:Cyit's:6:after it's" }, Rows("select concat(cgroup, ':', cfull, ':', ilen, ':', cnote) from fp_compout order by cfull"));
             Assert.Null(cmd.Transaction);
+            // A key rule other than guid leaves the key to the model's own field.
+            Model("fp_key", "return item.cname");
+            Sql("update bs_computedefm set ckeyrule='' where id='fp_key';" +
+                "insert into bs_computedefc (id, bs_computedefc_id, cfieldname, cscript) values ('fp_key4', 'fp_key', 'cid', 'return ''k'' + item.cname')");
+            res = new ComputManager(cmd).DoCompute("fp_key", "!");
+            Assert.True(res.bsuc, res.msg);
+            Assert.Equal(new[] { "kAnn", "kBob", "kCy" }, Rows("select cid from fp_compout order by cid"));
         }
 
         [V8Fact]
@@ -113,6 +120,12 @@ namespace Focus.Tests
             var bad = new ComputManager(cmd).DoCompute("fp_bad", "!");
             Assert.False(bad.bsuc);
             Assert.Contains("fp boom", bad.msg);
+            Assert.Equal(new[] { "old" }, Rows("select cid from fp_compout"));
+            Assert.Null(cmd.Transaction);
+            // A connection code without a bs_connection row fails the model and rolls it back.
+            Model("fp_lost", "return item.cname");
+            Sql("update bs_computedefm set cconncode='fp_nowhere' where id='fp_lost'");
+            Assert.False(new ComputManager(cmd).DoCompute("fp_lost", "!").bsuc);
             Assert.Equal(new[] { "old" }, Rows("select cid from fp_compout"));
             Assert.Null(cmd.Transaction);
         }
