@@ -198,6 +198,7 @@ namespace Focus.Plugins
                     // parsed, the exception is caught by the outer catch, which turns the call
                     // into a failure.
                     string retresult = cm.ExcuteFormula(plugin.cafterscript, new List<FormulaData>(), new { retData = ret });
+                    cm.CloseEngine();
                     cm.Log($"执行后脚本完毕，返回值:{retresult}");
                     await TestLog($"执行后脚本完毕，返回值:{retresult}");
                     try
@@ -223,8 +224,9 @@ namespace Focus.Plugins
 
 
 
-                // After-procedures run only on success. Each one runs on its own new connection
-                // and receives retkey, code and keyid.
+                // After-procedures run only on success and receive retkey, code and keyid. cafterprod
+                // runs on its own new connection, cafterprod1 on the shared command, inside its
+                // transaction.
                 if (ret.bsuc)
                 {
                     if (!string.IsNullOrEmpty(plugin.cafterprod))
@@ -236,7 +238,9 @@ namespace Focus.Plugins
                     if (!string.IsNullOrEmpty(plugin.cafterprod1))
                     {
                         await TestLog($"执行后存储过程(事务内):{plugin.cafterprod1}，参数:[{plugincode},{keyid},{strretkey}]");
-                        await ExcuteProd(plugin.cafterprod1, plugincode, keyid, strretkey, true, false);
+                        _cmd.ClearPrameter();
+                        _cmd.AddParameter("retkey", strretkey);
+                        await ExcuteProd(plugin.cafterprod1, plugincode, keyid, strretkey, false, false);
                     }
                 }
 
@@ -254,6 +258,8 @@ namespace Focus.Plugins
                 await TestLog($"插件调用异常，错误信息:{ex.Message},详细:{ex.StackTrace}");
                 ret.bsuc = false;
                 ret.msg = ex.Message;
+                _cmd.CommandType =CommandType.Text;
+                _cmd.ClearPrameter();
             }
             return ret;
         }
@@ -400,8 +406,8 @@ namespace Focus.Plugins
             else
             {
                 string strurl = plugin.cweburl;
-                // For GET, each pair is appended as &name=value without encoding. For example,
-                // "api/x" with a=1 becomes "api/x?&a=1".
+                // For GET, each pair is appended as &name=value with the value URL-encoded. For
+                // example, "api/x" with a=1 becomes "api/x?&a=1".
                 if (paralist.Count > 0)
                 {
                     if (strurl.IndexOf("?") < 0)
@@ -410,7 +416,7 @@ namespace Focus.Plugins
                     }
                     list.ForEach(b =>
                     {
-                        strurl += $"&{b.Key}={b.Value}";
+                        strurl += $"&{b.Key}={System.Net.WebUtility.UrlEncode(b.Value)}";
                     });
                 }
                 await TestLog($"调用Web API：{strurl}");
@@ -796,6 +802,7 @@ namespace Focus.Plugins
                     else
                     {
                         strsql = item.cprocedure;
+                        dscmd.CommandType = CommandType.StoredProcedure;
                         dscmd.ClearPrameter();
                         dscmd.AddParameter(item.ckeyparaname, keyid);
                         if (dbtype == "oracle")
@@ -807,6 +814,7 @@ namespace Focus.Plugins
                     // Only the first result table is kept. It is renamed to cdsdatacode, which
                     // becomes the script variable name.
                     var dt = dscmd.ReturnDataSet().Tables[0];
+                    dscmd.CommandType = CommandType.Text;
                     dt.TableName = item.cdsdatacode;
                     // Only bmain equal to "1" marks a main table. Its first row alone is what
                     // scripts see.

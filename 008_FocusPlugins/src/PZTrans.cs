@@ -257,9 +257,9 @@ namespace Focus.Plugins
                         }
                         else
                         {
-                            // iyear is the local current year at transfer time, not the voucher's
-                            // fiscal year.
-                            cmd.CommandText = " Insert Into bs_pztranslog (id,ctaskcode,ckey,cpzno,csign,iyear,iperiod) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(eessagenode.Attributes["u8voucher_id"].Value.ToString()) + "','" + SqlText(eessagenode.Attributes["voucher_type"].Value.ToString()) + "','" + DateTime.Now.Year.ToString() + "','" + SqlText(eessagenode.Attributes["u8accounting_period"].Value.ToString()) + "') ";
+                            // iyear is the voucher's fiscal year as sent in voucher_head, the year of
+                            // the period U8 answers.
+                            cmd.CommandText = " Insert Into bs_pztranslog (id,ctaskcode,ckey,cpzno,csign,iyear,iperiod) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(eessagenode.Attributes["u8voucher_id"].Value.ToString()) + "','" + SqlText(eessagenode.Attributes["voucher_type"].Value.ToString()) + "','" + SqlText(doc.SelectSingleNode("ufinterface/voucher/voucher_head/fiscal_year")?.InnerText ?? DateTime.Now.Year.ToString()) + "','" + SqlText(eessagenode.Attributes["u8accounting_period"].Value.ToString()) + "') ";
                             cmd.ExeNonQuery();
                             return new string[] { "1", eessagenode.Attributes["u8voucher_id"].Value.ToString(), eessagenode.Attributes["u8accounting_period"].Value.ToString(), eessagenode.Attributes["voucher_type"].Value.ToString() };
                         }

@@ -106,14 +106,11 @@ namespace Focus.Plugins
                     if (dt.Rows[0]["cbodypath"].ToString() != "")
                     {
                         node = xmldoc.SelectSingleNode(dt.Rows[0]["cbodypath"].ToString());
-                        // The node is cloned before the null check, so a wrong cbodypath throws
-                        // here rather than being skipped.
-                        System.Xml.XmlNode node0 = node.ChildNodes[0].Clone();
-                        if (node != null)
+                        // A wrong cbodypath finds no node, and the body is skipped.
+                        System.Xml.XmlNode node0 = node?.ChildNodes[0].Clone();
+                        if (node != null && dtDataSub != null)
                         {
                             rows = dtpara1.Select("bhead='否'");
-                            // dtDataSub is null when cbodysql is empty but cbodypath is set, and
-                            // this loop then throws.
                             foreach (DataRow rr in dtDataSub.Rows)
                             {
                                 System.Xml.XmlNode nn = node0.Clone();
@@ -155,7 +152,7 @@ namespace Focus.Plugins
                         }
                         // Removes the template row, which is still first because all copies were
                         // appended after it.
-                        node.RemoveChild(node.ChildNodes[0]);
+                        node?.RemoveChild(node.ChildNodes[0]);
                     }
                     xml = xmldoc.InnerXml.Replace("gb2312", "utf-8");
                     TransXml = xml;

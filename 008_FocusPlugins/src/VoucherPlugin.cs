@@ -58,7 +58,7 @@ namespace Focus.Plugins
                     // A step only runs when its cprodtype equals the current action; a "prod" or
                     // "assm" step for another action is skipped here instead of falling through to
                     // CallPlugin.
-                    if (pinfo.cplugintype == "prod" && pinfo.cprodtype== actiontype) {
+                    if (pinfo?.cplugintype == "prod" && pinfo.cprodtype== actiontype) {
                         if (!string.IsNullOrEmpty(pinfo.cprodname)) {
                             Log("执行插件:" + pinfo.ccode + ";KeyID:" + info.KeyID);
                             // The command is shared with the caller and with every later step, so
@@ -79,7 +79,7 @@ namespace Focus.Plugins
                             Log("插件[" + pinfo.ccode + "]执行完毕");
                         }
                     } 
-                    else if (pinfo.cplugintype == "assm" && pinfo.cprodtype== actiontype)
+                    else if (pinfo?.cplugintype == "assm" && pinfo.cprodtype== actiontype)
                     {
                         if (!string.IsNullOrEmpty(pinfo.cdllname) && !string.IsNullOrEmpty(pinfo.cclassname))
                         {
@@ -149,10 +149,10 @@ namespace Focus.Plugins
                             #endregion
                         }
                     }
-                    else {
-                        // Any step whose type is neither "prod" nor "assm" goes through Manager by
-                        // its code, and a failed result stops the remaining steps by throwing with
-                        // the step code in the message.
+                    else if (pinfo?.cplugintype != "prod" && pinfo?.cplugintype != "assm") {
+                        // Any step whose type is neither "prod" nor "assm" (or that has no plugin
+                        // row) goes through Manager by its code, and a failed result stops the
+                        // remaining steps by throwing with the step code in the message.
                         OperationMsg om = await invokherClass.CallPlugin(vp.cplugincode,info.KeyID);
                         if (!om.bsuc)
                         {

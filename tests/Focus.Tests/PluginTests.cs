@@ -55,6 +55,7 @@ namespace Focus.Tests
                 "create table if not exists fp_pzsrc (ckey varchar(200), ctype varchar(20), iyear int, iperiod int, ddate date, cmaker varchar(200), cdigest varchar(200), ccode varchar(200), md decimal(18,2), mc decimal(18,2));" +
                 "create procedure if not exists fp_plug_prod(in ccode varchar(200), in cval varchar(200)) insert into fp_plugout values (ccode, cval);" +
                 "create procedure if not exists fp_plug_before(in code varchar(200), in keyid varchar(200)) select if(keyid = 'skip', '1', '0') as bignore;" +
+                "create procedure if not exists fp_plug_ds(in keyid varchar(200)) select * from fp_plugsrc where ckey = keyid;" +
                 "create procedure if not exists fp_plug_after(in retkey varchar(200), in code varchar(200), in keyid varchar(200)) insert into fp_plugout values (code, concat(keyid, '/', retkey));" +
                 "delete from fp_plugout; delete from bs_plugin where id like 'fp_%'; delete from bs_pluginpara where id like 'fp_%';" +
                 "delete from bs_pluginds where id like 'fp_%'; delete from bs_plugindsdata where id like 'fp_%';" +
@@ -163,6 +164,11 @@ namespace Focus.Tests
             Assert.True(r.bsuc, r.msg);
             Assert.Equal(new[] { "p1:fp_user-x" }, Out());
             Assert.Equal(CommandType.Text, cmd.CommandType);
+            // A failing procedure leaves the shared command reset too.
+            await Add(new bs_plugin { ccode = "fp_prodx", cplugintype = "prod", cprodname = "fp_plug_none" }, "ccode=p2");
+            Assert.False((await new Manager(cmd, user).CallPlugin("fp_prodx", "k1")).bsuc);
+            Assert.Equal(CommandType.Text, cmd.CommandType);
+            Assert.Equal(new[] { "p1:fp_user-x" }, Out());
         }
 
         [Fact]
@@ -187,15 +193,22 @@ namespace Focus.Tests
             var r = await new Manager(cmd, user).CallPlugin("fp_assm", "k1");
             Assert.True(r.bsuc, r.msg);
             Assert.Equal("fp_assm||head*1,lines2|1,fp_user", r.result);
+            // A data-set item defined as a stored procedure is called as one.
+            Sql("insert into bs_pluginds (id, cconncode, cdscode) values ('fp_dsp', '', 'fp_dsp');" +
+                "insert into bs_plugindsdata (id, cdsid, cdsdatacode, ccmdtype, cprocedure, ckeyparaname, bmain) values ('fp_dsp1', 'fp_dsp', 'head', 'prod', 'fp_plug_ds', 'keyid', '1')");
+            await Add(new bs_plugin { ccode = "fp_assmp", cplugintype = "assm", cdllname = "Focus.Tests", cclassname = typeof(FpPlugin).FullName, cdsid = "fp_dsp" });
+            r = await new Manager(cmd, user).CallPlugin("fp_assmp", "k1");
+            Assert.True(r.bsuc, r.msg);
+            Assert.Equal("fp_assmp||head*1|", r.result);
         }
 
         [Fact]
         public async Task WebApiPluginSendsFixedAndUserValuesByGetOrFormPost()
         {
-            await Add(new bs_plugin { ccode = "fp_get", cplugintype = "wapi", cmethod = "get", cweburl = Web + "api/get" }, "a=1", "u={UserCode}");
+            await Add(new bs_plugin { ccode = "fp_get", cplugintype = "wapi", cmethod = "get", cweburl = Web + "api/get" }, "a=1", "q=a&b=c#d e", "u={UserCode}");
             await Add(new bs_plugin { ccode = "fp_post", cplugintype = "wapi", cmethod = "post", cweburl = Web + "api/post" }, "a=1 2", "u={UserCode}");
             var m = new Manager(cmd, user);
-            Assert.Equal("GET /api/get?&a=1&u=fp_user", (await m.CallPlugin("fp_get", "")).result);
+            Assert.Equal("GET /api/get?&a=1&q=a%26b%3Dc%23d+e&u=fp_user", (await m.CallPlugin("fp_get", "")).result);
             Assert.Equal("POST /api/post a=1+2&u=fp_user", (await m.CallPlugin("fp_post", "")).result);
         }
 
@@ -266,12 +279,19 @@ namespace Focus.Tests
         {
             U8Voucher();
             await Add(new bs_plugin { ccode = "fp_pz", cplugintype = "u8", u8transtype = "pz", ceaicode = "fp_pz", cafterprod = "fp_plug_after", cafterprod1 = "fp_plug_after" });
+            cmd.BeginTransAction();
             var r = await new Manager(cmd).CallPlugin("fp_pz", "v1");
+            string[] log = Rows("select concat(cpzno, '|', csign, '|', iperiod, '|', iyear) from bs_pztranslog where ctaskcode = 'fp_pz' and ckey = 'v1'"),
+                sent = Rows("select copercode from pb_log where cmessage like '接口编号fp_pz;主键 v1;%'"), inside = Out();
+            // cafterprod1 writes inside the caller's transaction and goes back with it; cafterprod's
+            // own connection commits.
+            cmd.Transaction.Rollback();
             Assert.True(r.bsuc, r.msg);
             string no = r.result.ToString();
-            Assert.Equal(new[] { no + "|记|3|" + DateTime.Now.Year }, Rows("select concat(cpzno, '|', csign, '|', iperiod, '|', iyear) from bs_pztranslog where ctaskcode = 'fp_pz' and ckey = 'v1'"));
-            Assert.Equal(new[] { "fp_pz:v1/" + no, "fp_pz:v1/" + no }, Out());
-            Assert.Equal(new[] { "凭证接口" }, Rows("select copercode from pb_log where cmessage like '接口编号fp_pz;主键 v1;%'"));
+            Assert.Equal(new[] { no + "|记|3|2024" }, log);
+            Assert.Equal(new[] { "凭证接口" }, sent);
+            Assert.Equal(new[] { "fp_pz:v1/" + no }, inside);
+            Assert.Equal(new[] { "fp_pz:v1/" + no }, Out());
         }
 
         [Fact]
@@ -292,7 +312,8 @@ namespace Focus.Tests
         public async Task VoucherPluginRunsTheActionStepsInOrderUntilOneFails()
         {
             Sql("insert into bs_voucherplugin (id, cvoucherno, ctype) values ('fp_vp', 'fp_vo', 'aftersave');" +
-                "insert into bs_voucherpluginc (id, bs_voucherpluginc_id, cplugincode, isortno) values ('fp_vp4', 'fp_vp', 'fp_vassm', 4), ('fp_vp1', 'fp_vp', 'fp_vprod', 1), ('fp_vp3', 'fp_vp', 'fp_vbad', 3), ('fp_vp2', 'fp_vp', 'fp_vget', 2)");
+                "insert into bs_voucherpluginc (id, bs_voucherpluginc_id, cplugincode, isortno) values ('fp_vp0', 'fp_vp', 'fp_vother', 0), ('fp_vp4', 'fp_vp', 'fp_vassm', 4), ('fp_vp1', 'fp_vp', 'fp_vprod', 1), ('fp_vp3', 'fp_vp', 'fp_vbad', 3), ('fp_vp2', 'fp_vp', 'fp_vget', 2)");
+            await Add(new bs_plugin { ccode = "fp_vother", cplugintype = "prod", cprodtype = "beforesave", cprodname = "fp_plug_prod" }, "ccode=other", "cval=x");
             await Add(new bs_plugin { ccode = "fp_vprod", cplugintype = "prod", cprodtype = "aftersave", cprodname = "fp_plug_prod" });
             await Add(new bs_plugin { ccode = "fp_vget", cplugintype = "wapi", cweburl = Web + "api/vp" }, "k={UserCode}");
             await Add(new bs_plugin { ccode = "fp_vbad", cplugintype = "wsrv", cwsurl = Web + "ws?x" });
