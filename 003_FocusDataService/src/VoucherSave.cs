@@ -210,6 +210,10 @@ namespace Focus.DataService
                     {
                         strCode = "1";
                     }
+                    if (iFlowLen - strCode.Length < 0)
+                    {
+                        throw new Exception("单据编号流水长度不足");
+                    }
                     return strPre + strAutoCode + "00000000000000".Substring(0, iFlowLen).Substring(0, iFlowLen - strCode.Length) + strCode.ToString();
                 }
                 else
@@ -256,6 +260,14 @@ namespace Focus.DataService
                         {
                             inum = await RedisCacheHelper.Instance.StringIncrement(cachekey);
                         }
+                        // The stored flow follows the cache, so a lost cache key goes on from the last number.
+                        cmd.ClearPrameter();
+                        cmd.CommandText = " update " + cmd.TablePre + "PB_Flow set iFlow=@iflow where cVoucherNo = @voucherno and cprecode=@precode";
+                        cmd.AddParameter("iflow", inum);
+                        cmd.AddParameter("voucherno", voucherno);
+                        cmd.AddParameter("precode", strAutoCode);
+                        await cmd.ExeNonQueryAsync();
+                        cmd.ClearPrameter();
                     }
                     finally
                     {
@@ -349,7 +361,10 @@ namespace Focus.DataService
                     if(arrtmp1.Length!=0)
                     {
                         string strtb = cmd.TablePre + arrtmp1[0]["ctablename"].ToString();
-                        strtmp = strtmp + " left join " + strtb +" on "+ strtb + "."+ strtb + "_id=" + strmaintb + ".id";
+                        if (strtmp.IndexOf(" left join " + strtb + " on ") < 0)
+                        {
+                            strtmp = strtmp + " left join " + strtb +" on "+ strtb + "."+ arrtmp1[0]["ctablename"].ToString() + "_id=" + cmd.TablePre + strmaintb + ".id";
+                        }
                     }
                     if (row["cbackfield"].ToString().IndexOf("'") >= 0)
                     {
@@ -387,21 +402,24 @@ namespace Focus.DataService
                     string strtmpwhere1 = "";
                     var arrsel = strselect.Split(',').ToList();
                     arrsel.ForEach(a => {
-                        strtmpwhere1 = strtmpwhere1 + " and " + a + "='"+row[a.Trim()].ToString()+"'";
+                        strtmpwhere1 = strtmpwhere1 + " and " + a + "=@w" + arrsel.IndexOf(a);
                     });
                     if(strtmpwhere1!="")
                     {
                         strtmpwhere1 = strtmpwhere1.Remove(0, 1);
                     }
                     string strupwhere = "";
+                    var upparam = new Dictionary<string, object>();
                     foreach (DataRow row1 in dtbackc.Rows)
                     {
                         if (row1["cbackfield"].ToString().IndexOf("'") < 0)
                         {
-                            strupwhere = strupwhere + " and " + row1["cbackfield"].ToString() + "='" + row[row1["cmodelfield"].ToString()].ToString() + "'";
+                            strupwhere = strupwhere + " and " + row1["cbackfield"].ToString() + "=@u" + upparam.Count;
+                            upparam.Add("u" + upparam.Count, row[row1["cmodelfield"].ToString()].ToString());
                         }
                     }
                     cmd.ClearPrameter();
+                    arrsel.Distinct().ToList().ForEach(a => cmd.AddParameter("w" + arrsel.IndexOf(a), row[a.Trim()].ToString()));
                     if(baftersave)
                     {
                         cmd.CommandText = strtmp.Replace("*", strsum) + " where 1=1 " + strtmpwhere1;
@@ -430,7 +448,7 @@ namespace Focus.DataService
                             strtmp2 = strtmp2.Remove(0, 1);
                         }
                         string strsql = " update " + cmd.TablePre + r["ctablename"].ToString() + " set " + strtmp2 + " where 1=1 " + strupwhere;
-                        await cmd.ExecuteSqlAsync(strsql, new { }, cmd.Transaction);
+                        await cmd.ExecuteSqlAsync(strsql, upparam, cmd.Transaction);
                     }
                     else
                     {
@@ -440,14 +458,14 @@ namespace Focus.DataService
                         foreach (DataRow row1 in dtbackc1.Rows)
                         {
                             string strval = "null";
-                            strtmp2 = strtmp2 + "," + row["cfield"].ToString() + "=" + strval;
+                            strtmp2 = strtmp2 + "," + row1["cfield"].ToString() + "=" + strval;
                         }
                         if (strtmp2 != "")
                         {
                             strtmp2 = strtmp2.Remove(0, 1);
                         }
-                        string strsql = " update " + cmd.TablePre + r["ctablename"].ToString() + " set " + strtmp2 + " where " + strupwhere;
-                        await cmd.ExecuteSqlAsync(strsql, new { }, cmd.Transaction);
+                        string strsql = " update " + cmd.TablePre + r["ctablename"].ToString() + " set " + strtmp2 + " where 1=1 " + strupwhere;
+                        await cmd.ExecuteSqlAsync(strsql, upparam, cmd.Transaction);
 
                     }
                 }
@@ -652,6 +670,10 @@ namespace Focus.DataService
             {
                 string tbname = rtab["ctablename"].ToString();
                 DataTable dt1 = dsbody.Tables[tbname];
+                if (dt1 == null)
+                {
+                    continue;
+                }
                 DataRow[] arrbody = dtmodel.Select("cTabText='" + rtab["ctabtitle"].ToString() + "'");
                 for (int i = 0; i < arrbody.Length; i++)
                 {
@@ -886,7 +908,7 @@ namespace Focus.DataService
                             if (dtrow.Length > 0)
                             {
                                 cmd.ClearPrameter();
-                                cmd.CommandText = " select * from  " + arr[j]["cTableName"].ToString() + " where " + arr[j]["cRelation"].ToString() + " in (select " + arr[j]["ckey"].ToString() + " from " + arr[j]["cmaintable"].ToString() + " where " + tbname + "_autoid = @autoid)";
+                                cmd.CommandText = " select * from  " + cmd.TablePre + arr[j]["cTableName"].ToString() + " where " + arr[j]["cRelation"].ToString() + " in (select " + arr[j]["ckey"].ToString() + " from " + cmd.TablePre + arr[j]["cmaintable"].ToString() + " where " + tbname + "_autoid = @autoid)";
                                 cmd.AddParameter("autoid", tmpkey);
                                 DataTable obj_dt = cmd.ReturnDataSet().Tables[0];
                                 cmd.ClearPrameter();
@@ -1396,6 +1418,7 @@ namespace Focus.DataService
         public async Task<VoucherSaveResult> DeleteVoucher(FocusDBCommand cmd,string voucherno,string keyid)
         {
             VoucherSaveResult result = new VoucherSaveResult();
+            List<string> arrdelfile = new List<string>();
             cmd.BeginTransAction();
             try
             {
@@ -1583,7 +1606,7 @@ namespace Focus.DataService
                             string strtmp = Path.Combine(AppHttpContext.WebRootPath, "sysplat", "dataget", strfolder, r["cfilename"].ToString());
                             if (File.Exists(strtmp))
                             {
-                                File.Delete(strtmp);
+                                arrdelfile.Add(strtmp);
                             }
                         }
                     }
@@ -1705,6 +1728,11 @@ namespace Focus.DataService
                 cmd.Transaction.Rollback();
                 result.Suc = false;
                 result.Message = ex.Message;
+            }
+            // Attachment files go only once the delete is committed.
+            if (result.Suc)
+            {
+                arrdelfile.ForEach(a => File.Delete(a));
             }
             return result;
         }

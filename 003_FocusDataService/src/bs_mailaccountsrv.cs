@@ -18,8 +18,8 @@ namespace Focus.DataService
             {
                 datas.id = Guid.NewGuid().ToString();
             }
-            // Existence is decided by operator and address, not by id, so the update uses whatever
-            // id the caller supplied.
+            // Existence is decided by operator and address, not by id, so the update takes the id
+            // of the stored row.
             var rd = await cmd.QueryFirstAsync<bs_mailaccount>("copercode=@oper and cemail=@mail", new { oper = datas.opercode, mail = datas.email});
             if (rd==null)
             {
@@ -27,6 +27,7 @@ namespace Focus.DataService
             }
             else
             {
+                datas.id = rd.id;
                 await cmd.UpdateAsync(datas);
             }
         }

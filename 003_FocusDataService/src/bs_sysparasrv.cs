@@ -43,8 +43,7 @@ namespace Focus.DataService
                 var tmp = cache.Get<bs_syspara>("focus_syspara");
                 if (tmp == null)
                 {
-                    // Only this synchronous loader trims a trailing slash from chosturl, so the
-                    // two paths can cache different host URLs.
+                    // Both loaders trim a trailing slash from chosturl.
                     var data = SetParaData();
                     cache.Set("focus_syspara", data, new TimeSpan(0, 2, 0));
                 }
@@ -96,6 +95,10 @@ namespace Focus.DataService
                 var para = await cmd.QueryAsync<bs_syspara>("", new { });
                 if (para.Count > 0)
                 {
+                    if (!string.IsNullOrEmpty(para[0].chosturl) && para[0].chosturl.Trim().EndsWith("/"))
+                    {
+                        para[0].chosturl = para[0].chosturl.Trim().Remove(para[0].chosturl.Trim().Length - 1, 1);
+                    }
                     return await Task.Run(() => { return para[0]; });
                 }
             }

@@ -19,8 +19,8 @@ namespace Focus.DataService
             try
             {
                 bool bedit = false;
-                // Any non-empty id, including null, is treated as an edit.
-                if (data.id != "")
+                // Any id that is not null or empty is treated as an edit.
+                if (!string.IsNullOrEmpty(data.id))
                 {
                     bedit = true;
                 }

@@ -120,8 +120,8 @@ namespace Focus.DataService
             OperationMsg msg = new OperationMsg();
             msg.bsuc = true;
             oa_myrecmail mail = await cmd.QueryFirstAsync<oa_myrecmail>("id=@key", new { key = mailid });
-            var arrf=await cmd.QuerySqlAsync<oa_mailfiles>("select id,cfilename,cmailid from oa_mailfiles where cmailid=@key", new { key = mailid });
-            if(mail.bread!="1")
+            var arrf=await cmd.QuerySqlAsync<oa_mailfiles>("select id,cfilename,cmailid from " + cmd.TablePre + "oa_mailfiles where cmailid=@key", new { key = mailid });
+            if(mail!=null && mail.bread!="1")
             {
                 mail.bread = "1";
                 await cmd.UpdateAsync1<oa_myrecmail>(mail, "bread");
@@ -155,7 +155,7 @@ namespace Focus.DataService
                     {
                         continue;
                     }
-                    using (FileStream stream = new FileStream(strpath, FileMode.OpenOrCreate))
+                    using (FileStream stream = new FileStream(strpath, FileMode.Create))
                     {
                         stream.Write(item.cfiledata, 0, item.cfiledata.Length);
                     }
@@ -223,7 +223,11 @@ namespace Focus.DataService
             try
             {
                 mail.bsent = "1";
-                await SaveMail(mail,"");
+                OperationMsg smsg = await SaveMail(mail,"");
+                if (!smsg.bsuc)
+                {
+                    throw new Exception(smsg.msg);
+                }
                 var arrfile= await cmd.QueryAsync<bs_vouchfiles>("cvoucherid=@key", new { key = mail.id });
                 string strto = mail.mailto;
                 if(!string.IsNullOrEmpty(mail.mailcc))

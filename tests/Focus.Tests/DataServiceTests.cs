@@ -32,7 +32,7 @@ namespace Focus.Tests
                 Assert.Equal(url, bs_sysparasrv.ParaData.chosturl);
                 Assert.Same(bs_sysparasrv.ParaData, await bs_sysparasrv.ParaDataAsync());
                 bs_sysparasrv.ClearPara();
-                Assert.Equal(url + "/ ", (await bs_sysparasrv.ParaDataAsync()).chosturl);
+                Assert.Equal(url, (await bs_sysparasrv.ParaDataAsync()).chosturl);
                 await cmd.ExecuteSqlAsync("update bs_syspara set chosturl=@u where id='1'", new { u = url + "/r" });
                 await bs_sysparasrv.RefreshPara();
                 Assert.Equal(url + "/r", bs_sysparasrv.ParaData.chosturl);
@@ -110,10 +110,11 @@ namespace Focus.Tests
             var acc = new bs_mailaccount { opercode = "ds_ma", email = "a@x" };
             await srv.SaveData(acc);
             await srv.SaveData(acc);
-            await srv.SaveData(new bs_mailaccount { opercode = "ds_ma", email = "a@x" });
+            var same = new bs_mailaccount { opercode = "ds_ma", email = "a@x" };
+            await srv.SaveData(same);
             await srv.SaveData(new bs_mailaccount { opercode = "ds_ma", email = "b@x" });
             Assert.Equal(new[] { "a@x", "b@x" }, (await srv.GetAccountByUser("ds_ma")).Select(a => a.email).OrderBy(a => a).ToArray());
-            await srv.DeleteData(acc.id);
+            await srv.DeleteData(same.id);
             await srv.DeleteData("ds_missing");
             Assert.Equal("b@x", (await srv.GetAccountByUser("ds_ma")).Single().email);
             await Clear(srv, "bs_mailaccount", "copercode", "ds_ma");
@@ -157,7 +158,7 @@ namespace Focus.Tests
             TestHost.Sql("delete from bs_usertmp", srv.cmd);
             Assert.True((await srv.SaveUserTmp(new bs_usertmp { id = "", ccontent = "a" })).bsuc);
             Assert.Null(srv.cmd.Transaction);
-            Assert.True((await srv.SaveUserTmp(new bs_usertmp { id = "", ccontent = "b" })).bsuc);
+            Assert.True((await srv.SaveUserTmp(new bs_usertmp { id = null, ccontent = "b" })).bsuc);
             var list = (List<bs_usertmp>)(await srv.GetUserTmpList()).result;
             Assert.Equal(new[] { "a", "b" }, list.Select(a => a.ccontent).OrderBy(a => a).ToArray());
             string first = list.Single(a => a.ccontent == "a").id, second = list.Single(a => a.ccontent == "b").id;
@@ -211,7 +212,7 @@ namespace Focus.Tests
             File.WriteAllText(Path.Combine(dir, "a.txt"), "hello");
             File.WriteAllText(Path.Combine(dir, "..", "secret.txt"), "no");
             var srv = new oa_mymailsrv();
-            await ClearMail(srv, "ds_mfrom", "ds_mto1", "ds_mto2");
+            await ClearMail(srv, "ds_mfrom", "ds_mto1", "ds_mto2", "ds_mto3");
             var mail = new oa_mymail { copercode = "ds_mfrom", title = "t", content = "c", mailto = "[ds_mto1]One,[ds_mto2]Two", bsent = "0", bdel = "0", ddate = "2024-01-01 10:00:00" };
             Assert.True((await srv.SaveMail(mail, "")).bsuc);
             Assert.Equal(mail.id, (await srv.GetMyDraftMail("ds_mfrom")).Single().id);
@@ -233,7 +234,11 @@ namespace Focus.Tests
                 var file = (await srv.cmd.QueryAsync<oa_mailfiles>("cmailid=@m", new { m = rec.id })).Single();
                 Assert.Equal("a.txt:hello", file.cfilename + ":" + Encoding.UTF8.GetString(file.cfiledata));
             }
-            await ClearMail(srv, "ds_mfrom", "ds_mto1", "ds_mto2");
+            // A sent copy that can't be saved sends nothing.
+            var bad = new oa_mymail { copercode = "ds_mfrom", title = "t", content = "c", mailto = "[ds_mto3]Three", bsent = "0", bdel = "0", ddate = new string('9', 201) };
+            Assert.False((await srv.SendInnerMail(bad, basepath)).bsuc);
+            Assert.Empty(await srv.GetMyRecMail("ds_mto3"));
+            await ClearMail(srv, "ds_mfrom", "ds_mto1", "ds_mto2", "ds_mto3");
             await Clear(srv, "bs_vouchfiles", "cvoucherid", mail.id);
             srv.Close();
             Directory.Delete(basepath, true);
@@ -251,6 +256,8 @@ namespace Focus.Tests
             Assert.Equal(new[] { "ds_r2", "ds_r1" }, (await srv.GetMyRecMail("ds_mdel")).Select(a => a.id).ToArray());
             Assert.True((await srv.DemelteRecMailData("ds_r1,ds_none")).bsuc);
             Assert.Equal("ds_r1", (await srv.GetMyDelMail("ds_mdel")).Single().id);
+            Assert.Null((await srv.GetMyRecMailData("ds_none")).result);
+            File.WriteAllText(Path.Combine(dir, "r2.txt"), "old longer");
             await srv.GetMailByKey1("ds_r2", basepath);
             Assert.Equal("r2", File.ReadAllText(Path.Combine(dir, "r2.txt")));
             await srv.DemelteRecMailData1("ds_r2", basepath);

@@ -36,7 +36,7 @@ namespace Focus.Tests
 
     public class VoucherTests
     {
-        static readonly string[] Models = { "vt_vo", "vt_volog", "vt_voext", "vt_vodel", "vt_vochk", "vt_vobw" };
+        static readonly string[] Models = { "vt_vo", "vt_volog", "vt_voext", "vt_vodel", "vt_vochk", "vt_vobw", "vt_voafd" };
 
         static readonly Lazy<bool> _setup = new Lazy<bool>(() =>
         {
@@ -60,10 +60,10 @@ namespace Focus.Tests
                 insert into bs_checktable values ('vt_ck1','vt_vochk','vt_vo','id','vt_voref','csrcid','id','单据已被{cref}引用');
                 insert into bs_flow values ('vt_fl1','vt_vodel','单号{ccode} 金额{imoney}');
                 insert into bs_voucheritems (bs_voucheritems_autoid, cvoucherno, bhead, cdatafield, datatype, idigits) values ('vt_vodel1','vt_vodel','1','imoney','数字',2);
-                insert into bs_backwrite values ('vt_bw1','vt_vobw','vt_srcs'); insert into bs_backwritec values ('vt_bwc1','vt_bw1','csrcautoid','vt_srcs_autoid');
+                insert into bs_backwrite values ('vt_bw1','vt_vobw','vt_srcs'); insert into bs_backwritec values ('vt_bwc1','vt_bw1','csrcautoid','vt_srcs_autoid'),('vt_bwc3','vt_bw1','cinv','''A''');
                 insert into bs_backwritec1 values ('vt_bwd1','vt_bw1','iqty','sum','iqtydone');
                 insert into bs_backwrite values ('vt_bw2','vt_vo2','vt_srcs'); insert into bs_backwritec values ('vt_bwc2','vt_bw2','csrcautoid','vt_srcs_autoid');
-                insert into bs_backwritec1 values ('vt_bwd2','vt_bw2','iqty','sum','iqtydone');
+                insert into bs_backwritec1 values ('vt_bwd2','vt_bw2','iqty','','iqtydone');
                 insert into bs_vouchtypem values ('vt_ty1','vt_ty1','1','VT',3,null),('vt_ty2','vt_ty2','0',null,null,'224');
                 insert into bs_vouchtypec values ('vt_tc1','vt_ty1','&year',1),('vt_tc2','vt_ty1','cdepcode',2);";
             foreach (var m in Models)
@@ -77,7 +77,7 @@ namespace Focus.Tests
                     m, m == "vt_volog" ? "1" : "", m == "vt_vodel" ? "1" : "", m == "vt_voext" ? "vt_svbefore" : "", m == "vt_voext" ? "vt_svafter" : "", m == "vt_vochk" ? "vt_delbefore" : "");
                 foreach (var k in new[] { "vomodelm", "vomodelc", "vomodeltab", "backwrite" }) { RedisCacheHelper.Instance.Delete(k + m); }
             }
-            TestHost.Sql(sql).Close();
+            TestHost.Sql(sql + "update bs_vomodelm set cafterdel='vt_noproc' where id='vt_voafd';").Close();
             foreach (var k in new[] { "backwritecvt_bw1", "backwritec1vt_bw1", "backwritevt_vo2", "backwritecvt_bw2", "backwritec1vt_bw2", "vouchercomponent" }) { RedisCacheHelper.Instance.Delete(k); }
             return true;
         });
@@ -168,6 +168,7 @@ namespace Focus.Tests
             var r = await Save(cmd, "vt_vo", Head("", code, 1m), Body(new object[] { "", "", 1m, null }));
             Assert.Equal("字段[存货]不允许为空", r.Message);
             Assert.True((await Save(cmd, "vt_vo", Head("", code, 1m), Body())).Suc);
+            Assert.True((await Save(cmd, "vt_vo", Head("", code + "n", 1m), new DataSet())).Suc);
             r = await Save(cmd, "vt_vo", Head("", code, 2m), Body());
             Assert.Equal("False:存在重复单据记录", r.Suc + ":" + r.Message);
             string other = (await Save(cmd, "vt_vo", Head("", code + "b", 1m), Body())).KeyID;
@@ -206,6 +207,12 @@ namespace Focus.Tests
                 + "(select count(*) from bs_flowinstance where cvoucherid=@k), (select count(*) from bs_flowdetail where cversion='" + fileid + "')").Replace("@k", "'" + r.KeyID + "'")));
             Assert.False(File.Exists(path));
             Assert.Equal(new[] { ",删除单据,单据号:" + code }, Rows(cmd, "select cmemo from bs_volog where cvoucherid='" + r.KeyID + "' and ctype='delete'"));
+            // A delete that fails after the attachments keeps their files.
+            File.WriteAllText(path, "x");
+            TestHost.Sql("insert into bs_vouchfiles (id, cvoucherno, cvoucherid, cfilename) values ('" + fileid + "','vt_voafd','" + fileid + "','" + fname + "')").Close();
+            r = await Save(cmd, "vt_voafd", Head("", code, 1m), Body(), null, fileid);
+            Assert.False((await NewSave().DeleteVoucher(cmd, "vt_voafd", r.KeyID)).Suc);
+            Assert.True(File.Exists(path));
             cmd.Close();
         }
 
@@ -256,14 +263,17 @@ namespace Focus.Tests
         public async Task BackWriteSumsTheRowsIntoTheSourceTable()
         {
             var cmd = new FocusDBCommand();
-            string src = Guid.NewGuid().ToString();
-            TestHost.Sql("insert into vt_srcs values ('" + src + "', null)").Close();
+            string src = "o'" + Guid.NewGuid(), srcsql = "'" + src.Replace("'", "''") + "'";
+            TestHost.Sql("insert into vt_srcs values (" + srcsql + ", null)").Close();
             var a = await Save(cmd, "vt_vobw", Head("", Code(), 1m), Body(new object[] { "", "A", 3m, src }));
             await Save(cmd, "vt_vobw", Head("", Code(), 1m), Body(new object[] { "", "A", 4m, src }));
+            // A table prefix (here the database's own name) names the tables and not their columns.
+            cmd.TablePre = Rows(cmd, "select database()")[0] + ".";
             await NewSave().BackWriteTable(cmd, "vt_vobw", a.KeyID, true);
-            Assert.Equal(new[] { "7" }, Rows(cmd, "select iqtydone from vt_srcs where vt_srcs_autoid='" + src + "'"));
+            cmd.TablePre = "";
+            Assert.Equal(new[] { "7" }, Rows(cmd, "select iqtydone from vt_srcs where vt_srcs_autoid=" + srcsql));
             Assert.True((await NewSave().DeleteVoucher(cmd, "vt_vobw", a.KeyID)).Suc);
-            Assert.Equal(new[] { "4" }, Rows(cmd, "select iqtydone from vt_srcs where vt_srcs_autoid='" + src + "'"));
+            Assert.Equal(new[] { "4" }, Rows(cmd, "select iqtydone from vt_srcs where vt_srcs_autoid=" + srcsql));
             cmd.Close();
         }
 
@@ -278,6 +288,8 @@ namespace Focus.Tests
             Assert.Equal("VT" + auto + "001", await vs.GetVouchCode(head, "vt_no", true, "vt_ty1", cmd));
             Assert.Equal("VT" + auto + "001", await vs.GetVouchCode(head, "vt_no", false, "vt_ty1", cmd));
             Assert.Equal("VT" + auto + "002", await vs.GetVouchCode(head, "vt_no", false, "vt_ty1", cmd));
+            await RedisCacheHelper.Instance.DeleteAsync(key);
+            Assert.Equal("VT" + auto + "003", await vs.GetVouchCode(head, "vt_no", false, "vt_ty1", cmd));
             await RedisCacheHelper.Instance.DeleteAsync(key);
             TestHost.Sql("update pb_flow set iflow=41 where cvoucherno='vt_no'").Close();
             Assert.Equal("VT" + auto + "042", await vs.GetVouchCode(head, "vt_no", true, "vt_ty1", cmd));
