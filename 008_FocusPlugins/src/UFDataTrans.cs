@@ -106,7 +106,8 @@ namespace Focus.Plugins
                     if (dt.Rows[0]["cbodypath"].ToString() != "")
                     {
                         node = xmldoc.SelectSingleNode(dt.Rows[0]["cbodypath"].ToString());
-                        // A wrong cbodypath finds no node, and the body is skipped.
+                        // A wrong cbodypath finds no node and the body is skipped; without body SQL
+                        // the template row is removed and the body goes empty.
                         System.Xml.XmlNode node0 = node?.ChildNodes[0].Clone();
                         if (node != null && dtDataSub != null)
                         {
