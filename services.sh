@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs (when missing) and starts what Focus needs on 127.0.0.1: MariaDB (lower-case-table-names=1)
-# with a fresh `focus` database loaded from 009_Focus/db/focus.sql, redis-server, and the stand-in of
+# with a fresh `focus` database loaded from src/Focus/db/focus.sql, redis-server, and the stand-in of
 # stubs/StandIn for the outside servers (config centre, SMS gateway, U8 EAI, K3 Cloud).
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -28,7 +28,7 @@ create database focus character set utf8mb4;
 create user if not exists 'focus'@'127.0.0.1' identified by 'focus';
 grant all on focus.* to 'focus'@'127.0.0.1';
 SQL
-mariadb --socket=$SOCK -uroot focus < 009_Focus/db/focus.sql
+mariadb --socket=$SOCK -uroot focus < src/Focus/db/focus.sql
 
 redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --save '' --appendonly no --daemonize yes >/dev/null
 redis-cli -h 127.0.0.1 flushall >/dev/null
