@@ -14,10 +14,10 @@ namespace Focus.Authentication
         public static async Task<string> CheckAvalible(UserInfo user)
         {
             RedisCacheHelper cache = RedisCacheHelper.Instance;
-            var tmp = await cache.GetAsync<List<UserInfo>>("focus_currentuser");
-            if (tmp != null)
+            var currentUsers = await cache.GetAsync<List<UserInfo>>("focus_currentuser");
+            if (currentUsers != null)
             {
-                var checkuser = tmp.Find(item => item.UserCode == user.UserCode && item.SessionID == user.SessionID);
+                var checkuser = currentUsers.Find(item => item.UserCode == user.UserCode && item.SessionID == user.SessionID);
                 if (checkuser != null)
                 {
                     if (checkuser.IsOut == "1")
@@ -121,9 +121,9 @@ namespace Focus.Authentication
             var srv = new LoginSrv();
             try
             {
-                var arrtmp = srv.GetUserInfo(" copercode=@opercode1", new { opercode1 = usercode });
-                arrtmp.LoginDate = Convert.ToDateTime(logindate);
-                return arrtmp;
+                var info = srv.GetUserInfo(" copercode=@opercode1", new { opercode1 = usercode });
+                info.LoginDate = Convert.ToDateTime(logindate);
+                return info;
             }
             finally
             {
