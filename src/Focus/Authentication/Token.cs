@@ -180,10 +180,10 @@ namespace Focus.Authentication
         public async Task<TokenResult> CreateToken(string userName, string loginDate)
         {
             bs_whitetokensrv srv = new bs_whitetokensrv();
-            bs_blacktokensrv srv1 = new bs_blacktokensrv();
+            bs_blacktokensrv blacksrv = new bs_blacktokensrv();
             try
             {
-                await srv1.DeleteHistoryAsync();
+                await blacksrv.DeleteHistoryAsync();
                 var tokenlist = await srv.SearchAsync("copercode=@username", new { username = userName });
                 await srv.BatchDeleteAsync(userName);
                 List<bs_blacktoken> list = new List<bs_blacktoken>();
@@ -199,7 +199,7 @@ namespace Focus.Authentication
                     list.Add(tk);
                 }
 
-                await srv1.BatchInsertAsync(list);
+                await blacksrv.BatchInsertAsync(list);
                 AuthOptions _tokenManagement = _options.Value;
                 string token = string.Empty;
 
@@ -234,7 +234,7 @@ namespace Focus.Authentication
             finally
             {
                 srv.Close();
-                srv1.Close();
+                blacksrv.Close();
             }
         }
 
