@@ -200,7 +200,7 @@ namespace Focus.Authentication
                 }
 
                 await blacksrv.BatchInsertAsync(list);
-                AuthOptions _tokenManagement = _options.Value;
+                AuthOptions authOptions = _options.Value;
                 string token = string.Empty;
 
                 //全局用户信息
@@ -212,9 +212,9 @@ namespace Focus.Authentication
                new Claim(ClaimTypes.NameIdentifier, userInfo.UserCode),
                new Claim("login", Newtonsoft.Json.JsonConvert.SerializeObject(userInfo)),
             };
-                var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_tokenManagement.Secret));
+                var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(authOptions.Secret));
                 var credentials = new SigningCredentials(key, SecurityAlgorithms.HmacSha256);
-                var jwtToken = new JwtSecurityToken(_tokenManagement.Issuer, _tokenManagement.Audience, claims, expires: DateTime.Now.AddMinutes(_tokenManagement.AccessExpiration), signingCredentials: credentials);
+                var jwtToken = new JwtSecurityToken(authOptions.Issuer, authOptions.Audience, claims, expires: DateTime.Now.AddMinutes(authOptions.AccessExpiration), signingCredentials: credentials);
                 token = AESCryptoHelper.Encrypt(new JwtSecurityTokenHandler().WriteToken(jwtToken));
                 //写token日志
                 bs_whitetoken entity = new bs_whitetoken();
