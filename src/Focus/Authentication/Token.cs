@@ -569,8 +569,8 @@ namespace Focus.Authentication
                                 result.phone = operentiry.cmobile;
                                 result.loginmobile = "1";
 
-                                MobileVlidate platfrom = new MobileVlidate();
-                                await platfrom.SendValidateCode(cmd, opercode, operentiry.cmobile);
+                                MobileVlidate mobileValidate = new MobileVlidate();
+                                await mobileValidate.SendValidateCode(cmd, opercode, operentiry.cmobile);
                             }
                             else
                             {
