@@ -214,7 +214,7 @@ namespace Focus.DataService
                     {
                         throw new Exception("单据编号流水长度不足");
                     }
-                    return strPre + strAutoCode + "00000000000000".Substring(0, iFlowLen).Substring(0, iFlowLen - strCode.Length) + strCode.ToString();
+                    return strPre + strAutoCode + "00000000000000".Substring(0, iFlowLen).Substring(0, iFlowLen - strCode.Length) + strCode;
                 }
                 else
                 {
@@ -279,7 +279,7 @@ namespace Focus.DataService
                     {
                         throw new Exception("单据编号流水长度不足");
                     }
-                    return strPre + strAutoCode + "00000000000000".Substring(0, iFlowLen).Substring(0, iFlowLen - strCode.Length) + strCode.ToString();
+                    return strPre + strAutoCode + "00000000000000".Substring(0, iFlowLen).Substring(0, iFlowLen - strCode.Length) + strCode;
                 }
             }
             return "";
