@@ -1441,8 +1441,7 @@ namespace Focus.DataService
                     {
                         Type mytype = Assembly.Load(rcompnent["cassembly"].ToString()).GetType(rcompnent["cclassname"].ToString());
                         IBeforeButtonClick target = (IBeforeButtonClick)Activator.CreateInstance(mytype);
-                        string strid = keyid;
-                        target.BeforeButtonClick("bt_delete", strid, voucherno, cmd);
+                        target.BeforeButtonClick("bt_delete", keyid, voucherno, cmd);
                     }
                 }
                 if (dtmodal.Rows[0]["cbeforedel"].ToString() != "")
