@@ -935,13 +935,13 @@ namespace Focus.DataService
                 }
 
                 DataRow[] rr2 = arrbody.Where(a => a["bhead"].ToString() == "否" && a["cdbtype"].ToString() == "数字").ToArray();
-                DataRow[] arrchangerow = arrbody.Where(a => a["bnull"].ToString() == "否").ToArray();
+                DataRow[] arrnotnull = arrbody.Where(a => a["bnull"].ToString() == "否").ToArray();
                 DataTable dt3 = dsbody.Tables[tbname];
 
                 foreach (DataRow rr3 in dt3.Rows)
                 {
                     List<string> arrstrdetailnull = new List<string>();
-                    foreach (DataRow ron in arrchangerow)
+                    foreach (DataRow ron in arrnotnull)
                     {
                         string strfield = ron["cfieldname"].ToString();
                         if (dt3.Columns.Contains(strfield))
