@@ -214,7 +214,7 @@ namespace Focus.DataService
                     {
                         throw new Exception("单据编号流水长度不足");
                     }
-                    return strPre + strAutoCode + "00000000000000".Substring(0, iFlowLen).Substring(0, iFlowLen - strCode.Length) + strCode.ToString();
+                    return strPre + strAutoCode + "00000000000000".Substring(0, iFlowLen).Substring(0, iFlowLen - strCode.Length) + strCode;
                 }
                 else
                 {
@@ -279,7 +279,7 @@ namespace Focus.DataService
                     {
                         throw new Exception("单据编号流水长度不足");
                     }
-                    return strPre + strAutoCode + "00000000000000".Substring(0, iFlowLen).Substring(0, iFlowLen - strCode.Length) + strCode.ToString();
+                    return strPre + strAutoCode + "00000000000000".Substring(0, iFlowLen).Substring(0, iFlowLen - strCode.Length) + strCode;
                 }
             }
             return "";
@@ -935,13 +935,13 @@ namespace Focus.DataService
                 }
 
                 DataRow[] rr2 = arrbody.Where(a => a["bhead"].ToString() == "否" && a["cdbtype"].ToString() == "数字").ToArray();
-                DataRow[] arrchangerow = arrbody.Where(a => a["bnull"].ToString() == "否").ToArray();
+                DataRow[] arrnotnull = arrbody.Where(a => a["bnull"].ToString() == "否").ToArray();
                 DataTable dt3 = dsbody.Tables[tbname];
 
                 foreach (DataRow rr3 in dt3.Rows)
                 {
                     List<string> arrstrdetailnull = new List<string>();
-                    foreach (DataRow ron in arrchangerow)
+                    foreach (DataRow ron in arrnotnull)
                     {
                         string strfield = ron["cfieldname"].ToString();
                         if (dt3.Columns.Contains(strfield))
@@ -1441,8 +1441,7 @@ namespace Focus.DataService
                     {
                         Type mytype = Assembly.Load(rcompnent["cassembly"].ToString()).GetType(rcompnent["cclassname"].ToString());
                         IBeforeButtonClick target = (IBeforeButtonClick)Activator.CreateInstance(mytype);
-                        string strid = keyid;
-                        target.BeforeButtonClick("bt_delete", strid, voucherno, cmd);
+                        target.BeforeButtonClick("bt_delete", keyid, voucherno, cmd);
                     }
                 }
                 if (dtmodal.Rows[0]["cbeforedel"].ToString() != "")
