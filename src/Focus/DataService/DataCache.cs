@@ -62,8 +62,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_compnent t with(nolock) where binuse='1' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "vouchercomponent");
-                await _cache.SetAsync("vouchercomponent", xml, t);
+                var json = await SerializeDataTableJson(dtable, "vouchercomponent");
+                await _cache.SetAsync("vouchercomponent", json, t);
                 return dtable;
             }
             else
@@ -84,8 +84,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "BS_Filter t  with(nolock) where cVoucherNo = '" + SqlValue(requestid) + "' order by irow,icol  ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requestid + "listfilter");
-                await _cache.SetAsync(requestid + "listfilter", xml, t);
+                var json = await SerializeDataTableJson(dtable, requestid + "listfilter");
+                await _cache.SetAsync(requestid + "listfilter", json, t);
                 return dtable;
             }
             else
@@ -102,8 +102,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_fileset t ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "focus_filepara");
-                await _cache.SetAsync("focus_filepara", xml, t);
+                var json = await SerializeDataTableJson(dtable, "focus_filepara");
+                await _cache.SetAsync("focus_filepara", json, t);
                 return dtable;
             }
             else
@@ -124,8 +124,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "BS_ToolBar  t with(nolock) where cVoucherNo = '" + SqlValue(requestid) + "' and ctype='li' order by iPosition ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requestid + "toolbar");
-                await _cache.SetAsync(requestid + "toolbar", xml, t);
+                var json = await SerializeDataTableJson(dtable, requestid + "toolbar");
+                await _cache.SetAsync(requestid + "toolbar", json, t);
                 return dtable;
             }
             else
@@ -150,8 +150,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_listcommonfilter  t with(nolock) where clistcode = '" + SqlValue(requestid) + "' order by isort ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requestid + "quickquery");
-                await _cache.SetAsync(requestid + "quickquery", xml, t);
+                var json = await SerializeDataTableJson(dtable, requestid + "quickquery");
+                await _cache.SetAsync(requestid + "quickquery", json, t);
                 return dtable;
             }
             else
@@ -181,8 +181,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "BS_Refer  t with(nolock) where cReferType = '" + SqlValue(requestid) + "' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable,requestid+ "refer");
-                await _cache.SetAsync(requestid + "refer", xml, t);
+                var json = await SerializeDataTableJson(dtable,requestid+ "refer");
+                await _cache.SetAsync(requestid + "refer", json, t);
                 return dtable;
             }
             else
@@ -207,8 +207,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "BS_ReferItem  t with(nolock) where cReferType = '" + SqlValue(requestid) + "' order by iRow ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requestid + "referitem");
-                await _cache.SetAsync(requestid + "referitem", xml, t);
+                var json = await SerializeDataTableJson(dtable, requestid + "referitem");
+                await _cache.SetAsync(requestid + "referitem", json, t);
                 return dtable;
             }
             else
@@ -225,8 +225,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_voucheraction  t with(nolock) where cVoucherNo = '" + SqlValue(requestid) + "' order by csortno ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "voucheraction" + requestid);
-                await _cache.SetAsync("voucheraction" + requestid, xml, t);
+                var json = await SerializeDataTableJson(dtable, "voucheraction" + requestid);
+                await _cache.SetAsync("voucheraction" + requestid, json, t);
                 return dtable;
             }
             else
@@ -322,7 +322,7 @@ namespace Focus.DataService
             }
         }
         /// <summary>
-        /// Rebuilds a DataTable from the JSON written by SerializeDataTableXml. When the JSON
+        /// Rebuilds a DataTable from the JSON written by SerializeDataTableJson. When the JSON
         /// yields no columns, which happens for a table with no rows, the column names are read
         /// back from the side entry key + "_col", so callers still get the schema.
         /// </summary>
@@ -349,7 +349,7 @@ namespace Focus.DataService
         /// schema, so its column names are first saved as a comma-separated list under key + "_col"
         /// for DeserializeDataTable to restore.
         /// </summary>
-        async Task<string> SerializeDataTableXml(DataTable pDt, string key = "")
+        async Task<string> SerializeDataTableJson(DataTable pDt, string key = "")
         {
             if (pDt.Rows.Count == 0)
             {
@@ -386,8 +386,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_extend t with(nolock) where ccode = '" + SqlValue(requestid) + "' ";
                  var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable,requesttype+ requestid + "voextend");
-                await _cache.SetAsync(requesttype + requestid + "voextend", xml, t);
+                var json = await SerializeDataTableJson(dtable,requesttype+ requestid + "voextend");
+                await _cache.SetAsync(requesttype + requestid + "voextend", json, t);
                 return dtable;
             }
             else
@@ -412,8 +412,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "BS_Extends t with(nolock) where bs_extends_id in(select id from " + cmd.TablePre + "bs_extend where ccode = '" + SqlValue(requestid) + "') order by iorder ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requesttype + requestid + "voextends");
-                await _cache.SetAsync(requesttype + requestid + "voextends", xml, t);
+                var json = await SerializeDataTableJson(dtable, requesttype + requestid + "voextends");
+                await _cache.SetAsync(requesttype + requestid + "voextends", json, t);
                 return dtable;
             }
             else
@@ -503,8 +503,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "BS_VoucherItems t with(nolock) where cVoucherNo = '" + SqlValue(requestid) + "' and datatype!='文档' order by isnull(cTabText,' '),isnull(bbotome,' '),irow,icol ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "voucheritems"+requestid);
-                await _cache.SetAsync("voucheritems" + requestid, xml, t);
+                var json = await SerializeDataTableJson(dtable, "voucheritems"+requestid);
+                await _cache.SetAsync("voucheritems" + requestid, json, t);
                 return dtable;
             }
             else
@@ -521,8 +521,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_vomodelc t with(nolock) where cVoucherNo = '" + SqlValue(modelcode) + "' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "vomodelc" + modelcode);
-                await _cache.SetAsync("vomodelc" + modelcode, xml, t);
+                var json = await SerializeDataTableJson(dtable, "vomodelc" + modelcode);
+                await _cache.SetAsync("vomodelc" + modelcode, json, t);
                 return dtable;
             }
             else
@@ -546,8 +546,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select id,bsysdel, cinpara, ccommand, csourcecode, capitype, ctitle, crettmp, cpath,bstop, cmethod, csourcename, bauth,cdscode from " + cmd.TablePre + "bs_webapi where bstop !='1' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "focus_api_rout");
-                await _cache.SetAsync("focus_api_rout", xml, t);
+                var json = await SerializeDataTableJson(dtable, "focus_api_rout");
+                await _cache.SetAsync("focus_api_rout", json, t);
                 return dtable;
             }
             else
@@ -564,8 +564,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select * from " + cmd.TablePre + "bs_precision ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "focus_precision");
-                await _cache.SetAsync("focus_precision", xml, t);
+                var json = await SerializeDataTableJson(dtable, "focus_precision");
+                await _cache.SetAsync("focus_precision", json, t);
                 return dtable;
             }
             else
@@ -586,8 +586,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select * from " + cmd.TablePre + "bs_publicfun ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "focus_publicfun");
-                await _cache.SetAsync("focus_publicfun", xml, t);
+                var json = await SerializeDataTableJson(dtable, "focus_publicfun");
+                await _cache.SetAsync("focus_publicfun", json, t);
                 return dtable;
             }
             else
@@ -610,8 +610,8 @@ namespace Focus.DataService
                 cmd.CommandText = " select m.*,cclasscode from " + cmd.TablePre + "bs_vomodelm m left join " + cmd.TablePre + "bs_module c on m.cmoduleid = c.id where m.ccode = '" + SqlValue(modelcode) + "' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
 
-                var xml = await SerializeDataTableXml(dtable, "vomodelm" + modelcode);
-                await _cache.SetAsync("vomodelm" + modelcode, xml, t);
+                var json = await SerializeDataTableJson(dtable, "vomodelm" + modelcode);
+                await _cache.SetAsync("vomodelm" + modelcode, json, t);
                 return dtable;
             }
             else
@@ -629,8 +629,8 @@ namespace Focus.DataService
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_vomodeltab t with(nolock) where cmodelcode= '" + SqlValue(modelcode) + "' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
 
-                var xml = await SerializeDataTableXml(dtable, "vomodeltab" + modelcode);
-                await _cache.SetAsync("vomodeltab" + modelcode, xml, t);
+                var json = await SerializeDataTableJson(dtable, "vomodeltab" + modelcode);
+                await _cache.SetAsync("vomodeltab" + modelcode, json, t);
                 return dtable;
             }
             else
@@ -647,8 +647,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select * from " + cmd.TablePre + "bs_backwrite  with(nolock) where cmodelcode = '" + SqlValue(modelcode) + "' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "backwrite" + modelcode);
-                await _cache.SetAsync("backwrite" + modelcode, xml, t);
+                var json = await SerializeDataTableJson(dtable, "backwrite" + modelcode);
+                await _cache.SetAsync("backwrite" + modelcode, json, t);
                 return dtable;
             }
             else
@@ -667,8 +667,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select * from " + cmd.TablePre + "bs_backwritec  with(nolock) where bs_backwritec_id = '" + SqlValue(modelcode) + "' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "backwritec" + modelcode);
-                await _cache.SetAsync("backwritec" + modelcode, xml, t);
+                var json = await SerializeDataTableJson(dtable, "backwritec" + modelcode);
+                await _cache.SetAsync("backwritec" + modelcode, json, t);
                 return dtable;
             }
             else
@@ -684,8 +684,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select * from " + cmd.TablePre + "bs_backwritec1  with(nolock) where bs_backwritec1_id = '" + SqlValue(modelcode) + "' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "backwritec1" + modelcode);
-                await _cache.SetAsync("backwritec1" + modelcode, xml, t);
+                var json = await SerializeDataTableJson(dtable, "backwritec1" + modelcode);
+                await _cache.SetAsync("backwritec1" + modelcode, json, t);
                 return dtable;
             }
             else
@@ -733,8 +733,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_voucherlabel t with(nolock) where cVoucherNo = '" + SqlValue(voucherno) + "' order by cTabText,irow,icol ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, voucherno + "volabel");
-                await _cache.SetAsync(voucherno + "volabel", xml, t);
+                var json = await SerializeDataTableJson(dtable, voucherno + "volabel");
+                await _cache.SetAsync(voucherno + "volabel", json, t);
                 return dtable;
             }
             else
@@ -755,8 +755,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_contextmenu t with(nolock) where clistcode = '" + SqlValue(requestid) + "' order by iposition ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requestid + "listcontext");
-                await _cache.SetAsync(requestid + "listcontext", xml, t);
+                var json = await SerializeDataTableJson(dtable, requestid + "listcontext");
+                await _cache.SetAsync(requestid + "listcontext", json, t);
                 return dtable;
             }
             else
@@ -778,8 +778,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select  t. * from " + cmd.TablePre + "BS_List t with(nolock) where clistcode = '" + SqlValue(requestid) + "' ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requestid + "voucherlist");
-                await _cache.SetAsync(requestid + "voucherlist", xml, t);
+                var json = await SerializeDataTableJson(dtable, requestid + "voucherlist");
+                await _cache.SetAsync(requestid + "voucherlist", json, t);
                 return dtable;
             }
             else
@@ -800,8 +800,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = "select t.* from " + cmd.TablePre + "bs_connection t where cdscode='" + SqlValue(dscode) + "'";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "focus_dataconnection" + dscode);
-                await _cache.SetAsync("focus_dataconnection" + dscode, xml, t);
+                var json = await SerializeDataTableJson(dtable, "focus_dataconnection" + dscode);
+                await _cache.SetAsync("focus_dataconnection" + dscode, json, t);
                 return dtable;
             }
             else
@@ -822,8 +822,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "BS_ListItem t with(nolock) where clistcode = '" + SqlValue(requestid) + "' order by iposition ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requestid+ "voucherlists");
-                await _cache.SetAsync(requestid + "voucherlists", xml, t);
+                var json = await SerializeDataTableJson(dtable, requestid+ "voucherlists");
+                await _cache.SetAsync(requestid + "voucherlists", json, t);
                 return dtable;
             }
             else
@@ -846,8 +846,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = "select t.* from " + cmd.TablePre + "bs_userfilter t where cvoucherno='" + SqlValue(requestid) + "'";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requestid + "listuserfilter");
-                await _cache.SetAsync(requestid + "listuserfilter", xml, t);
+                var json = await SerializeDataTableJson(dtable, requestid + "listuserfilter");
+                await _cache.SetAsync(requestid + "listuserfilter", json, t);
                 return dtable;
             }
             else
@@ -864,8 +864,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = "select t.* from " + cmd.TablePre + "bs_jsondef t";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "sys_customejson");
-                await _cache.SetAsync("sys_customejson", xml, t);
+                var json = await SerializeDataTableJson(dtable, "sys_customejson");
+                await _cache.SetAsync("sys_customejson", json, t);
                 return dtable;
             }
             else
@@ -887,8 +887,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = "select t.* from " + cmd.TablePre + "bs_datacollection t where formid='" + SqlValue(formid) + "'";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "sys_formdata" + formid);
-                await _cache.SetAsync("sys_formdata" + formid, xml, t);
+                var json = await SerializeDataTableJson(dtable, "sys_formdata" + formid);
+                await _cache.SetAsync("sys_formdata" + formid, json, t);
                 return dtable;
             }
             else
@@ -906,8 +906,8 @@ namespace Focus.DataService
                 // Adds a constant objindex of 1 to every row.
                 cmd.CommandText = "select  id, ctitle, cpartcode, cfilename, cquery, cdscode,1 as objindex from " + cmd.TablePre + "bs_formpart";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "sys_formpart");
-                await _cache.SetAsync("sys_formpart", xml, t);
+                var json = await SerializeDataTableJson(dtable, "sys_formpart");
+                await _cache.SetAsync("sys_formpart", json, t);
                 return dtable;
             }
             else
@@ -924,8 +924,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = "select t.* from " + cmd.TablePre + "bs_form t where id='" + SqlValue(formid) + "'";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "sys_forminfo" + formid);
-                await _cache.SetAsync("sys_forminfo"+formid, xml, t);
+                var json = await SerializeDataTableJson(dtable, "sys_forminfo" + formid);
+                await _cache.SetAsync("sys_forminfo"+formid, json, t);
                 return dtable;
             }
             else
@@ -994,8 +994,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "bs_rightbar t with(nolock) where cVoucherNo = '" + SqlValue(requestid) + "' order by iposition ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "voucherright" + requestid);
-                await _cache.SetAsync("voucherright" + requestid, xml, t);
+                var json = await SerializeDataTableJson(dtable, "voucherright" + requestid);
+                await _cache.SetAsync("voucherright" + requestid, json, t);
                 return dtable;
             }
             else
@@ -1015,8 +1015,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.* from " + cmd.TablePre + "BS_ToolBar t with(nolock) where cVoucherNo = '" + SqlValue(requestid) + "' and ctype='vo' order by iPosition ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, requestid + "votoolbar");
-                await _cache.SetAsync(requestid + "votoolbar", xml, t);
+                var json = await SerializeDataTableJson(dtable, requestid + "votoolbar");
+                await _cache.SetAsync(requestid + "votoolbar", json, t);
                 return dtable;
             }
             else
@@ -1042,8 +1042,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select m.*,c.* from " + cmd.TablePre + "BS_VouchTypeM  m left join " + cmd.TablePre + "BS_VouchTypeC  c on m.id = c.BS_VouchTypeC_id where cCode = '" + SqlValue(ctypecode) + "' order by ilength  ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var xml = await SerializeDataTableXml(dtable, "vouchertype_" + ctypecode);
-                await _cache.SetAsync("vouchertype_" + ctypecode, xml, t);
+                var json = await SerializeDataTableJson(dtable, "vouchertype_" + ctypecode);
+                await _cache.SetAsync("vouchertype_" + ctypecode, json, t);
                 return dtable;
             }
             else
@@ -1058,7 +1058,7 @@ namespace Focus.DataService
         }
         /// <summary>
         /// Stored for five minutes, unlike the one-minute lifetime used elsewhere. The table is
-        /// passed straight to the cache helper rather than through SerializeDataTableXml, so an
+        /// passed straight to the cache helper rather than through SerializeDataTableJson, so an
         /// empty table gets no "_col" entry.
         /// </summary>
         public async Task SetJobCache(string usercode,DataTable dt)
