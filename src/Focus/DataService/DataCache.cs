@@ -486,7 +486,7 @@ namespace Focus.DataService
             }
             else
             {
-                return (DataTable)tmp;
+                return tmp;
             }
         }
         public async Task RefreshVoucherItems(string requestid)
