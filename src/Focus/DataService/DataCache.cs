@@ -445,8 +445,8 @@ namespace Focus.DataService
             {
                 cmd.CommandText = " select t.*,'' as script from " + cmd.TablePre + "BS_VoucherItems t  with(nolock) where cVoucherNo = '" + SqlValue(requestid) + "' and isnull(bhead,1) = 1 order by cTabText,bbotome,irow,icol ";
                 var dtable = (await cmd.ReturnDataSetAsync()).Tables[0];
-                var dset2 = await GetVoucherlabel(cmd, requestid);
-                foreach (DataRow dr in dset2.Rows)
+                var labels = await GetVoucherlabel(cmd, requestid);
+                foreach (DataRow dr in labels.Rows)
                 {
                     // Copies label fields onto a row shaped like BS_VoucherItems; the query must
                     // return every column named here, or the indexer throws.
