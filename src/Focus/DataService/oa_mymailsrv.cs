@@ -31,8 +31,8 @@ namespace Focus.DataService
 
         public async Task<List<oa_mymail>> GetMySendMail(string opercode)
         {
-            List<oa_mymail> contacts = await cmd.QueryAsync<oa_mymail>("copercode=@oper and bsent='1' and isnull(bdel,'0')='0' ", new { oper = opercode }, null, false, "ddate desc");
-            return contacts;
+            List<oa_mymail> mails = await cmd.QueryAsync<oa_mymail>("copercode=@oper and bsent='1' and isnull(bdel,'0')='0' ", new { oper = opercode }, null, false, "ddate desc");
+            return mails;
         }
         public async Task<OperationMsg> DeleteMySendMail(string keys)
         {
@@ -60,16 +60,16 @@ namespace Focus.DataService
         }
         public async Task<List<oa_mymail>> GetMyDraftMail(string opercode)
         {
-            List<oa_mymail> contacts = await cmd.QueryAsync<oa_mymail>("copercode=@oper and bsent='0' and bdel='0'", new { oper = opercode }, null, false, "ddate desc");
-            return contacts;
+            List<oa_mymail> mails = await cmd.QueryAsync<oa_mymail>("copercode=@oper and bsent='0' and bdel='0'", new { oper = opercode }, null, false, "ddate desc");
+            return mails;
         }
         /// <summary>
         /// 获取已删除邮件信息
         /// </summary>
         public async Task<List<oa_myrecmail>> GetMyDelMail(string opercode)
         {
-            List<oa_myrecmail> contacts = await cmd.QueryAsync<oa_myrecmail>("copercode=@oper and bdel='1'", new { oper = opercode }, null, false, "ddate desc");
-            return contacts;
+            List<oa_myrecmail> mails = await cmd.QueryAsync<oa_myrecmail>("copercode=@oper and bdel='1'", new { oper = opercode }, null, false, "ddate desc");
+            return mails;
         }
         
         public async Task<List<oa_myrecmail>> GetMyRecMail(string opercode)
