@@ -15,14 +15,14 @@ namespace Focus.DataService
             {
                 data.id = Guid.NewGuid().ToString();
             }
-            var arr = await cmd.QueryFirstAsync<oa_mailtemplate>("copercode=@key", new { key =data.copercode });
-            if (arr == null)
+            var existing = await cmd.QueryFirstAsync<oa_mailtemplate>("copercode=@key", new { key =data.copercode });
+            if (existing == null)
             {
                 await cmd.InsertAsync<oa_mailtemplate>(data);
             }
             else
             {
-                data.id = arr.id;
+                data.id = existing.id;
                 await cmd.UpdateAsync<oa_mailtemplate>(data);
             }
             msg.bsuc = true;
