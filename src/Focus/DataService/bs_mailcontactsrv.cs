@@ -27,9 +27,9 @@ namespace Focus.DataService
             {
                 contact.id = Guid.NewGuid().ToString();
             }
-            var list = await cmd.QueryFirstAsync<oa_mailcontact>("id=@key", new { key = contact.id });
+            var existing = await cmd.QueryFirstAsync<oa_mailcontact>("id=@key", new { key = contact.id });
             int irows = 0;
-            if (list == null)
+            if (existing == null)
             {
                 irows = await cmd.InsertAsync(contact);
             }
