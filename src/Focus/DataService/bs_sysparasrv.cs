@@ -20,7 +20,7 @@ namespace Focus.DataService
             var tmp = cache.Get<bs_syspara>("focus_syspara");
             if (tmp == null)
             {
-                var data = await SetParaDataAsync();
+                var data = await LoadParaDataAsync();
                 // The async path keeps settings for ten minutes; the synchronous property below
                 // keeps them for two.
                 cache.Set("focus_syspara", data, new TimeSpan(0, 10, 0));
@@ -44,7 +44,7 @@ namespace Focus.DataService
                 if (tmp == null)
                 {
                     // Both loaders trim a trailing slash from chosturl.
-                    var data = SetParaData();
+                    var data = LoadParaData();
                     cache.Set("focus_syspara", data, new TimeSpan(0, 2, 0));
                 }
                 return cache.Get<bs_syspara>("focus_syspara");
@@ -61,7 +61,7 @@ namespace Focus.DataService
             return Task.CompletedTask;
         }
 
-        private static bs_syspara SetParaData()
+        private static bs_syspara LoadParaData()
         {
             // Each load opens its own command and closes it in finally, even on failure.
             FocusDBCommand cmd = new FocusDBCommand();
@@ -87,7 +87,7 @@ namespace Focus.DataService
             return null;
 
         }
-        private static async Task<bs_syspara> SetParaDataAsync()
+        private static async Task<bs_syspara> LoadParaDataAsync()
         {
                 var cmd = new FocusDBCommand();
             try
