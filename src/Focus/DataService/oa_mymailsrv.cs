@@ -144,8 +144,8 @@ namespace Focus.DataService
         public async Task<object> GetMailByKey1(string key, string basepath)
         {
             oa_myrecmail ret = await cmd.QueryFirstAsync<oa_myrecmail>("id=@key", new { key = key });
-            var arr1=await cmd.QueryAsync<bs_vouchfiles>("cvoucherid=@key", new { key =key});
-            if (arr1.Count == 0)
+            var vouchfiles=await cmd.QueryAsync<bs_vouchfiles>("cvoucherid=@key", new { key =key});
+            if (vouchfiles.Count == 0)
             {
                 var arr = await cmd.QueryAsync<oa_mailfiles>("cmailid=@key", new { key = key });
                 foreach (var item in arr)
