@@ -287,26 +287,26 @@ namespace Focus.DataService
                 {
                     //从原附件把附件复制一份
                     var arr = await cmd.QueryAsync<bs_vouchfiles>("cvoucherid=@keyid", new { keyid = mail.id });
-                    List<string> arr1 = new List<string>();
+                    List<string> filenames = new List<string>();
                     foreach(var item in arr)
                     {
-                        arr1.Add(item.cfilename);//文件名所有文件list
+                        filenames.Add(item.cfilename);//文件名所有文件list
                         item.cvoucherid = strguid;
                         item.id = Guid.NewGuid().ToString();
                         await cmd.InsertAsync<bs_vouchfiles>(item);
                     }
-                    mail.attachment = string.Join(",",arr1.ToArray());
+                    mail.attachment = string.Join(",",filenames.ToArray());
                 }
                 if(!string.IsNullOrEmpty(mail.attachment))
                 { 
                     string[] arr = mail.attachment.Split(',');
-                    List<string> arr1 = new List<string>();
+                    List<string> filenames = new List<string>();
                     foreach (var item in arr)
                     {
                         if(item.Trim()!="")
                         {
                             FileInfo f = new FileInfo(item);
-                            arr1.Add(f.Name);
+                            filenames.Add(f.Name);
                         }
                     }
                 }
