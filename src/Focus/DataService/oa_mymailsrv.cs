@@ -31,8 +31,8 @@ namespace Focus.DataService
 
         public async Task<List<oa_mymail>> GetMySendMail(string opercode)
         {
-            List<oa_mymail> contacts = await cmd.QueryAsync<oa_mymail>("copercode=@oper and bsent='1' and isnull(bdel,'0')='0' ", new { oper = opercode }, null, false, "ddate desc");
-            return contacts;
+            List<oa_mymail> mails = await cmd.QueryAsync<oa_mymail>("copercode=@oper and bsent='1' and isnull(bdel,'0')='0' ", new { oper = opercode }, null, false, "ddate desc");
+            return mails;
         }
         public async Task<OperationMsg> DeleteMySendMail(string keys)
         {
@@ -60,16 +60,16 @@ namespace Focus.DataService
         }
         public async Task<List<oa_mymail>> GetMyDraftMail(string opercode)
         {
-            List<oa_mymail> contacts = await cmd.QueryAsync<oa_mymail>("copercode=@oper and bsent='0' and bdel='0'", new { oper = opercode }, null, false, "ddate desc");
-            return contacts;
+            List<oa_mymail> mails = await cmd.QueryAsync<oa_mymail>("copercode=@oper and bsent='0' and bdel='0'", new { oper = opercode }, null, false, "ddate desc");
+            return mails;
         }
         /// <summary>
         /// 获取已删除邮件信息
         /// </summary>
         public async Task<List<oa_myrecmail>> GetMyDelMail(string opercode)
         {
-            List<oa_myrecmail> contacts = await cmd.QueryAsync<oa_myrecmail>("copercode=@oper and bdel='1'", new { oper = opercode }, null, false, "ddate desc");
-            return contacts;
+            List<oa_myrecmail> mails = await cmd.QueryAsync<oa_myrecmail>("copercode=@oper and bdel='1'", new { oper = opercode }, null, false, "ddate desc");
+            return mails;
         }
         
         public async Task<List<oa_myrecmail>> GetMyRecMail(string opercode)
@@ -144,8 +144,8 @@ namespace Focus.DataService
         public async Task<object> GetMailByKey1(string key, string basepath)
         {
             oa_myrecmail ret = await cmd.QueryFirstAsync<oa_myrecmail>("id=@key", new { key = key });
-            var arr1=await cmd.QueryAsync<bs_vouchfiles>("cvoucherid=@key", new { key =key});
-            if (arr1.Count == 0)
+            var vouchfiles=await cmd.QueryAsync<bs_vouchfiles>("cvoucherid=@key", new { key =key});
+            if (vouchfiles.Count == 0)
             {
                 var arr = await cmd.QueryAsync<oa_mailfiles>("cmailid=@key", new { key = key });
                 foreach (var item in arr)
@@ -287,26 +287,26 @@ namespace Focus.DataService
                 {
                     //从原附件把附件复制一份
                     var arr = await cmd.QueryAsync<bs_vouchfiles>("cvoucherid=@keyid", new { keyid = mail.id });
-                    List<string> arr1 = new List<string>();
+                    List<string> filenames = new List<string>();
                     foreach(var item in arr)
                     {
-                        arr1.Add(item.cfilename);//文件名所有文件list
+                        filenames.Add(item.cfilename);//文件名所有文件list
                         item.cvoucherid = strguid;
                         item.id = Guid.NewGuid().ToString();
                         await cmd.InsertAsync<bs_vouchfiles>(item);
                     }
-                    mail.attachment = string.Join(",",arr1.ToArray());
+                    mail.attachment = string.Join(",",filenames.ToArray());
                 }
                 if(!string.IsNullOrEmpty(mail.attachment))
                 { 
                     string[] arr = mail.attachment.Split(',');
-                    List<string> arr1 = new List<string>();
+                    List<string> filenames = new List<string>();
                     foreach (var item in arr)
                     {
                         if(item.Trim()!="")
                         {
                             FileInfo f = new FileInfo(item);
-                            arr1.Add(f.Name);
+                            filenames.Add(f.Name);
                         }
                     }
                 }
