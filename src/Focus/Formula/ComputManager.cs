@@ -112,24 +112,24 @@ namespace Focus.Formula
                             var dbs = new DbSetting();
                             dbs.ConnectionString = dt.Rows[0]["cconnstr"].ToString();
                             dbs.DbModel = Focus.Options.DbType.Oracle;
-                            var ojop = Microsoft.Extensions.Options.Options.Create(dbs);
-                            _cmd = new FocusDBCommand(ojop);
+                            var option = Microsoft.Extensions.Options.Options.Create(dbs);
+                            _cmd = new FocusDBCommand(option);
                         }
                         else if (dt.Rows[0]["cdbtype"].ToString() == "mysql")
                         {
                             var dbs = new DbSetting();
                             dbs.ConnectionString = dt.Rows[0]["cconnstr"].ToString();
                             dbs.DbModel = Focus.Options.DbType.MySql;
-                            var ojop = Microsoft.Extensions.Options.Options.Create(dbs);
-                            _cmd = new FocusDBCommand(ojop);
+                            var option = Microsoft.Extensions.Options.Options.Create(dbs);
+                            _cmd = new FocusDBCommand(option);
                         }
                         else
                         {
                             var dbs = new DbSetting();
                             dbs.ConnectionString = dt.Rows[0]["cconnstr"].ToString();
                             dbs.DbModel = Focus.Options.DbType.SqlServer;
-                            var ojop = Microsoft.Extensions.Options.Options.Create(dbs);
-                            _cmd = new FocusDBCommand(ojop);
+                            var option = Microsoft.Extensions.Options.Options.Create(dbs);
+                            _cmd = new FocusDBCommand(option);
                         }
                     }
                 }
