@@ -262,8 +262,7 @@ namespace Focus.Formula
                         arrTask[k] = task;
                     }
                     //等待全部任务执行完成后
-                    Task[] tasks = arrTask;
-                    Task.WaitAll(tasks);
+                    Task.WaitAll(arrTask);
                     Log("模型[" + code + "]计算完成");
                     var f1 = arrTask.ToList().Find(a => !a.Result.bsuc);
                     if (f1 != null)
@@ -413,8 +412,7 @@ namespace Focus.Formula
             string strfunction = "function toObject(str){return JSON.parse(str)}\r\n";
             strfunction += "function doCompute(){\r\n" + sb.ToString() + "\r\nvar params=" + strpara + "; \r\n" + script + "\r\n}";
             Log("公式内容：" + strfunction);
-            var strscript = strfunction;
-            engine.Execute(strscript);
+            engine.Execute(strfunction);
             dynamic res = engine.Script.doCompute();
             if (res.GetType().Name == "String")
             {
@@ -450,11 +448,10 @@ namespace Focus.Formula
             string strjson = JsonConvert.SerializeObject(item, convert);
             string strjsondata = JsonConvert.SerializeObject(rowdata, convert);
             var strfunction = "function doCompute(){\r\nvar item=" + strjson + ";\r\nvar rowdata=" + strjsondata + ";\r\nvar params=" + parajson + "; \r\n" + script + "\r\n}";
-            var strscript = strfunction;
             dynamic res;
             lock (engine)
             {
-                engine.Execute(strscript);
+                engine.Execute(strfunction);
                 res = engine.Script.doCompute();
             }
             return res.ToString();
