@@ -264,10 +264,10 @@ namespace Focus.Formula
                     //等待全部任务执行完成后
                     Task.WaitAll(arrTask);
                     Log("模型[" + code + "]计算完成");
-                    var f1 = arrTask.ToList().Find(a => !a.Result.bsuc);
-                    if (f1 != null)
+                    var failed = arrTask.ToList().Find(a => !a.Result.bsuc);
+                    if (failed != null)
                     {
-                        throw new Exception(f1.Result.msg);
+                        throw new Exception(failed.Result.msg);
                     }
                     if (!IsTest)
                     {
