@@ -103,7 +103,7 @@ namespace Focus.Formula
                 else
                 {
                     //连接指定数据库
-                    cmd.CommandText = this.cmd.CommandText = "select * from bs_connection where cdscode='" + defm.cconncode.Replace("'", "''") + "'";
+                    cmd.CommandText = "select * from bs_connection where cdscode='" + defm.cconncode.Replace("'", "''") + "'";
                     var dt = cmd.ReturnDataSet().Tables[0];
                     if (dt.Rows.Count > 0)
                     {
