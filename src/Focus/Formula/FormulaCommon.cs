@@ -128,7 +128,7 @@ namespace Focus.Formula
                 OperationMsg msg;
                 if (obj_formula == null)
                 {
-                    fx_formuladefm fm_formula = (fx_formuladefm)(cmd.QueryFirst<fx_formuladefm>("cfxcode=@code", new { code = code }, null));
+                    fx_formuladefm fm_formula = cmd.QueryFirst<fx_formuladefm>("cfxcode=@code", new { code = code }, null);
                     List<fx_formuladefc> subformula = fm_formula == null
                         ? new List<fx_formuladefc>()
                         : cmd.Query<fx_formuladefc>("fx_formuladefc_id=@key", new { key = fm_formula.id }, cmd.Transaction);
