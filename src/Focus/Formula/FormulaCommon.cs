@@ -168,13 +168,11 @@ namespace Focus.Formula
         {
             string formulacode = args[0];
             fx_formuladefm fm_formula = null;
-            object obj_formula = GetFormulaInfo(Command, formulacode, true);
-            fm_formula = (fx_formuladefm)obj_formula;
+            fm_formula = (fx_formuladefm)GetFormulaInfo(Command, formulacode, true);
             if (fm_formula != null)
             {
                 List<fx_formuladefc> subformula = null;
-                object obj_sub = GetFormulaInfo(Command, formulacode, false);
-                subformula = (List<fx_formuladefc>)obj_sub;
+                subformula = (List<fx_formuladefc>)GetFormulaInfo(Command, formulacode, false);
                 if (subformula.Count > (args.Length - 1))
                 {
                     throw new Exception("函数" + formulacode + "参数个数不正确");
