@@ -32,8 +32,7 @@ namespace Focus.Logger
             // concurrently on first use.
             lock (_obj)
             {
-                var log = LogManager.GetLogger(repository.Name, typeof(T));
-                return log;
+                return LogManager.GetLogger(repository.Name, typeof(T));
             }
         }
 
@@ -58,8 +57,7 @@ namespace Focus.Logger
         {
             lock (_obj)
             {
-                var log = LogManager.GetLogger(sqlrepository.Name, typeof(T));
-                return log;
+                return LogManager.GetLogger(sqlrepository.Name, typeof(T));
             }
         }
 
@@ -82,8 +80,7 @@ namespace Focus.Logger
         {
             lock (_obj)
             {
-                var log = LogManager.GetLogger(flowrepository.Name, typeof(T));
-                return log;
+                return LogManager.GetLogger(flowrepository.Name, typeof(T));
             }
         }
 
