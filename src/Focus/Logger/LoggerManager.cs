@@ -8,7 +8,7 @@ namespace Focus.Logger
    public class LoggerManager
     {
         static ILoggerRepository _repository = null;
-        static object _obj = new object();
+        static object _lock = new object();
 
         public static ILoggerRepository repository
         {
@@ -30,7 +30,7 @@ namespace Focus.Logger
         {
             // The lock keeps callers of this method from creating the general repository
             // concurrently on first use.
-            lock (_obj)
+            lock (_lock)
             {
                 return LogManager.GetLogger(repository.Name, typeof(T));
             }
@@ -55,7 +55,7 @@ namespace Focus.Logger
         }
         public static ILog GetSqlLogger<T>()
         {
-            lock (_obj)
+            lock (_lock)
             {
                 return LogManager.GetLogger(sqlrepository.Name, typeof(T));
             }
@@ -78,7 +78,7 @@ namespace Focus.Logger
 
         public static ILog GetFlowLogger<T>()
         {
-            lock (_obj)
+            lock (_lock)
             {
                 return LogManager.GetLogger(flowrepository.Name, typeof(T));
             }
