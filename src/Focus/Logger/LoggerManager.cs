@@ -8,7 +8,7 @@ namespace Focus.Logger
    public class LoggerManager
     {
         static ILoggerRepository _repository = null;
-        static object _obj = new object();
+        static object _lock = new object();
 
         public static ILoggerRepository repository
         {
@@ -30,10 +30,9 @@ namespace Focus.Logger
         {
             // The lock keeps callers of this method from creating the general repository
             // concurrently on first use.
-            lock (_obj)
+            lock (_lock)
             {
-                var log = LogManager.GetLogger(repository.Name, typeof(T));
-                return log;
+                return LogManager.GetLogger(repository.Name, typeof(T));
             }
         }
 
@@ -56,10 +55,9 @@ namespace Focus.Logger
         }
         public static ILog GetSqlLogger<T>()
         {
-            lock (_obj)
+            lock (_lock)
             {
-                var log = LogManager.GetLogger(sqlrepository.Name, typeof(T));
-                return log;
+                return LogManager.GetLogger(sqlrepository.Name, typeof(T));
             }
         }
 
@@ -80,10 +78,9 @@ namespace Focus.Logger
 
         public static ILog GetFlowLogger<T>()
         {
-            lock (_obj)
+            lock (_lock)
             {
-                var log = LogManager.GetLogger(flowrepository.Name, typeof(T));
-                return log;
+                return LogManager.GetLogger(flowrepository.Name, typeof(T));
             }
         }
 
