@@ -190,8 +190,6 @@ namespace Focus.Plugins
                     if (isTest) {  cm.IsDebug = true; }
                     cm.Log("计算执行后脚本");
                     await TestLog($"计算执行后脚本:{plugin.cafterscript}");
-                    Dictionary <string,object> para=new Dictionary<string,object>();
-                    para.Add("retData", ret);
                     // The script sees the current result as retData. It must return JSON shaped
                     // like OperationMsg, which replaces bsuc and msg. The result and retkey are
                     // replaced only when the script's result is not null. If the JSON can't be
@@ -497,7 +495,6 @@ namespace Focus.Plugins
             await TestLog("初始化K3接口");
             client.InitClient(plugin.ck3_acctid, plugin.ck3_appid, plugin.ck3_appsec, plugin.ck3_username, 2052, null, plugin.ck3_serverurl);
             await TestLog("K3接口初始化完成");
-            var formid = plugin.ck3formid;
             K3Result k3result = null;
             string resultJson = "";
 
@@ -683,9 +680,7 @@ namespace Focus.Plugins
                 throw new Exception("web服务地址不合法");
             }
 
-            string wpath = plugin.cwsurl.ToLower();
-
-            string swebsurl = wpath;
+            string swebsurl = plugin.cwsurl.ToLower();
 
             await TestLog($"调用web服务，地址:{swebsurl},方法名称:{plugin.cwsmethod},参数：{JsonConvert.SerializeObject(paralist)}");
 
