@@ -201,15 +201,15 @@ namespace Focus.Plugins
                     await TestLog($"执行后脚本完毕，返回值:{retresult}");
                     try
                     {
-                        OperationMsg ret1 = JsonConvert.DeserializeObject<OperationMsg>(retresult);
-                        if (ret1 != null)
+                        OperationMsg scriptret = JsonConvert.DeserializeObject<OperationMsg>(retresult);
+                        if (scriptret != null)
                         {
-                            ret.bsuc = ret1.bsuc;
-                            ret.msg = ret1.msg;
-                            if (ret1.result != null)
+                            ret.bsuc = scriptret.bsuc;
+                            ret.msg = scriptret.msg;
+                            if (scriptret.result != null)
                             {
-                                strretkey = ret1.result.ToString();
-                                ret.result = ret1.result;
+                                strretkey = scriptret.result.ToString();
+                                ret.result = scriptret.result;
                             }
                         }
                     }
@@ -321,14 +321,14 @@ namespace Focus.Plugins
                     }
                     // Only the first row of the first table is inspected. Having no rows, or no
                     // bignore column, means the plugin continues.
-                    var ret = (await cmd.ReturnDataSetAsync()).Tables[0];
+                    var table = (await cmd.ReturnDataSetAsync()).Tables[0];
                     cmd.CommandType = CommandType.Text;
                     cmd.ClearPrameter();
-                    if (ret.Rows.Count > 0)
+                    if (table.Rows.Count > 0)
                     {
-                        if (ret.Columns.Contains("bignore"))
+                        if (table.Columns.Contains("bignore"))
                         {
-                            if (ret.Rows[0]["bignore"].ToString()== "1")
+                            if (table.Rows[0]["bignore"].ToString()== "1")
                             {
                                 return true;
                             }
@@ -441,15 +441,15 @@ namespace Focus.Plugins
             {
                 if (a.IsMain)
                 {
-                    Dictionary<string, object> nm = new Dictionary<string, object>();
+                    Dictionary<string, object> firstrow = new Dictionary<string, object>();
                     if (a.Data.Rows.Count > 0)
                     {
                         for (int i = 0; i < a.Data.Columns.Count; i++)
                         {
-                            nm.Add(a.Data.Columns[i].ColumnName, a.Data.Rows[0][i]);
+                            firstrow.Add(a.Data.Columns[i].ColumnName, a.Data.Rows[0][i]);
                         }
                     }
-                    arrdata.Add(new FormulaData { VariableName = a.TableName, Data = nm });
+                    arrdata.Add(new FormulaData { VariableName = a.TableName, Data = firstrow });
                 }
                 else
                 {
