@@ -47,7 +47,7 @@ namespace Focus.Plugins
             bs_voucherplugin item = await _cmd.QueryFirstAsync<bs_voucherplugin>("cvoucherno=@vo and ctype=@actype", new { vo = info.Voucherno, actype = actiontype });
             if (item != null)
             {
-                Manager invokherClass = new Manager(_cmd,_userInfo);
+                Manager manager = new Manager(_cmd,_userInfo);
                 List<bs_voucherpluginc> plugins = await _cmd.QueryAsync<bs_voucherpluginc>("bs_voucherpluginc_id=@keyid",new { keyid=item.id});
                 // Steps run in ascending isortno order; List.Sort is not stable, so steps sharing
                 // an isortno may run in any order.
@@ -153,7 +153,7 @@ namespace Focus.Plugins
                         // Any step whose type is neither "prod" nor "assm" (or that has no plugin
                         // row) goes through Manager by its code, and a failed result stops the
                         // remaining steps by throwing with the step code in the message.
-                        OperationMsg om = await invokherClass.CallPlugin(vp.cplugincode,info.KeyID);
+                        OperationMsg om = await manager.CallPlugin(vp.cplugincode,info.KeyID);
                         if (!om.bsuc)
                         {
                             throw new Exception("[" + vp.cplugincode + "]" + om.msg);
