@@ -131,18 +131,15 @@ namespace Focus.Plugins
                             else if (pinfo.cprodtype == "nodeapprove")
                             {
                                 IVoucherApprovaled1 method = (IVoucherApprovaled1)Activator.CreateInstance(classType);
-                                string keyid = info.KeyID;
                                 method.VoucherApprovaled(_cmd, info.Voucherno, info.KeyID, info.Version, info.SpStatus, info.OperCode, info.SpMemo, info.NodeID);
                             }
                             else if (pinfo.cprodtype == "nodeapprovepass")
                             {
                                 IVoucherApprovalPassed method = (IVoucherApprovalPassed)Activator.CreateInstance(classType);
-                                string keyid = info.KeyID;
                                 method.VoucherApprovalPassed(_cmd, info.Voucherno, info.KeyID, info.Version, info.SpStatus);
                             }else if (pinfo.cprodtype == "beforecommit") {
 
                                 IBeforeVoucherCommit method = (IBeforeVoucherCommit)Activator.CreateInstance(classType);
-                                string keyid = info.KeyID;
                                 method.BeforeVoucherCommit(_cmd, info.Voucherno, info.KeyID, info.Version, info.SpStatus, info.OperCode, info.SpMemo);
                             }
                             Log("插件[" + pinfo.ccode + "]执行完毕");
@@ -233,9 +230,7 @@ namespace Focus.Plugins
                 // A reply that is empty or not well-formed XML throws here, and the catch rethrows
                 // with only the message.
                 xd.LoadXml(ret);
-                string jsonstrin = Newtonsoft.Json.JsonConvert.SerializeXmlNode(xd);
-                
-                return jsonstrin;
+                return Newtonsoft.Json.JsonConvert.SerializeXmlNode(xd);
 
             }
             catch (Exception ex)
