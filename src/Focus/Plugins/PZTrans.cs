@@ -41,7 +41,7 @@ namespace Focus.Plugins
                 cmd.CommandText = " select * from bs_pzinterface2 where bs_pzinterface2_id='" + SqlText(interid) + "' ";
                 DataTable mtbody = cmd.ReturnDataSet().Tables[0];
                 cmd.CommandText = " select * from bs_pzinterface3 where bs_pzinterface3_id='" + SqlText(interid) + "' ";
-                DataTable mtbody2 = cmd.ReturnDataSet().Tables[0];
+                DataTable mtcash = cmd.ReturnDataSet().Tables[0];
                 #endregion
 
                 #region 读取U8模板文件
@@ -75,48 +75,47 @@ namespace Focus.Plugins
                 DataTable headdata = cmd.ReturnDataSet().Tables[0];
                 if (headdata.Rows.Count > 0)
                 {
-                    DataRow rr = headdata.Rows[0];
                     // Walks every column whose name contains "field"; the column value names the
                     // source column in the head query.
                     for (int i = 0; i < mt.Columns.Count; i++)
                     {
-                        string str = mt.Columns[i].ColumnName;
-                        // Columns that contain "field" but are not listed below leave tt null and
-                        // are skipped.
-                        if (str.IndexOf("field") >= 0)
+                        string colname = mt.Columns[i].ColumnName;
+                        // Columns that contain "field" but are not listed below leave headfield null
+                        // and are skipped.
+                        if (colname.IndexOf("field") >= 0)
                         {
-                            System.Xml.XmlNode tt = null;
-                            switch (str)
+                            System.Xml.XmlNode headfield = null;
+                            switch (colname)
                             {
                                 case "cvotypefield":
-                                    tt = head.SelectSingleNode("voucher_type");
+                                    headfield = head.SelectSingleNode("voucher_type");
                                     break;
                                 case "cyearfield":
-                                    tt = head.SelectSingleNode("fiscal_year");
+                                    headfield = head.SelectSingleNode("fiscal_year");
                                     break;
                                 case "cperiodfield":
-                                    tt = head.SelectSingleNode("accounting_period");
+                                    headfield = head.SelectSingleNode("accounting_period");
                                     break;
                                 case "cdatefield":
-                                    tt = head.SelectSingleNode("date");
+                                    headfield = head.SelectSingleNode("date");
                                     break;
                                 case "centerfield":
-                                    tt = head.SelectSingleNode("enter");
+                                    headfield = head.SelectSingleNode("enter");
                                     break;
                             }
-                            if (tt != null)
+                            if (headfield != null)
                             {
-                                if (str == "cdatefield")
+                                if (colname == "cdatefield")
                                 {
                                     // The date is written zero-padded as year-month-day, e.g.
                                     // 2024-3-7 becomes "2024-03-07", without a time part.
-                                    DateTime ff = Convert.ToDateTime(headdata.Rows[0][mt.Rows[0][str].ToString()]);
-                                    string yy = ff.Year.ToString() + "-" + (ff.Month.ToString().Length == 1 ? "0" + ff.Month.ToString() : ff.Month.ToString()) + "-" + (ff.Day.ToString().Length == 1 ? "0" + ff.Day.ToString() : ff.Day.ToString());
-                                    tt.InnerText = yy;
+                                    DateTime date = Convert.ToDateTime(headdata.Rows[0][mt.Rows[0][colname].ToString()]);
+                                    string datetext = date.Year.ToString() + "-" + (date.Month.ToString().Length == 1 ? "0" + date.Month.ToString() : date.Month.ToString()) + "-" + (date.Day.ToString().Length == 1 ? "0" + date.Day.ToString() : date.Day.ToString());
+                                    headfield.InnerText = datetext;
                                 }
                                 else
                                 {
-                                    tt.InnerText = headdata.Rows[0][mt.Rows[0][str].ToString()].ToString();
+                                    headfield.InnerText = headdata.Rows[0][mt.Rows[0][colname].ToString()].ToString();
                                 }
                             }
                         }
@@ -134,25 +133,25 @@ namespace Focus.Plugins
                     System.Xml.XmlNode body = head.ChildNodes[0].Clone();
                     // Each row of the head query becomes one voucher entry, so multi-row queries
                     // produce multi-line vouchers.
-                    foreach (DataRow rrr in headdata.Rows)
+                    foreach (DataRow datarow in headdata.Rows)
                     {
                         // A fresh clone per row, so values from one entry never carry over into
                         // the next.
                         System.Xml.XmlNode sourcebody = body.Clone();
-                        foreach (DataRow rr1 in mtbody.Rows)
+                        foreach (DataRow bodymap in mtbody.Rows)
                         {
-                            System.Xml.XmlNode tonode = sourcebody.SelectSingleNode(rr1["ctomx"].ToString());
+                            System.Xml.XmlNode tonode = sourcebody.SelectSingleNode(bodymap["ctomx"].ToString());
                             if (tonode != null)
                             {
                                 // A mapped column missing from the query makes Columns[...] null
                                 // and throws here.
-                                if (headdata.Columns[rr1["cfrommx"].ToString()].DataType.Name.ToLower() == "datetime")
+                                if (headdata.Columns[bodymap["cfrommx"].ToString()].DataType.Name.ToLower() == "datetime")
                                 {
-                                    if (rrr[rr1["cfrommx"].ToString()] != DBNull.Value)
+                                    if (datarow[bodymap["cfrommx"].ToString()] != DBNull.Value)
                                     {
-                                        DateTime ff = Convert.ToDateTime(rrr[rr1["cfrommx"].ToString()]);
-                                        string yy = ff.Year.ToString() + "-" + (ff.Month.ToString().Length == 1 ? "0" + ff.Month.ToString() : ff.Month.ToString()) + "-" + (ff.Day.ToString().Length == 1 ? "0" + ff.Day.ToString() : ff.Day.ToString());
-                                        tonode.InnerText = yy;
+                                        DateTime date = Convert.ToDateTime(datarow[bodymap["cfrommx"].ToString()]);
+                                        string datetext = date.Year.ToString() + "-" + (date.Month.ToString().Length == 1 ? "0" + date.Month.ToString() : date.Month.ToString()) + "-" + (date.Day.ToString().Length == 1 ? "0" + date.Day.ToString() : date.Day.ToString());
+                                        tonode.InnerText = datetext;
                                     }
                                     else
                                     {
@@ -161,24 +160,24 @@ namespace Focus.Plugins
                                 }
                                 else
                                 {
-                                    tonode.InnerText = rrr[rr1["cfrommx"].ToString()].ToString();
+                                    tonode.InnerText = datarow[bodymap["cfrommx"].ToString()].ToString();
                                 }
                             }
                         }
-                        foreach (DataRow rrrr in mtaux.Rows)
+                        foreach (DataRow auxmap in mtaux.Rows)
                         {
                             // The leading "/" makes this path absolute from the document root, not
                             // relative to the cloned entry.
-                            System.Xml.XmlNode tonode = sourcebody.SelectSingleNode("/auxiliary_accounting/item[@name='" + rrrr["ctofz"].ToString() + "']");
+                            System.Xml.XmlNode tonode = sourcebody.SelectSingleNode("/auxiliary_accounting/item[@name='" + auxmap["ctofz"].ToString() + "']");
                             if (tonode != null)
                             {
-                                if (headdata.Columns[rrrr["cfromfz"].ToString()].DataType.Name.ToLower() == "datetime")
+                                if (headdata.Columns[auxmap["cfromfz"].ToString()].DataType.Name.ToLower() == "datetime")
                                 {
-                                    if (rrr[rrrr["cfromfz"].ToString()] != DBNull.Value)
+                                    if (datarow[auxmap["cfromfz"].ToString()] != DBNull.Value)
                                     {
-                                        DateTime ff = Convert.ToDateTime(rrr[rrrr["cfromfz"].ToString()]);
-                                        string yy = ff.Year.ToString() + "-" + (ff.Month.ToString().Length == 1 ? "0" + ff.Month.ToString() : ff.Month.ToString()) + "-" + (ff.Day.ToString().Length == 1 ? "0" + ff.Day.ToString() : ff.Day.ToString());
-                                        tonode.InnerText = yy;
+                                        DateTime date = Convert.ToDateTime(datarow[auxmap["cfromfz"].ToString()]);
+                                        string datetext = date.Year.ToString() + "-" + (date.Month.ToString().Length == 1 ? "0" + date.Month.ToString() : date.Month.ToString()) + "-" + (date.Day.ToString().Length == 1 ? "0" + date.Day.ToString() : date.Day.ToString());
+                                        tonode.InnerText = datetext;
                                     }
                                     else
                                     {
@@ -187,33 +186,33 @@ namespace Focus.Plugins
                                 }
                                 else
                                 {
-                                    tonode.InnerText = rrr[rrrr["cfromfz"].ToString()].ToString();
+                                    tonode.InnerText = datarow[auxmap["cfromfz"].ToString()].ToString();
                                 }
                             }
                         }
-                        foreach (DataRow rrrr in mtbody2.Rows)
+                        foreach (DataRow cashmap in mtcash.Rows)
                         {
                             // Every cash-flow mapping writes an attribute of the same single node;
                             // a missing attribute throws.
                             System.Xml.XmlNode tonode = sourcebody.SelectSingleNode("/cash_flow_statement/cash_flow");
                             if (tonode != null)
                             {
-                                if (headdata.Columns[rrrr["cfromxj"].ToString()].DataType.Name.ToLower() == "datetime")
+                                if (headdata.Columns[cashmap["cfromxj"].ToString()].DataType.Name.ToLower() == "datetime")
                                 {
-                                    if (rrr[rrrr["cfromxj"].ToString()] != DBNull.Value)
+                                    if (datarow[cashmap["cfromxj"].ToString()] != DBNull.Value)
                                     {
-                                        DateTime ff = Convert.ToDateTime(rrr[rrrr["cfromxj"].ToString()]);
-                                        string yy = ff.Year.ToString() + "-" + (ff.Month.ToString().Length == 1 ? "0" + ff.Month.ToString() : ff.Month.ToString()) + "-" + (ff.Day.ToString().Length == 1 ? "0" + ff.Day.ToString() : ff.Day.ToString());
-                                        tonode.Attributes[rrrr["ctoxj"].ToString()].Value = yy;
+                                        DateTime date = Convert.ToDateTime(datarow[cashmap["cfromxj"].ToString()]);
+                                        string datetext = date.Year.ToString() + "-" + (date.Month.ToString().Length == 1 ? "0" + date.Month.ToString() : date.Month.ToString()) + "-" + (date.Day.ToString().Length == 1 ? "0" + date.Day.ToString() : date.Day.ToString());
+                                        tonode.Attributes[cashmap["ctoxj"].ToString()].Value = datetext;
                                     }
                                     else
                                     {
-                                        tonode.Attributes[rrrr["ctoxj"].ToString()].Value = "";
+                                        tonode.Attributes[cashmap["ctoxj"].ToString()].Value = "";
                                     }
                                 }
                                 else
                                 {
-                                    tonode.Attributes[rrrr["ctoxj"].ToString()].Value = rrr[rrrr["cfromxj"].ToString()].ToString();
+                                    tonode.Attributes[cashmap["ctoxj"].ToString()].Value = datarow[cashmap["cfromxj"].ToString()].ToString();
                                 }
                             }
                         }
@@ -237,31 +236,31 @@ namespace Focus.Plugins
                     // returns.
                     http.open("POST", "http://" + mt.Rows[0]["cu8ip"].ToString() + "/u8eai/import.asp", false, null, null);
                     http.send(xml);
-                    string str1 = http.responseText;
+                    string response = http.responseText;
                     // The raw reply is logged before parsing, so it is kept even if it is not
                     // valid XML.
-                    cmd.CommandText = " Insert Into pb_log (copercode,cmessage,ddate) values ('凭证接口','接口编号" + SqlText(taskcode) + ";主键 " + SqlText(keyid) + ";返回值 " + str1.Replace("'", "''") + "',getdate()) ";
+                    cmd.CommandText = " Insert Into pb_log (copercode,cmessage,ddate) values ('凭证接口','接口编号" + SqlText(taskcode) + ";主键 " + SqlText(keyid) + ";返回值 " + response.Replace("'", "''") + "',getdate()) ";
                     cmd.ExeNonQuery();
                     // 解析XML
-                    System.Xml.XmlDocument doc1 = new System.Xml.XmlDocument();
-                    doc1.LoadXml(str1);
+                    System.Xml.XmlDocument responsedoc = new System.Xml.XmlDocument();
+                    responsedoc.LoadXml(response);
                     // The XPath keeps its trailing space as written.
-                    System.Xml.XmlNode eessagenode = doc1.SelectSingleNode("ufinterface/item ");
-                    if (eessagenode != null)
+                    System.Xml.XmlNode messagenode = responsedoc.SelectSingleNode("ufinterface/item ");
+                    if (messagenode != null)
                     {
                         // succeed equal to "0" means success; any other value returns the dsc text
                         // as the error.
-                        if (eessagenode.Attributes["succeed"].Value.ToString() != "0")
+                        if (messagenode.Attributes["succeed"].Value.ToString() != "0")
                         {
-                            return new string[] { "0", eessagenode.Attributes["dsc"].Value.ToString() };
+                            return new string[] { "0", messagenode.Attributes["dsc"].Value.ToString() };
                         }
                         else
                         {
                             // iyear is the voucher's fiscal year as sent in voucher_head, the year of
                             // the period U8 answers.
-                            cmd.CommandText = " Insert Into bs_pztranslog (id,ctaskcode,ckey,cpzno,csign,iyear,iperiod) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(eessagenode.Attributes["u8voucher_id"].Value.ToString()) + "','" + SqlText(eessagenode.Attributes["voucher_type"].Value.ToString()) + "','" + SqlText(doc.SelectSingleNode("ufinterface/voucher/voucher_head/fiscal_year")?.InnerText ?? DateTime.Now.Year.ToString()) + "','" + SqlText(eessagenode.Attributes["u8accounting_period"].Value.ToString()) + "') ";
+                            cmd.CommandText = " Insert Into bs_pztranslog (id,ctaskcode,ckey,cpzno,csign,iyear,iperiod) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(messagenode.Attributes["u8voucher_id"].Value.ToString()) + "','" + SqlText(messagenode.Attributes["voucher_type"].Value.ToString()) + "','" + SqlText(doc.SelectSingleNode("ufinterface/voucher/voucher_head/fiscal_year")?.InnerText ?? DateTime.Now.Year.ToString()) + "','" + SqlText(messagenode.Attributes["u8accounting_period"].Value.ToString()) + "') ";
                             cmd.ExeNonQuery();
-                            return new string[] { "1", eessagenode.Attributes["u8voucher_id"].Value.ToString(), eessagenode.Attributes["u8accounting_period"].Value.ToString(), eessagenode.Attributes["voucher_type"].Value.ToString() };
+                            return new string[] { "1", messagenode.Attributes["u8voucher_id"].Value.ToString(), messagenode.Attributes["u8accounting_period"].Value.ToString(), messagenode.Attributes["voucher_type"].Value.ToString() };
                         }
                     }
                     else
