@@ -67,7 +67,7 @@ namespace Focus.Plugins
                     xmldoc.LoadXml(xml);
                     // 构造表头
                     cmd.CommandText = " select * from bs_interfacec where bs_interfacec_id='" + SqlText(interid) + "' ";
-                    DataTable dtpara1 = cmd.ReturnDataSet().Tables[0];
+                    DataTable dtfieldmap = cmd.ReturnDataSet().Tables[0];
                     System.Xml.XmlNode node = xmldoc.SelectSingleNode("ufinterface");
                     node.Attributes["proc"].Value = "add";
                     node.Attributes["receiver"].Value = "u8";
@@ -76,26 +76,26 @@ namespace Focus.Plugins
                     node = xmldoc.SelectSingleNode(dt.Rows[0]["cheadpath"].ToString());
                     // The bhead flag values '是' and '否' split the mappings into head fields and
                     // body fields.
-                    DataRow[] rows = dtpara1.Select("bhead='是'");
-                    foreach (DataRow rr in rows)
+                    DataRow[] rows = dtfieldmap.Select("bhead='是'");
+                    foreach (DataRow fieldmap in rows)
                     {
-                        if (dtData.Columns.Contains(rr["cdatafield"].ToString()))
+                        if (dtData.Columns.Contains(fieldmap["cdatafield"].ToString()))
                         {
-                            System.Xml.XmlNode node1 = node.SelectSingleNode(rr["ctodatafield"].ToString());
-                            if (node1 != null)
+                            System.Xml.XmlNode fieldnode = node.SelectSingleNode(fieldmap["ctodatafield"].ToString());
+                            if (fieldnode != null)
                             {
-                                if (dtData.Columns[rr["cdatafield"].ToString()].DataType.Name.ToLower() != "datetime")
+                                if (dtData.Columns[fieldmap["cdatafield"].ToString()].DataType.Name.ToLower() != "datetime")
                                 {
-                                    node1.InnerText = dtData.Rows[0][rr["cdatafield"].ToString()].ToString();
+                                    fieldnode.InnerText = dtData.Rows[0][fieldmap["cdatafield"].ToString()].ToString();
                                 }
                                 else
                                 {
                                     // A null date leaves the template's existing text unchanged,
                                     // unlike non-date fields.
-                                    if (dtData.Rows[0][rr["cdatafield"].ToString()] != DBNull.Value)
+                                    if (dtData.Rows[0][fieldmap["cdatafield"].ToString()] != DBNull.Value)
                                     {
                                         // The date is sent with time, e.g. "2024-03-07 14:05:00".
-                                        node1.InnerText = Convert.ToDateTime(dtData.Rows[0][rr["cdatafield"].ToString()].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
+                                        fieldnode.InnerText = Convert.ToDateTime(dtData.Rows[0][fieldmap["cdatafield"].ToString()].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
                                     }
                                 }
 
@@ -108,29 +108,29 @@ namespace Focus.Plugins
                         node = xmldoc.SelectSingleNode(dt.Rows[0]["cbodypath"].ToString());
                         // A wrong cbodypath finds no node and the body is skipped; without body SQL
                         // the template row is removed and the body goes empty.
-                        System.Xml.XmlNode node0 = node?.ChildNodes[0].Clone();
+                        System.Xml.XmlNode rowtemplate = node?.ChildNodes[0].Clone();
                         if (node != null && dtDataSub != null)
                         {
-                            rows = dtpara1.Select("bhead='否'");
-                            foreach (DataRow rr in dtDataSub.Rows)
+                            rows = dtfieldmap.Select("bhead='否'");
+                            foreach (DataRow datarow in dtDataSub.Rows)
                             {
-                                System.Xml.XmlNode nn = node0.Clone();
-                                foreach (DataRow cc in rows)
+                                System.Xml.XmlNode rownode = rowtemplate.Clone();
+                                foreach (DataRow fieldmap in rows)
                                 {
-                                    if (dtDataSub.Columns.Contains(cc["cdatafield"].ToString()))
+                                    if (dtDataSub.Columns.Contains(fieldmap["cdatafield"].ToString()))
                                     {
-                                        System.Xml.XmlNode node1 = nn.SelectSingleNode(cc["ctodatafield"].ToString());
-                                        if (node1 != null)
+                                        System.Xml.XmlNode fieldnode = rownode.SelectSingleNode(fieldmap["ctodatafield"].ToString());
+                                        if (fieldnode != null)
                                         {
-                                            if (dtDataSub.Columns[cc["cdatafield"].ToString()].DataType.Name.ToLower() != "datetime")
+                                            if (dtDataSub.Columns[fieldmap["cdatafield"].ToString()].DataType.Name.ToLower() != "datetime")
                                             {
-                                                node1.InnerText = rr[cc["cdatafield"].ToString()].ToString();
+                                                fieldnode.InnerText = datarow[fieldmap["cdatafield"].ToString()].ToString();
                                             }
                                             else
                                             {
-                                                if (rr[cc["cdatafield"].ToString()] != DBNull.Value)
+                                                if (datarow[fieldmap["cdatafield"].ToString()] != DBNull.Value)
                                                 {
-                                                    node1.InnerText = Convert.ToDateTime(rr[cc["cdatafield"].ToString()].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
+                                                    fieldnode.InnerText = Convert.ToDateTime(datarow[fieldmap["cdatafield"].ToString()].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
                                                 }
                                             }
                                         }
@@ -139,16 +139,16 @@ namespace Focus.Plugins
                                             // Unlike the head, a body mapping to a missing node or
                                             // column aborts the whole transfer before anything is
                                             // sent.
-                                            return new string[] { "0", Newtonsoft.Json.JsonConvert.SerializeObject("XML表体中未发现节点:" + cc["ctodatafield"].ToString()) };
+                                            return new string[] { "0", Newtonsoft.Json.JsonConvert.SerializeObject("XML表体中未发现节点:" + fieldmap["ctodatafield"].ToString()) };
                                         }
                                         
                                     }
                                     else
                                     {
-                                        return new string[] { "0", Newtonsoft.Json.JsonConvert.SerializeObject("表体未找到字段:" + cc["cdatafield"].ToString()) };
+                                        return new string[] { "0", Newtonsoft.Json.JsonConvert.SerializeObject("表体未找到字段:" + fieldmap["cdatafield"].ToString()) };
                                     }
                                 }
-                                node.AppendChild(nn);
+                                node.AppendChild(rownode);
                             }
                         }
                         // Removes the template row, which is still first because all copies were
@@ -161,29 +161,29 @@ namespace Focus.Plugins
                     MSXML2.XMLHTTPClass http = new MSXML2.XMLHTTPClass();
                     http.open("POST", "http://" + dt.Rows[0]["cu8ip"].ToString() + "/u8eai/import.asp", false, null, null);
                     http.send(xml);
-                    string str = http.responseText;
-                    cmdlog.CommandText = " Insert Into pb_log (copercode,cmessage,ddate) values ('U8单据接口','接口编号" + SqlText(taskcode) + ";主键 " + SqlText(keyid) + ";返回值 " + str.Replace("'","''") + "',getdate()) ";
+                    string response = http.responseText;
+                    cmdlog.CommandText = " Insert Into pb_log (copercode,cmessage,ddate) values ('U8单据接口','接口编号" + SqlText(taskcode) + ";主键 " + SqlText(keyid) + ";返回值 " + response.Replace("'","''") + "',getdate()) ";
                     cmdlog.ExeNonQuery();
                     // 解析XML
                     System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
                     // The raw reply is kept for callers before parsing, so it is available even if
                     // LoadXml throws.
-                    ResponseXml = str;
-                    doc.LoadXml(str);
-                    System.Xml.XmlNode eessagenode = doc.SelectSingleNode("ufinterface/item ");
-                    if (eessagenode != null)
+                    ResponseXml = response;
+                    doc.LoadXml(response);
+                    System.Xml.XmlNode messagenode = doc.SelectSingleNode("ufinterface/item ");
+                    if (messagenode != null)
                     {
-                        if (eessagenode.Attributes["succeed"].Value.ToString() != "0")
+                        if (messagenode.Attributes["succeed"].Value.ToString() != "0")
                         {
-                            return new string[] { "0", eessagenode.Attributes["dsc"].Value.ToString() };
+                            return new string[] { "0", messagenode.Attributes["dsc"].Value.ToString() };
                         }
                         else
                         {                               
                             // On success only u8key is stored, linking the task and source key to
                             // the created document.
-                            cmdlog.CommandText = " Insert Into bs_votranslog (id,ctaskcode,ckey,cufcode) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(eessagenode.Attributes["u8key"].Value.ToString()) + "') ";
+                            cmdlog.CommandText = " Insert Into bs_votranslog (id,ctaskcode,ckey,cufcode) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(messagenode.Attributes["u8key"].Value.ToString()) + "') ";
                             cmdlog.ExeNonQuery();
-                            return new string[] { "1", eessagenode.Attributes["u8key"].Value.ToString() };
+                            return new string[] { "1", messagenode.Attributes["u8key"].Value.ToString() };
                         }                        
                     }
                 }
