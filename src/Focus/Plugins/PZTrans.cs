@@ -250,17 +250,17 @@ namespace Focus.Plugins
                     {
                         // succeed equal to "0" means success; any other value returns the dsc text
                         // as the error.
-                        if (messagenode.Attributes["succeed"].Value.ToString() != "0")
+                        if (messagenode.Attributes["succeed"].Value != "0")
                         {
-                            return new string[] { "0", messagenode.Attributes["dsc"].Value.ToString() };
+                            return new string[] { "0", messagenode.Attributes["dsc"].Value };
                         }
                         else
                         {
                             // iyear is the voucher's fiscal year as sent in voucher_head, the year of
                             // the period U8 answers.
-                            cmd.CommandText = " Insert Into bs_pztranslog (id,ctaskcode,ckey,cpzno,csign,iyear,iperiod) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(messagenode.Attributes["u8voucher_id"].Value.ToString()) + "','" + SqlText(messagenode.Attributes["voucher_type"].Value.ToString()) + "','" + SqlText(doc.SelectSingleNode("ufinterface/voucher/voucher_head/fiscal_year")?.InnerText ?? DateTime.Now.Year.ToString()) + "','" + SqlText(messagenode.Attributes["u8accounting_period"].Value.ToString()) + "') ";
+                            cmd.CommandText = " Insert Into bs_pztranslog (id,ctaskcode,ckey,cpzno,csign,iyear,iperiod) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(messagenode.Attributes["u8voucher_id"].Value) + "','" + SqlText(messagenode.Attributes["voucher_type"].Value) + "','" + SqlText(doc.SelectSingleNode("ufinterface/voucher/voucher_head/fiscal_year")?.InnerText ?? DateTime.Now.Year.ToString()) + "','" + SqlText(messagenode.Attributes["u8accounting_period"].Value) + "') ";
                             cmd.ExeNonQuery();
-                            return new string[] { "1", messagenode.Attributes["u8voucher_id"].Value.ToString(), messagenode.Attributes["u8accounting_period"].Value.ToString(), messagenode.Attributes["voucher_type"].Value.ToString() };
+                            return new string[] { "1", messagenode.Attributes["u8voucher_id"].Value, messagenode.Attributes["u8accounting_period"].Value, messagenode.Attributes["voucher_type"].Value };
                         }
                     }
                     else

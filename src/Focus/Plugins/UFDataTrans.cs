@@ -173,17 +173,17 @@ namespace Focus.Plugins
                     System.Xml.XmlNode messagenode = doc.SelectSingleNode("ufinterface/item ");
                     if (messagenode != null)
                     {
-                        if (messagenode.Attributes["succeed"].Value.ToString() != "0")
+                        if (messagenode.Attributes["succeed"].Value != "0")
                         {
-                            return new string[] { "0", messagenode.Attributes["dsc"].Value.ToString() };
+                            return new string[] { "0", messagenode.Attributes["dsc"].Value };
                         }
                         else
                         {                               
                             // On success only u8key is stored, linking the task and source key to
                             // the created document.
-                            cmdlog.CommandText = " Insert Into bs_votranslog (id,ctaskcode,ckey,cufcode) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(messagenode.Attributes["u8key"].Value.ToString()) + "') ";
+                            cmdlog.CommandText = " Insert Into bs_votranslog (id,ctaskcode,ckey,cufcode) values ('" + Guid.NewGuid().ToString() + "','" + SqlText(taskcode) + "','" + SqlText(keyid) + "','" + SqlText(messagenode.Attributes["u8key"].Value) + "') ";
                             cmdlog.ExeNonQuery();
-                            return new string[] { "1", messagenode.Attributes["u8key"].Value.ToString() };
+                            return new string[] { "1", messagenode.Attributes["u8key"].Value };
                         }                        
                     }
                 }
