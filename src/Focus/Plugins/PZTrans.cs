@@ -278,9 +278,6 @@ namespace Focus.Plugins
                 cmd.ExeNonQuery();
                 return new string[] { "0", Newtonsoft.Json.JsonConvert.SerializeObject(err.Message) };
             }
-            finally
-            {
-            }
         }
     }
 }
