@@ -190,8 +190,6 @@ namespace Focus.Plugins
                     if (isTest) {  cm.IsDebug = true; }
                     cm.Log("计算执行后脚本");
                     await TestLog($"计算执行后脚本:{plugin.cafterscript}");
-                    Dictionary <string,object> para=new Dictionary<string,object>();
-                    para.Add("retData", ret);
                     // The script sees the current result as retData. It must return JSON shaped
                     // like OperationMsg, which replaces bsuc and msg. The result and retkey are
                     // replaced only when the script's result is not null. If the JSON can't be
@@ -203,15 +201,15 @@ namespace Focus.Plugins
                     await TestLog($"执行后脚本完毕，返回值:{retresult}");
                     try
                     {
-                        OperationMsg ret1 = JsonConvert.DeserializeObject<OperationMsg>(retresult);
-                        if (ret1 != null)
+                        OperationMsg scriptret = JsonConvert.DeserializeObject<OperationMsg>(retresult);
+                        if (scriptret != null)
                         {
-                            ret.bsuc = ret1.bsuc;
-                            ret.msg = ret1.msg;
-                            if (ret1.result != null)
+                            ret.bsuc = scriptret.bsuc;
+                            ret.msg = scriptret.msg;
+                            if (scriptret.result != null)
                             {
-                                strretkey = ret1.result.ToString();
-                                ret.result = ret1.result;
+                                strretkey = scriptret.result.ToString();
+                                ret.result = scriptret.result;
                             }
                         }
                     }
@@ -323,14 +321,14 @@ namespace Focus.Plugins
                     }
                     // Only the first row of the first table is inspected. Having no rows, or no
                     // bignore column, means the plugin continues.
-                    var ret = (await cmd.ReturnDataSetAsync()).Tables[0];
+                    var table = (await cmd.ReturnDataSetAsync()).Tables[0];
                     cmd.CommandType = CommandType.Text;
                     cmd.ClearPrameter();
-                    if (ret.Rows.Count > 0)
+                    if (table.Rows.Count > 0)
                     {
-                        if (ret.Columns.Contains("bignore"))
+                        if (table.Columns.Contains("bignore"))
                         {
-                            if (ret.Rows[0]["bignore"].ToString()== "1")
+                            if (table.Rows[0]["bignore"].ToString()== "1")
                             {
                                 return true;
                             }
@@ -443,15 +441,15 @@ namespace Focus.Plugins
             {
                 if (a.IsMain)
                 {
-                    Dictionary<string, object> nm = new Dictionary<string, object>();
+                    Dictionary<string, object> firstrow = new Dictionary<string, object>();
                     if (a.Data.Rows.Count > 0)
                     {
                         for (int i = 0; i < a.Data.Columns.Count; i++)
                         {
-                            nm.Add(a.Data.Columns[i].ColumnName, a.Data.Rows[0][i]);
+                            firstrow.Add(a.Data.Columns[i].ColumnName, a.Data.Rows[0][i]);
                         }
                     }
-                    arrdata.Add(new FormulaData { VariableName = a.TableName, Data = nm });
+                    arrdata.Add(new FormulaData { VariableName = a.TableName, Data = firstrow });
                 }
                 else
                 {
@@ -497,7 +495,6 @@ namespace Focus.Plugins
             await TestLog("初始化K3接口");
             client.InitClient(plugin.ck3_acctid, plugin.ck3_appid, plugin.ck3_appsec, plugin.ck3_username, 2052, null, plugin.ck3_serverurl);
             await TestLog("K3接口初始化完成");
-            var formid = plugin.ck3formid;
             K3Result k3result = null;
             string resultJson = "";
 
@@ -683,9 +680,7 @@ namespace Focus.Plugins
                 throw new Exception("web服务地址不合法");
             }
 
-            string wpath = plugin.cwsurl.ToLower();
-
-            string swebsurl = wpath;
+            string swebsurl = plugin.cwsurl.ToLower();
 
             await TestLog($"调用web服务，地址:{swebsurl},方法名称:{plugin.cwsmethod},参数：{JsonConvert.SerializeObject(paralist)}");
 

@@ -47,7 +47,7 @@ namespace Focus.Plugins
             bs_voucherplugin item = await _cmd.QueryFirstAsync<bs_voucherplugin>("cvoucherno=@vo and ctype=@actype", new { vo = info.Voucherno, actype = actiontype });
             if (item != null)
             {
-                Manager invokherClass = new Manager(_cmd,_userInfo);
+                Manager manager = new Manager(_cmd,_userInfo);
                 List<bs_voucherpluginc> plugins = await _cmd.QueryAsync<bs_voucherpluginc>("bs_voucherpluginc_id=@keyid",new { keyid=item.id});
                 // Steps run in ascending isortno order; List.Sort is not stable, so steps sharing
                 // an isortno may run in any order.
@@ -131,18 +131,15 @@ namespace Focus.Plugins
                             else if (pinfo.cprodtype == "nodeapprove")
                             {
                                 IVoucherApprovaled1 method = (IVoucherApprovaled1)Activator.CreateInstance(classType);
-                                string keyid = info.KeyID;
                                 method.VoucherApprovaled(_cmd, info.Voucherno, info.KeyID, info.Version, info.SpStatus, info.OperCode, info.SpMemo, info.NodeID);
                             }
                             else if (pinfo.cprodtype == "nodeapprovepass")
                             {
                                 IVoucherApprovalPassed method = (IVoucherApprovalPassed)Activator.CreateInstance(classType);
-                                string keyid = info.KeyID;
                                 method.VoucherApprovalPassed(_cmd, info.Voucherno, info.KeyID, info.Version, info.SpStatus);
                             }else if (pinfo.cprodtype == "beforecommit") {
 
                                 IBeforeVoucherCommit method = (IBeforeVoucherCommit)Activator.CreateInstance(classType);
-                                string keyid = info.KeyID;
                                 method.BeforeVoucherCommit(_cmd, info.Voucherno, info.KeyID, info.Version, info.SpStatus, info.OperCode, info.SpMemo);
                             }
                             Log("插件[" + pinfo.ccode + "]执行完毕");
@@ -153,7 +150,7 @@ namespace Focus.Plugins
                         // Any step whose type is neither "prod" nor "assm" (or that has no plugin
                         // row) goes through Manager by its code, and a failed result stops the
                         // remaining steps by throwing with the step code in the message.
-                        OperationMsg om = await invokherClass.CallPlugin(vp.cplugincode,info.KeyID);
+                        OperationMsg om = await manager.CallPlugin(vp.cplugincode,info.KeyID);
                         if (!om.bsuc)
                         {
                             throw new Exception("[" + vp.cplugincode + "]" + om.msg);
@@ -233,9 +230,7 @@ namespace Focus.Plugins
                 // A reply that is empty or not well-formed XML throws here, and the catch rethrows
                 // with only the message.
                 xd.LoadXml(ret);
-                string jsonstrin = Newtonsoft.Json.JsonConvert.SerializeXmlNode(xd);
-                
-                return jsonstrin;
+                return Newtonsoft.Json.JsonConvert.SerializeXmlNode(xd);
 
             }
             catch (Exception ex)
