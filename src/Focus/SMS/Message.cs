@@ -25,14 +25,14 @@ namespace Focus.SMS
             {
                 if (_client == null)
                 {
-                    BasicHttpBinding t = new BasicHttpBinding();
+                    BasicHttpBinding binding = new BasicHttpBinding();
                     string url = "http://203.0.113.29:9006/MWGate/wmgw.asmx";
                     if (bs_sysparasrv.ParaData.csmsurl != "")
                     {
                         url = bs_sysparasrv.ParaData.csmsurl;
                     }
-                    EndpointAddress ea = new EndpointAddress(url);
-                    _client = new wmgwSoapClient(t, ea);
+                    EndpointAddress address = new EndpointAddress(url);
+                    _client = new wmgwSoapClient(binding, address);
                 }
                 return _client;
             }
