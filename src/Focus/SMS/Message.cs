@@ -49,10 +49,10 @@ namespace Focus.SMS
             string timestamp = DateTime.Now.ToString("MMddHHmmss");
             // Signed string is user, eight zeros, password and timestamp joined in that order,
             // then MD5-hashed and lowercased.
-            string md5 = user + "00000000" + pwd + timestamp;
+            string signstr = user + "00000000" + pwd + timestamp;
             string content = strmsg;
 
-            string pwdmd5 = Md5Helper.CreateMd5Str(md5).ToLower();
+            string pwdmd5 = Md5Helper.CreateMd5Str(signstr).ToLower();
             string url = model.csmsurl;
             // csmsurl is used as a base here, so a trailing slash is added before the path is
             // appended.
