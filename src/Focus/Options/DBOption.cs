@@ -52,10 +52,8 @@ namespace Focus.Options
 
         private static string DeCodeBase64(string str)
         {
-            string inputStr;
             string outputString;
-            inputStr = str;
-            byte[] outputb = Convert.FromBase64String(inputStr);
+            byte[] outputb = Convert.FromBase64String(str);
             outputString = Encoding.UTF8.GetString(outputb);
             return outputString;
         }
